@@ -1,0 +1,4 @@
+namespace MoxiSdkW
+{
+    internal delegate void CalibrationStatusUpdateEventHandler(object sender, CalibrationStatusUpdateEventArgs e);
+}

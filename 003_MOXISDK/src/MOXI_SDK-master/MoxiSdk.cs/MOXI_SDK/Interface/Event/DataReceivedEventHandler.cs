@@ -1,0 +1,4 @@
+namespace MoxiSdkW
+{
+    internal delegate void DataReceivedEventHandler(object sender, DataReceivedEventArgs e);
+}

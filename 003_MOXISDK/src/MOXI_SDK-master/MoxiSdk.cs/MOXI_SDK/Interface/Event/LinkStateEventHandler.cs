@@ -1,0 +1,4 @@
+namespace MoxiSdkW
+{
+    internal delegate void LinkStateEventHandler(object sender, LinkStateEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace MoxiSdkW
+{
+    internal delegate void MotiLinkEventHandler(object sender, MotiLinkEventArgs e);
+}

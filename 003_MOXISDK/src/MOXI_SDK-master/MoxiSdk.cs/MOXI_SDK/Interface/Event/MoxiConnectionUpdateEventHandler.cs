@@ -1,0 +1,4 @@
+namespace MoxiSdkW
+{
+    internal delegate void MoxiConnectionUpdateEventHandler(object sender, MoxiConnectionUpdateEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace MoxiSdkW
+{
+    internal delegate void SettingTypeEventHandler(object sender, SettingTypeEventArgs e);
+}

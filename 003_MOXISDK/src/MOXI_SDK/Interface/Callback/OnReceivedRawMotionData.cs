@@ -1,0 +1,12 @@
+using System;
+using MoxiEnum;
+
+namespace MoxiCallback
+{
+    /// <summary>
+    /// Delegate to receive a raw motion data message
+    /// </summary>
+    /// <param name="type">A device type that data received by (MoxiType.Upper or MoxiType.Lower)</param>
+    /// <param name="dataBuffer">A byte buffer for reading raw motion data</param>
+    internal delegate void OnReceivedRawMotionData(MoxiDeviceType type, byte[] dataBuffer);
+}

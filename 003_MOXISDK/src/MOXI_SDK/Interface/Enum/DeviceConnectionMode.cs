@@ -1,0 +1,8 @@
+namespace MoxiEnum
+{
+    public enum DeviceConnectionMode
+    {
+        Usb,
+        Wifi
+    }
+}

@@ -1,0 +1,10 @@
+namespace MoxiEnum
+{
+    public enum DeviceLinkStatus
+    {
+        NoLink,
+        Upper,
+        Lower,
+        All
+    }
+}

@@ -1,0 +1,13 @@
+namespace MoxiEnum
+{
+    public enum DeviceRunningStatus
+    {
+        None,
+        Motion,
+        Raw,
+        Sensor,
+        RawMotion,
+        Calibration,
+        Engineer
+    }
+}

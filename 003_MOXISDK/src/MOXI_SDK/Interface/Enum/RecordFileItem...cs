@@ -1,0 +1,11 @@
+namespace MoxiEnum
+{
+    public enum RecordFileDataType
+    {
+        MotionData,
+        RawData,
+        SensorData,
+        Video,
+        RawMotionData,
+    };
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace SYVEVO
+{
+    [System.Serializable]
+    public struct sIMUStatus
+    {
+        public int id;
+        public uint bCalibrated;
+    }
+}
