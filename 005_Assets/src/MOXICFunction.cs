@@ -126,12 +126,12 @@ namespace SYVEVO
         [DllImport(PLUGINNAME)]
         public static extern void MxCFinishMocap(uint id);
         [DllImport(PLUGINNAME)]
-        public static extern void MxCBindMocapErrorCallback(uint id, SYVEVOErrorCallback cb);
+        public static extern void MxCBindMocapErrorCallback(uint id, MOXIErrorCallback cb);
 
         [DllImport(PLUGINNAME)]
-        public static extern bool MxCConnect(uint id, SYVEVOConnectionCallback cb);
+        public static extern bool MxCConnect(uint id, MOXIConnectionCallback cb);
         [DllImport(PLUGINNAME)]
-        public static extern bool MxCConnectFile(uint id, string cFile, SYVEVOConnectionCallback cb);
+        public static extern bool MxCConnectFile(uint id, string cFile, MOXIConnectionCallback cb);
         [DllImport(PLUGINNAME)]
         public static extern void MxCDisconnect(uint id);
 
@@ -151,17 +151,17 @@ namespace SYVEVO
         public static extern void MxCEndSkeleton(uint id);
 
         [DllImport(PLUGINNAME)]
-        public static extern bool MxCCheckDevice(uint id, SYVEVOCheckDeviceCallback cb);
+        public static extern bool MxCCheckDevice(uint id, MOXICheckDeviceCallback cb);
         [DllImport(PLUGINNAME)]
-        public static extern bool MxCDoCalibration(uint id, SYVEVOCalibrationCallback cb);
+        public static extern bool MxCDoCalibration(uint id, MOXICalibrationCallback cb);
         [DllImport(PLUGINNAME)]
-        public static extern bool MxCStopCalibration(uint id, SYVEVOStopMocapDataCallback cb);
+        public static extern bool MxCStopCalibration(uint id, MOXIStopMocapDataCallback cb);
         [DllImport(PLUGINNAME)]
-        public static extern bool MxCSetupNaturalPose(uint id, SYVEVOStartMocapDataCallback cb);
+        public static extern bool MxCSetupNaturalPose(uint id, MOXIStartMocapDataCallback cb);
         [DllImport(PLUGINNAME)]
-        public static extern bool MxCStopCapture(uint id, SYVEVOStopMocapDataCallback cb);
+        public static extern bool MxCStopCapture(uint id, MOXIStopMocapDataCallback cb);
         [DllImport(PLUGINNAME)]
-        public static extern bool MxCRecoverDevice(uint id, SYVEVORecoverDeviceCallback cb);
+        public static extern bool MxCRecoverDevice(uint id, MOXIRecoverDeviceCallback cb);
 
         [DllImport(PLUGINNAME)]
         public static extern bool MxCSetCaptureDataFormat(uint id, int dataFormat, bool beGait = false, int gaitLatency = 0, int updateTimeMode = 0);

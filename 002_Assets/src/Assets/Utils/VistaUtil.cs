@@ -40,23 +40,23 @@ public class MOXIVistaUtil
         switch (type)
         {
             // S-100
-            case MoxiEnum.MoxiDeviceType.MoxiSuits: // Arms
+            case MoxiEnum.MoxiDeviceType.Upper: // Arms
                 {
-                    if (f_r) ret.Add(MoxiEnum.MoxiPosition.eRightForearm);
-                    if (f_l) ret.Add(MoxiEnum.MoxiPosition.eLeftForearm);
-                    if (e_r) ret.Add(MoxiEnum.MoxiPosition.eRightElbow);
-                    if (e_l) ret.Add(MoxiEnum.MoxiPosition.eLeftElbow);
-                    if (c) ret.Add(MoxiEnum.MoxiPosition.eChest);
+                    if (f_r) ret.Add(MoxiEnum.MoxiPosition.RightForearm);
+                    if (f_l) ret.Add(MoxiEnum.MoxiPosition.LeftForearm);
+                    if (e_r) ret.Add(MoxiEnum.MoxiPosition.RightArm);
+                    if (e_l) ret.Add(MoxiEnum.MoxiPosition.LeftArm);
+                    if (c) ret.Add(MoxiEnum.MoxiPosition.Chest);
                     break;
                 }
             // V-100 
-            case MoxiEnum.MoxiDeviceType.MoxiHand: // Hands
+            case MoxiEnum.MoxiDeviceType.Lower: // Hands
                 {
-                    if (f_r) ret.Add(MoxiEnum.MoxiPosition.eRIndexMid);
-                    if (f_l) ret.Add(MoxiEnum.MoxiPosition.eLIndexMid);
-                    if (e_r) ret.Add(MoxiEnum.MoxiPosition.eRIndexTip);
-                    if (e_l) ret.Add(MoxiEnum.MoxiPosition.eLIndexTip);
-                    if (c) ret.Add(MoxiEnum.MoxiPosition.eRHand);
+                    if (f_r) ret.Add(MoxiEnum.MoxiPosition.RightIndexMid);
+                    if (f_l) ret.Add(MoxiEnum.MoxiPosition.LeftIndexMid);
+                    if (e_r) ret.Add(MoxiEnum.MoxiPosition.RightIndexTip);
+                    if (e_l) ret.Add(MoxiEnum.MoxiPosition.LeftIndexTip);
+                    if (c) ret.Add(MoxiEnum.MoxiPosition.RightWrist);
                     break;
                 }
         }
@@ -84,15 +84,15 @@ public class MOXIVistaUtil
             int E2_2 = errorData[2] & 0x0010;
             int TORSO_2 = errorData[3] & 0x0010;
             if (F2_2 ==0)
-                ret.Add(MoxiEnum.MoxiPosition.eRightForearm);
+                ret.Add(MoxiEnum.MoxiPosition.RightForearm);
             if (E2_2 == 0)
-                ret.Add(MoxiEnum.MoxiPosition.eLeftForearm);
+                ret.Add(MoxiEnum.MoxiPosition.LeftForearm);
             if (F2_1 == 0)
-                ret.Add(MoxiEnum.MoxiPosition.eRightElbow);
+                ret.Add(MoxiEnum.MoxiPosition.RightArm);
             if (E2_1 == 0)
-                ret.Add(MoxiEnum.MoxiPosition.eLeftElbow);
+                ret.Add(MoxiEnum.MoxiPosition.LeftArm);
             if (TORSO_2 == 0)
-                ret.Add(MoxiEnum.MoxiPosition.eChest);
+                ret.Add(MoxiEnum.MoxiPosition.Chest);
 
 
             int F3_1 = errorData[5] & 0x0001;
@@ -102,15 +102,15 @@ public class MOXIVistaUtil
             int E3_2 = errorData[6] & 0x0010;
             int TORSO_3 = errorData[7] & 0x0010;
             if (F3_2 == 0)
-                ret.Add(MoxiEnum.MoxiPosition.eRIndexMid);
+                ret.Add(MoxiEnum.MoxiPosition.RightIndexMid);
             if (E3_2 == 0)
-                ret.Add(MoxiEnum.MoxiPosition.eLIndexMid);
+                ret.Add(MoxiEnum.MoxiPosition.LeftIndexMid);
             if (F3_1 == 0)
-                ret.Add(MoxiEnum.MoxiPosition.eRIndexTip);
+                ret.Add(MoxiEnum.MoxiPosition.RightIndexTip);
             if (E3_1 == 0)
-                ret.Add(MoxiEnum.MoxiPosition.eLIndexTip);
+                ret.Add(MoxiEnum.MoxiPosition.LeftIndexTip);
             if (TORSO_3 == 0)
-                ret.Add(MoxiEnum.MoxiPosition.eRHand);
+                ret.Add(MoxiEnum.MoxiPosition.RightWrist);
 
             return ret.ToArray();
         }

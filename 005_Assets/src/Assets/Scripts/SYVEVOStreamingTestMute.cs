@@ -23,7 +23,7 @@ public class SYVEVOTestMute : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        SYVEVOUtilities.UnityRotationToSYVEVO(transform.rotation * qInitInv, mxTempRotationBuffer);
+        MOXIUtilities.UnityRotationToMOXI(transform.rotation * qInitInv, mxTempRotationBuffer);
 
     }
 }

@@ -20,5 +20,6 @@ namespace MoxiEnum
         Reinitialize = 0x0F,    // command reponse
         CalibrationRawData = 0x10,
         RawMotion = 0x11,
+        None = -1,
     }
 }

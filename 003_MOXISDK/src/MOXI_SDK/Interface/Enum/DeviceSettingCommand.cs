@@ -2,6 +2,7 @@ namespace MoxiEnum
 {
     internal enum DeviceSettingCommand : int
     {
+        None = 0x00,
         AngleRotationAngle = 0x01,
         AngleAngleGravity = 0x02,
         CalibrationSensorStatusCheck = 0x03, // calibration

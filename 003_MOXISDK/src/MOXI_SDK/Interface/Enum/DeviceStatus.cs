@@ -9,5 +9,6 @@ namespace MoxiEnum
         Connecting,
         Broken,
         Updating,
+        Closed,
     }
 }

@@ -27,5 +27,10 @@ namespace MoxiEnum
         RightToe = 19,
 
         PositionNumber = 20,
+
+        LeftIndexMid = 21,
+        RightIndexMid = 22,
+        LeftIndexTip = 23,
+        RightIndexTip = 24,
     };
 }

@@ -1,4 +1,3 @@
-using Easy;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -82,10 +81,10 @@ public class AvatarSkeletonPreset : ScriptableObject
                 case MoxiEnum.MoxiPosition.RightShoulder:
                     rightShoulder = tra;
                     break;
-                case MoxiEnum.MoxiPosition.LeftHand:
+                case MoxiEnum.MoxiPosition.LeftWrist:
                     leftHand = tra;
                     break;
-                case MoxiEnum.MoxiPosition.RightHand:
+                case MoxiEnum.MoxiPosition.RightWrist:
                     rightHand = tra;
                     break;
                 case MoxiEnum.MoxiPosition.LeftFoot:
@@ -121,8 +120,8 @@ public class AvatarSkeletonPreset : ScriptableObject
             [MoxiEnum.MoxiPosition.Head] = head,
             [MoxiEnum.MoxiPosition.LeftShoulder] = leftShoulder,
             [MoxiEnum.MoxiPosition.RightShoulder] = rightShoulder,
-            [MoxiEnum.MoxiPosition.LeftHand] = leftHand,
-            [MoxiEnum.MoxiPosition.RightHand] = rightHand,
+            [MoxiEnum.MoxiPosition.LeftWrist] = leftHand,
+            [MoxiEnum.MoxiPosition.RightWrist] = rightHand,
             [MoxiEnum.MoxiPosition.LeftFoot] = leftFoot,
             [MoxiEnum.MoxiPosition.RightFoot] = rightFoot,
             [MoxiEnum.MoxiPosition.LeftToe] = leftToe,

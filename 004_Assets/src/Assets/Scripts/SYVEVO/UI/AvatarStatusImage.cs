@@ -1,4 +1,3 @@
-using Easy;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
@@ -59,7 +58,7 @@ public class AvatarStatusImage : MonoBehaviour
                 rightThigh.enabled = true;
                 rightCalf.enabled = true;
                 break;
-            case MoxiEnum.DeviceLinkStatus.Full:
+            case MoxiEnum.DeviceLinkStatus.All:
                 chest.enabled = true;
                 leftArm.enabled = true;
                 leftForearm.enabled = true;
@@ -132,7 +131,7 @@ public class AvatarStatusImage : MonoBehaviour
             case MoxiEnum.DeviceLinkStatus.Lower:
                 ChangeLowerStatus(AvatarStatus.Connected);
                 break;
-            case MoxiEnum.DeviceLinkStatus.Full:
+            case MoxiEnum.DeviceLinkStatus.All:
                 ChangeUpperStatus(AvatarStatus.Connected);
                 ChangeLowerStatus(AvatarStatus.Connected);
                 break;
@@ -215,10 +214,10 @@ public class AvatarStatusImage : MonoBehaviour
             case MoxiEnum.MoxiPosition.Head:
                 image = head;
                 break;
-            case MoxiEnum.MoxiPosition.LeftHand:
+            case MoxiEnum.MoxiPosition.LeftWrist:
                 image = leftHand;
                 break;
-            case MoxiEnum.MoxiPosition.RightHand:
+            case MoxiEnum.MoxiPosition.RightWrist:
                 image = rightHand;
                 break;
             case MoxiEnum.MoxiPosition.LeftFoot:

@@ -1,4 +1,3 @@
-using Easy;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -1,0 +1,80 @@
+using System.Linq;
+using MoxiEnum;
+using SYVEVO;
+using UnityEngine;
+using Xunit;
+
+namespace Moxi.Tests
+{
+    public class Part004Tests : SceneTest
+    {
+        [Fact]
+        public void LanguageSwitchLoadsTheStringsTheScreensRead()
+        {
+            MoxiLanguageController.ChangeLanguage(MoxiLanguageController.MoxiLanaguage.Chinese);
+            Assert.Equal("下一步", MoxiLanguageController.Rstring.button_next);
+            Assert.Equal("胸部", MoxiLanguageController.Rstring.position[(int)MoxiPosition.Chest]);
+
+            var go = new GameObject("language");
+            go.AddComponent<MoxiLanguageController>().lanaguage = MoxiLanguageController.MoxiLanaguage.English;
+            MoxiLanguageController.ChangeLanguage(go.GetComponent<MoxiLanguageController>().lanaguage);
+            Assert.Equal("Next", MoxiLanguageController.Rstring.button_next);
+            Assert.Equal("Right Thigh", MoxiLanguageController.Rstring.position[(int)MoxiPosition.RightThigh]);
+        }
+
+        [Theory]
+        [InlineData(MoxiLanguageController.MoxiLanaguage.Chinese)]
+        [InlineData(MoxiLanguageController.MoxiLanaguage.English)]
+        public void EveryStringFileFillsEveryFieldAndEveryPosition(MoxiLanguageController.MoxiLanaguage language)
+        {
+            MoxiLanguageController.ChangeLanguage(language);
+            var strings = MoxiLanguageController.Rstring;
+            foreach (var f in typeof(ResourceString).GetFields())
+                Assert.True(f.GetValue(strings) != null, f.Name);
+            foreach (var p in System.Enum.GetValues(typeof(MoxiPosition)).Cast<MoxiPosition>().Where(p => p != MoxiPosition.PositionNumber))
+                Assert.False(string.IsNullOrEmpty(strings.position[(int)p]), p.ToString());
+        }
+
+        static Transform[] Arm()
+        {
+            var root = new GameObject("root").transform;
+            var upper = new GameObject("upper").transform; upper.SetParent(root);
+            var lower = new GameObject("lower").transform; lower.SetParent(upper); lower.localPosition = new Vector3(0, -0.3f, 0);
+            var hand = new GameObject("hand").transform; hand.SetParent(lower); hand.localPosition = new Vector3(0, -0.3f, 0);
+            return new[] { root, upper, lower, hand };
+        }
+
+        [Fact]
+        public void FabricIkBringsTheChainToItsTarget()
+        {
+            var arm = Arm();
+            var target = new GameObject("target").transform;
+            target.position = new Vector3(0.3f, -0.25f, 0.1f);
+            var ik = arm[3].gameObject.AddComponent<FabricIK>();
+            ik.target = target;
+            ik.bUseHint = false;
+            ik.Init();
+            for (var i = 0; i < 20; i++) ik.ResolveIK();
+
+            Assert.True(Vector3.Distance(arm[3].position, target.position) < 0.01f, arm[3].position.ToString());
+            // bones keep their lengths
+            Assert.Equal(0.3f, Vector3.Distance(arm[1].position, arm[2].position), 3);
+            Assert.Equal(0.3f, Vector3.Distance(arm[2].position, arm[3].position), 3);
+            Assert.True(Quaternion.Angle(target.rotation, arm[3].rotation) < 0.1f);
+        }
+
+        [Fact]
+        public void FabricIkStretchesTowardATargetOutOfReach()
+        {
+            var arm = Arm();
+            var ik = arm[3].gameObject.AddComponent<FabricIK>();
+            ik.bUseHint = false;
+            ik.Init();
+            ik.SetTargetWorldPosition(new Vector3(2f, 0, 0));
+            ik.ResolveIK();
+
+            Assert.True(arm[3].position == new Vector3(0.6f, 0, 0), arm[3].position.ToString());
+            Assert.True(arm[2].position == new Vector3(0.3f, 0, 0), arm[2].position.ToString());
+        }
+    }
+}

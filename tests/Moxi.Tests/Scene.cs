@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using UnityEngine;
+using UnityStandIn;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Moxi.Tests
+{
+    /// <summary>Each test starts a new play session: an empty scene and a data folder of its own.</summary>
+    public abstract class SceneTest : IDisposable
+    {
+        protected readonly string dataRoot = Path.Combine(Path.GetTempPath(), "moxi-test-" + Guid.NewGuid().ToString("N"));
+
+        protected SceneTest()
+        {
+            Application.DataRoot = dataRoot;
+            Engine.Reset();
+        }
+
+        public virtual void Dispose()
+        {
+            Engine.Reset();
+            try { Directory.Delete(dataRoot, true); } catch (IOException) { }
+        }
+
+        /// <summary>Runs frames until the condition holds or the real time runs out.</summary>
+        protected static bool RunUntil(Func<bool> condition, float seconds = 5f)
+        {
+            Engine.RunFor(seconds, condition);
+            return condition();
+        }
+
+        protected static void Type(string command) => Assert.True(TextScreen.Execute(command), command);
+    }
+}
