@@ -270,6 +270,17 @@ namespace SYVEVO
         public static extern byte MxCGetMOTiBattery(uint id, int iDevice);
 
         [DllImport(PLUGINNAME)]
+        public static extern bool MxCPlayFile(uint id, bool bPlay);
+        [DllImport(PLUGINNAME)]
+        public static extern bool MxCIsFilePlaying(uint id);
+        [DllImport(PLUGINNAME)]
+        public static extern void MxCGotoFileFrame(uint id, int iFrame);
+        [DllImport(PLUGINNAME)]
+        public static extern int MxCGetFileFrame(uint id);
+        [DllImport(PLUGINNAME)]
+        public static extern int MxCGetFileTotalFrame(uint id);
+
+        [DllImport(PLUGINNAME)]
         public static extern bool MxCUseChair(uint id, bool beUse, bool beAuto);
         [DllImport(PLUGINNAME)]
         public static extern bool MxCUseFootConstraint(uint id, bool beUse);

@@ -1,18 +1,9 @@
 using UnityEngine;
 
-public partial class MOXIRecorderComponent : MonoBehaviour
+public partial class MOXIRecordComponent : MonoBehaviour
 {
-	public static MOXIRecorderComponent Instance()
+	public static MOXIRecordComponent Instance()
 	{
 		return _instance;
-	}
-
-	void Awake()
-	{
-		_instance = this;
-	}
-
-	void Start()
-	{
 	}
 }

@@ -72,7 +72,7 @@ namespace SYVEVO
 		static object lockThreadObjResponse = new object();
 
 		public bool isRecordRawData = false;
-		public eMocapFPSType frameRateType = eMocapFPSType.eMOCAP_FPS_60;
+		public eMocapFPSType frameRateType = eMocapFPSType.Medium;
 	    public bool isXRMode = false;
 	    public GameObject nonXrObject;
 	    public GameObject xrObject;
@@ -254,15 +254,15 @@ namespace SYVEVO
 
 		void SetupMOXIConfig()
 		{
-			MOXIConfig.Setup();
-			MOXIConfig.SetupPlayers();
-            maximumPlayer = MOXIConfig.maximumPlayer;
+			SYVEVOConfig.Setup();
+			SYVEVOConfig.SetupPlayers();
+            maximumPlayer = SYVEVOConfig.maximumPlayer;
             
-			bShowFPS = MOXIConfig.bShowFPS;
-			bShowFootConstraint = MOXIConfig.bShowFootConstraint;
-			bEnableFootConstraint = MOXIConfig.bEnableFootConstraint;
+			bShowFPS = SYVEVOConfig.bShowFPS;
+			bShowFootConstraint = SYVEVOConfig.bShowFootConstraint;
+			bEnableFootConstraint = SYVEVOConfig.bEnableFootConstraint;
 
-			t2p_tcpPort = MOXIConfig.t2p_tcpPort;
+			t2p_tcpPort = SYVEVOConfig.t2p_tcpPort;
 			MOXICFunction.MxCSetupNetworkConfig(t2p_tcpPort);
 		}
 
@@ -539,14 +539,14 @@ namespace SYVEVO
                         if (iResult < 0)
 						{
 							string sMessage = "The MOXI Mocap Suit cannot be found.\nPlease check the MOXI Mocap Suit connection or re-plug it again.";
-                            if (iResult == (int)eConnectionCode.BOOT_LOADER_ERROR)
+                            if (iResult == (int)eConnectionCode.BL_MODE)
                             {
                                 sMessage = "The MOXI Device is on Boot-Load mode, please refresh the firmware at first.";
                             }
 
                             if (MOXIMessageBoxManager.instanse != null)
                             {
-                                MOXIMessageBoxManager.instanse.ShowInstantiate(iChannel, "Connection Failed", "", sMessage, "OK");
+                                MOXIMessageBoxManager.instanse.ShowInstantiate(iChannel, "Connection Failed", "", sMessage, "OK", "", null);
                             }
                         }
 					}
@@ -557,7 +557,7 @@ namespace SYVEVO
 		            {
 		            	eConnectionCode code = (eConnectionCode)iResult;
 		            	// WARN!! cannot make sure why sometimes dongle got disconnected when moxi suit still alive.
-		            	if( code == eConnectionCode.CONNECTION_FAILED && mCtrl.IsConnected() )
+		            	if( code == eConnectionCode.DISCONNECTED && mCtrl.IsConnected() )
 		            	{
 		            		code = eConnectionCode.DISCONNECTED_INTERNAL;
 		            	}
@@ -883,7 +883,7 @@ namespace SYVEVO
 					{
 						bMocap = moxiControllers[i].DoCapture(eMocapDataType.MOXI_MOCAP_TYPE_RAWMOTION);
 					}else{
-                        if (MOXIConfig.bEnableFullRawData){
+                        if (SYVEVOConfig.bEnableFullRawData){
 							bMocap = moxiControllers[i].DoCapture( eMocapDataType.MOXI_MOCAP_TYPE_RAWMOTION_V2 );
                         }else{
                             bMocap = moxiControllers[i].DoCapture( eMocapDataType.MOXI_MOCAP_TYPE_MOTION_FOR_GAIT ); 

@@ -71,7 +71,7 @@ public  static  string GetProductName(string id)
         return "";
     }
 
-    public static string GetErrorPartString( SYVEVOController ctrl)
+    public static string GetErrorPartString( MOXIController ctrl)
     {
         string errorPart = "";
         if (ctrl==null)
@@ -79,8 +79,8 @@ public  static  string GetProductName(string id)
             return errorPart;
         }
         eBodyLinkedType bodyType = ctrl.GetCurrentLinkedBody(); // all do not need to check LWB
-        uint deviceID = ctrl.GetSyvevoID();
-        if (bodyType == eBodyLinkedType.SYVEVO_LINKED_UPPER)
+        uint deviceID = ctrl.GetMoxiID();
+        if (bodyType == eBodyLinkedType.MOXI_LINKED_UPPER)
         {
             if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 3))
                 errorPart += "[Left Arm] ";
@@ -95,7 +95,7 @@ public  static  string GetProductName(string id)
             if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 1))
                 errorPart += "[Chest] ";
         }
-        else if (bodyType == eBodyLinkedType.SYVEVO_LINKED_LOWER)
+        else if (bodyType == eBodyLinkedType.MOXI_LINKED_LOWER)
         {
             if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 8))
                 errorPart += "[Left Thigh] ";
@@ -110,7 +110,7 @@ public  static  string GetProductName(string id)
             if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 6))
                 errorPart += "[Hip] ";
         }
-        else if (bodyType == eBodyLinkedType.SYVEVO_LINKED_ALL)
+        else if (bodyType == eBodyLinkedType.MOXI_LINKED_ALL)
         {
             if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 3))
                 errorPart += "[Left Arm] ";

@@ -8,8 +8,10 @@ using UnityEngine;
 using UnityEngine.UI;
 
 
-public class MOXIRecordComponent : MonoBehaviour
+public partial class MOXIRecordComponent : MonoBehaviour
 {
+    static MOXIRecordComponent _instance;
+
     public string defaultExportName = "MOXIAnimation";
 
     enum FileType
@@ -73,6 +75,7 @@ public class MOXIRecordComponent : MonoBehaviour
 
     void Awake()
     {
+        _instance = this;
         allRecordingControllers = new List<MOXIController>();
 
         stopRecordBtn.gameObject.SetActive(false);
@@ -195,7 +198,7 @@ public class MOXIRecordComponent : MonoBehaviour
                 int id = controller.GetChannelID();
                 if (id > -1) //mocap device
                 {
-                    if (controller.GetCurrentDeviceStatus() != SYVEVO.eMOXIsDeviceState.DS_CONNECT_AND_START)
+                    if (controller.GetCurrentDeviceStatus() != (int)SYVEVO.eMocapStatus.MOXI_CAPTURING)
                     {
                         continue;
                     }
@@ -274,7 +277,7 @@ public class MOXIRecordComponent : MonoBehaviour
             }
             else //mocap device
             {
-                if (controller.GetCurrentDeviceStatus() != SYVEVO.eMOXIsDeviceState.DS_CONNECT_AND_START)
+                if (controller.GetCurrentDeviceStatus() != (int)SYVEVO.eMocapStatus.MOXI_CAPTURING)
                 {
                     return;
                 }

@@ -155,7 +155,7 @@ public class SYVEVOConfig
 
         return pairs;
     }
-    static public void SetupPlayersDisableBones( SYVEVOController ctrl)
+    static public void SetupPlayersDisableBones( MOXIController ctrl)
     {
         if (playersControlConfig == null || ctrl == null) return;
         List<cAvatarBone> listBones = ctrl.GetAvatarBones();
@@ -343,7 +343,7 @@ public class SYVEVOConfig
                                 if (Enum.TryParse(sDEnd.Replace(' ', '_'), out eDeviceID iE))
                                 {
                                     iEndID = iE;
-                                    if (iStartID != SYVEVO.eDeviceID.Device_0001 && iEndID != SYVEVO.eDeviceID.Device_0001)                                    
+                                    if (iStartID != SYVEVO.eDeviceID.NONE && iEndID != SYVEVO.eDeviceID.NONE)                                    
                                     {
                                         if (pControlConfig.controlDevices == null)
                                             pControlConfig.controlDevices = new List<SYVEVODevicePair>();
