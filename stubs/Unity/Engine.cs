@@ -24,6 +24,7 @@ namespace UnityStandIn
         public static readonly List<Exception> Exceptions = new List<Exception>();
         public static bool QuitRequested;
         public static event Action<GameObject, bool> ActiveChanged;
+        public static event Action FrameEnded;
 
         class Timer { public MonoBehaviour owner; public string method; public float at, repeat; }
 
@@ -31,9 +32,9 @@ namespace UnityStandIn
         public static void Reset()
         {
             foreach (var g in roots.ToList()) DestroyNow(g);
-            roots.Clear(); behaviours.Clear(); toDestroy.Clear(); timers.Clear(); Exceptions.Clear();
+            roots.Clear(); behaviours.Clear(); containers.Clear(); filled.Clear(); toDestroy.Clear(); timers.Clear(); Exceptions.Clear();
             loading = null; QuitRequested = false;
-            Time.Reset(); Input.Reset(); Resources.Reset(); PlayerPrefs.Reset(); Application.Reset();
+            TextScreen.Reset(); Time.Reset(); Input.Reset(); Resources.Reset(); PlayerPrefs.Reset(); Application.Reset();
             lastFrame = DateTime.UtcNow;
         }
 
@@ -130,9 +131,20 @@ namespace UnityStandIn
 
         static readonly Assembly engineAssembly = typeof(Object).Assembly;
 
-        internal static void FillSerializedFields(Component c)
+        static int fillDepth;
+        internal static readonly HashSet<GameObject> containers = new HashSet<GameObject>();
+        static readonly HashSet<Component> filled = new HashSet<Component>();
+
+        /// <summary>Gives each still-empty serialized field of the component its placeholder now (as the scene file holds them).</summary>
+        public static void FillSerializedFields(Component c)
         {
-            if (!(c is MonoBehaviour) || c.GetType().Assembly == engineAssembly) return;
+            if (!(c is MonoBehaviour) || c.GetType().Assembly == engineAssembly || fillDepth > 2 || !filled.Add(c)) return;
+            fillDepth++;
+            try { FillFields(c); } finally { fillDepth--; }
+        }
+
+        static void FillFields(Component c)
+        {
             foreach (var f in Fields(c.GetType()).Where(IsSerialized))
             {
                 if (f.GetValue(c) != null) continue;
@@ -142,10 +154,9 @@ namespace UnityStandIn
                 else if (t == typeof(GameObject)) v = Placeholder(c, f.Name);
                 else if (typeof(Component).IsAssignableFrom(t))
                 {
-                    // project components are set by the scene; a plain Transform (a target, an anchor) may stay "None"
-                    if (t.Assembly != engineAssembly || t.IsAbstract || t == typeof(Transform)) continue;
+                    if (t.IsAbstract) continue;
                     var g = Placeholder(c, f.Name);
-                    v = t == typeof(RectTransform) ? g.transform : g.AddComponent(t);
+                    v = t == typeof(Transform) || t == typeof(RectTransform) ? g.transform : g.AddComponent(t);
                 }
                 else if (t.IsArray) v = Array.CreateInstance(t.GetElementType(), 0);
                 else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) v = Activator.CreateInstance(t);
@@ -157,13 +168,34 @@ namespace UnityStandIn
             }
         }
 
+        // each placeholder stands in a panel of its own, as a widget in a scene stands in its panel
         static GameObject Placeholder(Component owner, string name)
         {
             var wasLoading = loading; loading = null;
+            var panel = new GameObject(name + " panel");
+            containers.Add(panel);
+            panel.transform.SetParent(owner.transform, false);
             var g = new GameObject(name);
-            g.transform.SetParent(owner.transform, false);
+            g.transform.SetParent(panel.transform, false);
             loading = wasLoading;
             return g;
+        }
+
+        /// <summary>The object's path without the placeholders' panels.</summary>
+        public static string ShownPath(GameObject g)
+        {
+            var p = g.transform.parent;
+            var path = g.name;
+            for (; p != null; p = p.parent) if (!containers.Contains(p.gameObject)) path = p.name + "/" + path;
+            return path;
+        }
+
+        /// <summary>The name shown for an object: its nearest named ancestor (not a placeholder's panel) and its own name.</summary>
+        public static string Label(GameObject g)
+        {
+            var p = g.transform.parent;
+            while (p != null && containers.Contains(p.gameObject)) p = p.parent;
+            return p == null ? g.name : p.name + "/" + g.name;
         }
 
         // ---------- messages ----------
@@ -271,6 +303,7 @@ namespace UnityStandIn
             foreach (var b in list) if (Live(b) && b.started) Call(b, "OnGUI");
             Input.EndFrame();
             foreach (var d in toDestroy.Where(d => Time.time >= d.at).ToArray()) { toDestroy.Remove(d); DestroyNow(d.obj); }
+            FrameEnded?.Invoke();
         }
 
         static bool Live(MonoBehaviour b) => !b.destroyed && b.enabled && b.go != null && b.go.activeInHierarchy;
@@ -351,6 +384,7 @@ namespace UnityStandIn
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
             var g = new GameObject(src.name) { layer = src.layer, tag = src.tag };
+            if (containers.Contains(src)) containers.Add(g);
             g.activeSelfValue = src.activeSelfValue;
             map[src] = g; map[src.transform] = g.transform;
             g.transform.localPosition = src.transform.localPosition;
@@ -426,6 +460,21 @@ namespace UnityStandIn
             return all.FirstOrDefault(g => g.transform.Path == name.TrimStart('/'))
                 ?? all.FirstOrDefault(g => g.name == name)
                 ?? all.FirstOrDefault(g => g.transform.Path.EndsWith("/" + name));
+        }
+
+        /// <summary>"A/B/name": an object called name under ancestors called B and, above it, A.</summary>
+        public static bool Matches(GameObject g, string path)
+        {
+            var parts = path.Trim('/').Split('/');
+            if (g.name != parts[parts.Length - 1]) return false;
+            var t = g.transform.parent;
+            for (var i = parts.Length - 2; i >= 0; i--)
+            {
+                while (t != null && t.name != parts[i]) t = t.parent;
+                if (t == null) return false;
+                t = t.parent;
+            }
+            return true;
         }
     }
 }

@@ -49,21 +49,52 @@ namespace UnityStandIn
         /// <summary>Where the screen's lines go (stdout).</summary>
         public static TextWriter Out = Console.Out;
 
-        static string Label(Component c)
-        {
-            var t = c.transform;
-            return t.parent == null ? t.name : t.parent.name + "/" + t.name;
-        }
+        static string Label(Component c) => Engine.Label(c.gameObject);
 
-        internal static void TextChanged(Component c, string text)
+        // what changed on the screen since the last flush: printed once, with its net change, at the end of the frame
+        static readonly List<object> order = new List<object>();
+        static readonly Dictionary<object, (string kind, string before, string after, object who)> changes = new Dictionary<object, (string, string, string, object)>();
+
+        static void Changed(object key, string kind, string before, string after, object who)
         {
             if (Engine.Loading) return;
-            Out.WriteLine($"[text] {Label(c)}: {text}");
+            lock (changes)
+            {
+                if (changes.TryGetValue(key, out var c)) changes[key] = (kind, c.before, after, who);
+                else { changes[key] = (kind, before, after, who); order.Add(key); }
+            }
         }
+
+        internal static void TextChanged(Component c, string before, string text) => Changed(c, "text", before, text, c);
+        internal static void SpriteChanged(Component c, string before, string sprite) => Changed(c, "image", before, sprite, c);
+
+        /// <summary>Prints the net changes since the last flush.</summary>
+        public static void Flush()
+        {
+            lock (changes)
+            {
+                foreach (var key in order)
+                {
+                    var c = changes[key];
+                    if (c.before == c.after) continue;
+                    if (c.kind == "active")
+                    {
+                        var g = (GameObject)c.who;
+                        Out.WriteLine($"[{(c.after == "on" ? "show" : "hide")}] {Engine.Label(g)}");
+                    }
+                    else Out.WriteLine($"[{c.kind}] {Label((Component)c.who)}: {c.after}");
+                }
+                order.Clear();
+                changes.Clear();
+            }
+        }
+
+        internal static void Reset() { lock (changes) { order.Clear(); changes.Clear(); } }
 
         static TextScreen()
         {
-            Engine.ActiveChanged += (g, on) => Out.WriteLine($"[{(on ? "show" : "hide")}] {(g.transform.parent == null ? g.name : g.transform.parent.name + "/" + g.name)}");
+            Engine.ActiveChanged += (g, on) => Changed(g, "active", on ? "off" : "on", on ? "on" : "off", g);
+            Engine.FrameEnded += Flush;
         }
 
         internal static bool GuiClicked(string label)
@@ -99,6 +130,7 @@ namespace UnityStandIn
         {
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#")) return true;
+            Flush();
             Out.WriteLine("> " + line);
             var parts = line.Split(' ', 2);
             var verb = parts[0].ToLowerInvariant();
@@ -131,7 +163,7 @@ namespace UnityStandIn
                     default: return Fail("commands: click NAME | type NAME TEXT | toggle NAME on|off | select NAME INDEX | key KEYCODE | hold KEYCODE on|off | axis NAME VALUE | wait SECONDS | show | quit");
                 }
             }
-            finally { Typing = false; }
+            finally { Typing = false; Flush(); }
         }
 
         static bool Fail(string message) { Out.WriteLine("! " + message); return false; }
@@ -152,8 +184,7 @@ namespace UnityStandIn
         static GameObject Target(string name)
         {
             var all = Engine.AllGameObjects(false).Where(g => g.activeInHierarchy).ToList();
-            var hits = all.Where(g => g.transform.Path == name).ToList();
-            if (hits.Count == 0) hits = all.Where(g => g.name == name || g.transform.Path.EndsWith("/" + name)).ToList();
+            var hits = all.Where(g => Engine.Matches(g, name)).ToList();
             return hits.FirstOrDefault(g => g.GetComponent<Selectable>() != null) ?? hits.FirstOrDefault();
         }
 
@@ -214,6 +245,7 @@ namespace UnityStandIn
                         case Text t when t.enabled: parts.Add($"text \"{t.text}\""); break;
                         case TMP_Text t when t.enabled: parts.Add($"text \"{t.text}\""); break;
                         case Button b: parts.Add(b.interactable ? "button" : "button (off)"); break;
+                        case Image i when i.sprite != null: parts.Add($"image {i.sprite.name}{(i.enabled ? "" : " (off)")}"); break;
                         case Toggle t: parts.Add($"toggle {(t.isOn ? "on" : "off")}"); break;
                         case TMP_Dropdown d: parts.Add($"select {d.value} of [{string.Join(", ", d.options.Select(o => o.text))}]"); break;
                         case Dropdown d: parts.Add($"select {d.value} of [{string.Join(", ", d.options.Select(o => o.text))}]"); break;
@@ -222,7 +254,7 @@ namespace UnityStandIn
                         case Slider s: parts.Add($"slider {s.value}"); break;
                     }
                 }
-                if (parts.Count > 0) Out.WriteLine($"  {g.transform.Path}: {string.Join(", ", parts)}");
+                if (parts.Count > 0) Out.WriteLine($"  {Engine.ShownPath(g)}: {string.Join(", ", parts)}");
             }
         }
     }

@@ -21,14 +21,19 @@ namespace UnityEngine.UI
     public class Text : MaskableGraphic
     {
         string value = "";
-        public string text { get => value; set { var old = this.value; this.value = value ?? ""; if (old != this.value) TextScreen.TextChanged(this, this.value); } }
+        public string text { get => value; set { var old = this.value; this.value = value ?? ""; if (old != this.value) TextScreen.TextChanged(this, old, this.value); } }
         public int fontSize { get; set; } = 14;
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public Sprite sprite { get; set; }
+        Sprite spriteValue;
+        public Sprite sprite
+        {
+            get => spriteValue;
+            set { var old = spriteValue; spriteValue = value; if (old != value) TextScreen.SpriteChanged(this, old?.name, value?.name); }
+        }
         public Type type { get; set; }
         public float fillAmount { get; set; } = 1f;
         public bool preserveAspect { get; set; }
@@ -176,7 +181,7 @@ namespace TMPro
     public class TMP_Text : MaskableGraphic
     {
         string value = "";
-        public string text { get => value; set { var old = this.value; this.value = value ?? ""; if (old != this.value) TextScreen.TextChanged(this, this.value); } }
+        public string text { get => value; set { var old = this.value; this.value = value ?? ""; if (old != this.value) TextScreen.TextChanged(this, old, this.value); } }
         public float fontSize { get; set; } = 14;
         public TextAlignmentOptions alignment { get; set; }
         public void SetText(string t) => text = t;

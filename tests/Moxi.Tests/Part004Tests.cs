@@ -51,6 +51,7 @@ namespace Moxi.Tests
             var target = new GameObject("target").transform;
             target.position = new Vector3(0.3f, -0.25f, 0.1f);
             var ik = arm[3].gameObject.AddComponent<FabricIK>();
+            ik.endBone = arm[3];
             ik.target = target;
             ik.bUseHint = false;
             ik.Init();
@@ -68,6 +69,8 @@ namespace Moxi.Tests
         {
             var arm = Arm();
             var ik = arm[3].gameObject.AddComponent<FabricIK>();
+            ik.endBone = arm[3];
+            ik.target = null;   // no target set in the inspector
             ik.bUseHint = false;
             ik.Init();
             ik.SetTargetWorldPosition(new Vector3(2f, 0, 0));

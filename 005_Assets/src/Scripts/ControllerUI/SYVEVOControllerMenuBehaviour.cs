@@ -64,7 +64,7 @@ namespace SYVEVO
         private Animator calibrationHintAnimator;
 
         private MOXIUIManager _manager = null;
-        private SYVEVOControllerMenuManager _playerMenu = null;
+        private MOXIControllerMenuManager _playerMenu = null;
         private Transform _startNextParent = null;
         private Transform _connectPanelParent = null;
         private Transform _calibrationOptionParent = null;
@@ -74,20 +74,20 @@ namespace SYVEVO
         private Transform _stopCaptureParent = null;
         private int _playerIdx;
         private int _uiMocapStatus = -1;
-        private SYVEVOController _mxController = null;
+        private MOXIController _mxController = null;
         private Coroutine connectStateCoroutine = null;
 
-        public delegate void EndEditChannelCallback(SYVEVOController mxCtrl);
+        public delegate void EndEditChannelCallback(MOXIController mxCtrl);
         private EndEditChannelCallback endEditChannelCB = null;
 
         public delegate void EditCharacterCallback();
         private EditCharacterCallback editCharacterCB = null;
 
-        public delegate void ConfirmSetupCallback(SYVEVOController mxCtrl);
+        public delegate void ConfirmSetupCallback(MOXIController mxCtrl);
         public ConfirmSetupCallback confirmSetupCB = null;
 
         private bool isSetup = false;
-        public SYVEVOController GetCurrentUsingMxController()
+        public MOXIController GetCurrentUsingMxController()
         {
             return this._mxController;
         }
@@ -115,7 +115,7 @@ namespace SYVEVO
             this.editCharacterCB = func;
         }
         GameObject targetAvatar = null;
-        public void Init(SYVEVOControllerMenuManager playerMenu, MOXIUIManager manager, int playerNum, bool bAddFileOption)
+        public void Init(MOXIControllerMenuManager playerMenu, MOXIUIManager manager, int playerNum, bool bAddFileOption)
         {
             isSetup = false;
 
@@ -144,7 +144,7 @@ namespace SYVEVO
             Animator animBone = null;
             if (manager)
             {
-                _mxController = _manager.GetSYVEVOManager().GetMxControllers()[playerNum];
+                _mxController = _manager.GetMOXIManager().GetMxControllers()[playerNum];
                 channelInputField.text = _mxController.GetChannelID().ToString();
 
                 animBone = _mxController.GetTargetAvatar();
@@ -169,7 +169,7 @@ namespace SYVEVO
             dropList.Clear();
             dropList.Add(new TMP_Dropdown.OptionData("USB"));
             dropList.Add(new TMP_Dropdown.OptionData("WIFI"));
-            if (SYVEVOManager.Instance().GetMxControllers() != null & bAddFileOption)
+            if (MOXIManager.Instance().GetMxControllers() != null & bAddFileOption)
                 dropList.Add(new TMP_Dropdown.OptionData("FILE"));
             connectTypeDropDown.value = 1; //default is WIFI
             connectTypeDropDown.RefreshShownValue();
@@ -264,7 +264,7 @@ namespace SYVEVO
                 if (iChannel < 1)
                 {
                     iChannel = 1;
-                    List<SYVEVOController> mxCtrlList = _manager.GetSYVEVOManager().GetMxControllers();
+                    List<MOXIController> mxCtrlList = _manager.GetMOXIManager().GetMxControllers();
                     for (int i = 0; i < mxCtrlList.Count; i++)
                     {
                         if (mxCtrlList[i] == _mxController)
@@ -326,7 +326,7 @@ namespace SYVEVO
                 }
 
                 //check the other channel whether to use the same channel
-                List<SYVEVOController> mxCtrlList = _manager.GetSYVEVOManager().GetMxControllers();
+                List<MOXIController> mxCtrlList = _manager.GetMOXIManager().GetMxControllers();
                 for (int i = 0; i < mxCtrlList.Count; i++)
                 {
                     if (mxCtrlList[i] == _mxController)
@@ -368,7 +368,7 @@ namespace SYVEVO
         public void onClickStartButton()
         {
             if (_mxController.GetChannelID() < -1) return;
-            SYVEVOManager mgr = _manager.GetSYVEVOManager();
+            MOXIManager mgr = _manager.GetMOXIManager();
             if (mgr.CheckControllerUsingChannel(_mxController))
             {
                 Debug.Log("the channel id is be used to connect");
@@ -384,12 +384,12 @@ namespace SYVEVO
                 }
                 
             }
-            uint iResult = mgr.StartSYVEVOController(_mxController);
+            uint iResult = mgr.StartMOXIController(_mxController);
 
             if (iResult <= 0)
             {
-                if (SYVEVOMessageBoxManager.instanse != null)
-                    SYVEVOMessageBoxManager.instanse.ShowInstantiate(_mxController.mxChannel, "Warning", "Bones", "Please make sure the skeleton mapping is set up correctly", "OK", "");
+                if (MOXIMessageBoxManager.instanse != null)
+                    MOXIMessageBoxManager.instanse.ShowInstantiate(_mxController.mxChannel, "Warning", "Bones", "Please make sure the skeleton mapping is set up correctly", "OK", "");
                 Debug.Log("start mocap device failed");
                 return;
             }
@@ -411,16 +411,16 @@ namespace SYVEVO
 
         public void onClickConnectButton()
         {
-            _manager.GetSYVEVOManager().ConnectDevice(_playerIdx);
+            _manager.GetMOXIManager().ConnectDevice(_playerIdx);
             this.ForceRefreshUIStatus(3);
         }
         public void onClickDisconnectButton()
         {
             // Check if recording is in progress
-            SYVEVOMessageBoxManager mxMsgBox = SYVEVOMessageBoxManager.instanse;
+            MOXIMessageBoxManager mxMsgBox = MOXIMessageBoxManager.instanse;
             if (mxMsgBox != null && MOXIUIManager.instance != null)
             {
-                SYVEVORecordComponent mxRecordComponent = MOXIUIManager.instance.mxRecordComponent;
+                MOXIRecordComponent mxRecordComponent = MOXIUIManager.instance.mxRecordComponent;
                 if (mxRecordComponent != null && mxRecordComponent.IsRecording())
                 {
                     // Show notification that manual disconnect is not allowed during recording
@@ -431,7 +431,7 @@ namespace SYVEVO
                 }
             }
 
-            _manager.GetSYVEVOManager().DisconnectDevice(_playerIdx);
+            _manager.GetMOXIManager().DisconnectDevice(_playerIdx);
             _playerMenu.UpdatePlayerPanelStatus(_mxController);
         }
         public void onClickCalibrationButton()
@@ -459,8 +459,8 @@ namespace SYVEVO
         {
             if (_mxController.GetChannelID() < 0) return;
 
-            bool bRecord = _manager.GetSYVEVOManager().isRecordRawData;
-            if (!_mxController.DoCapture(bRecord? eMocapDataType.MOCAP_DATA_RAW : eMocapDataType.MOCAP_DATA_MODEL))
+            bool bRecord = _manager.GetMOXIManager().isRecordRawData;
+            if (!_mxController.DoCapture(bRecord? eMocapDataType.MOXI_MOCAP_TYPE_RAWMOTION : eMocapDataType.MOXI_MOCAP_TYPE_MOTION))
             {
                 Debug.Log("set pose start failed " + _mxController.GetChannelID());
             }
@@ -488,22 +488,22 @@ namespace SYVEVO
 
         public void UpdateBodyLinked(eBodyLinkedType linkedType)
         {
-            if (linkedType == eBodyLinkedType.SYVEVO_LINKED_ALL)
+            if (linkedType == eBodyLinkedType.MOXI_LINKED_ALL)
             {
                 bodyLinked.EnableUpperBodyStatus(true);
                 bodyLinked.EnableLowerBodyStatus(true);
             }
-            else if (linkedType == eBodyLinkedType.SYVEVO_LINKED_UPPER)
+            else if (linkedType == eBodyLinkedType.MOXI_LINKED_UPPER)
             {
                 bodyLinked.EnableUpperBodyStatus(true);
                 bodyLinked.EnableLowerBodyStatus(false);
             }
-            else if (linkedType == eBodyLinkedType.SYVEVO_LINKED_LOWER)
+            else if (linkedType == eBodyLinkedType.MOXI_LINKED_LOWER)
             {
                 bodyLinked.EnableUpperBodyStatus(false);
                 bodyLinked.EnableLowerBodyStatus(true);
             }
-            else if (linkedType == eBodyLinkedType.SYVEVO_LINKED_FILE)
+            else if (linkedType == eBodyLinkedType.MOXI_LINKED_FILE)
             {
                 bodyLinked.EnableUpperBodyStatus(true);
                 bodyLinked.EnableLowerBodyStatus(true);
@@ -643,11 +643,11 @@ namespace SYVEVO
             else if (iStatus == 2 || iStatus == 101) //ready to start
             {
                 eBodyLinkedType liknkedType = _mxController.GetCurrentLinkedBody();
-                if (liknkedType == eBodyLinkedType.SYVEVO_LINKED_NONE || liknkedType == eBodyLinkedType.SYVEVO_LINKED_FILE)
+                if (liknkedType == eBodyLinkedType.MOXI_LINKED_NONE || liknkedType == eBodyLinkedType.MOXI_LINKED_FILE)
                 {
                     _calibrationOptionParent.gameObject.SetActive(false);
 
-                    if (liknkedType == eBodyLinkedType.SYVEVO_LINKED_NONE)
+                    if (liknkedType == eBodyLinkedType.MOXI_LINKED_NONE)
                         this._playerMenu.ShowNextPlayerSettings(false);
                     else
                         this._playerMenu.ShowNextPlayerSettings(true);
@@ -672,10 +672,10 @@ namespace SYVEVO
             else if (iStatus == 4) //Connected
             {
                 eBodyLinkedType liknkedType = _mxController.GetCurrentLinkedBody();
-                if (liknkedType == eBodyLinkedType.SYVEVO_LINKED_NONE|| liknkedType == eBodyLinkedType.SYVEVO_LINKED_FILE)
+                if (liknkedType == eBodyLinkedType.MOXI_LINKED_NONE|| liknkedType == eBodyLinkedType.MOXI_LINKED_FILE)
                 {
                     _calibrationOptionParent.gameObject.SetActive(false);
-                    if(liknkedType == eBodyLinkedType.SYVEVO_LINKED_NONE)
+                    if(liknkedType == eBodyLinkedType.MOXI_LINKED_NONE)
                         this._playerMenu.ShowNextPlayerSettings(false);
                     else
                         this._playerMenu.ShowNextPlayerSettings(true);
@@ -752,7 +752,7 @@ namespace SYVEVO
                 }
             }
             //null or no connect
-            if ( this._mxController == null || this._mxController.GetSyvevoID() <= 0)
+            if ( this._mxController == null || this._mxController.GetMoxiID() <= 0)
             {
                 _connectPanelParent.gameObject.SetActive(false);
                 _calibrationOptionParent.gameObject.SetActive(false);
@@ -790,8 +790,8 @@ namespace SYVEVO
             if (bOn && !checkEnableGlovesValid(_mxController))
             {
                 int iCh = _mxController.GetChannelID();
-                if (SYVEVOMessageBoxManager.instanse != null)
-                    SYVEVOMessageBoxManager.instanse.ShowInstantiate(
+                if (MOXIMessageBoxManager.instanse != null)
+                    MOXIMessageBoxManager.instanse.ShowInstantiate(
                         iCh,
                         "Warning",
                         "Gloves",
@@ -821,8 +821,8 @@ namespace SYVEVO
             int iCh = _mxController.GetChannelID();
             if (iNumber < 0)
             {
-                if (SYVEVOMessageBoxManager.instanse != null)
-                    SYVEVOMessageBoxManager.instanse.ShowInstantiate(
+                if (MOXIMessageBoxManager.instanse != null)
+                    MOXIMessageBoxManager.instanse.ShowInstantiate(
                         iCh,
                         "Warning",
                         "Gloves",
@@ -834,8 +834,8 @@ namespace SYVEVO
             }
             else if (iNumber < 1 || iNumber > 65535)
             {
-                if (SYVEVOMessageBoxManager.instanse != null)
-                    SYVEVOMessageBoxManager.instanse.ShowInstantiate(
+                if (MOXIMessageBoxManager.instanse != null)
+                    MOXIMessageBoxManager.instanse.ShowInstantiate(
                         iCh,
                         "Warning",
                         "Gloves",
@@ -848,14 +848,14 @@ namespace SYVEVO
             return true;
         }
 
-        private bool checkEnableGlovesValid(SYVEVOController mxCtrl)
+        private bool checkEnableGlovesValid(MOXIController mxCtrl)
         {
-            List<SYVEVOController> mxCtrlList = SYVEVOManager.Instance().syvevoControllers;
+            List<MOXIController> mxCtrlList = MOXIManager.Instance().moxiControllers;
             if (mxCtrlList == null) return false;
             int iLength = mxCtrlList.Count;
             for (int i = 0; i < iLength; i++)
             {
-                SYVEVOController subCtrl = mxCtrlList[i];
+                MOXIController subCtrl = mxCtrlList[i];
                 if (subCtrl == mxCtrl) continue;
 
                 if (subCtrl.mxBeUseGloves)
@@ -915,7 +915,7 @@ namespace SYVEVO
         }
         public void RefreshUIStatusByDeviceStatus()
         {
-            if (_mxController == null || _mxController.GetSyvevoID() <= 0)
+            if (_mxController == null || _mxController.GetMoxiID() <= 0)
             {
                 this.EnableBackToMainBtn(false);
                 EnableDeviceInfoBtn(false);
@@ -943,7 +943,7 @@ namespace SYVEVO
             Animator animBone = null;
             if (_manager)
             {
-                _mxController = _manager.GetSYVEVOManager().GetMxControllers()[_playerIdx];
+                _mxController = _manager.GetMOXIManager().GetMxControllers()[_playerIdx];
                 channelInputField.text = _mxController.GetChannelID().ToString();
 
                 animBone = _mxController.GetTargetAvatar();
@@ -977,7 +977,7 @@ namespace SYVEVO
         {
             if (_mxController == null) return;
 
-            if (_manager.GetSYVEVOManager().CheckControllerUsingChannel(_mxController))
+            if (_manager.GetMOXIManager().CheckControllerUsingChannel(_mxController))
             {
                 Debug.Log("the channel id is be used to connect");
                 return;

@@ -546,7 +546,7 @@ namespace SYVEVO
 
                             if (MOXIMessageBoxManager.instanse != null)
                             {
-                                MOXIMessageBoxManager.instanse.ShowInstantiate(iChannel, "Connection Failed", "", sMessage, "OK", "", null);
+                                MOXIMessageBoxManager.instanse.ShowInstantiate(iChannel, "Connection Failed", "", sMessage, "OK");
                             }
                         }
 					}

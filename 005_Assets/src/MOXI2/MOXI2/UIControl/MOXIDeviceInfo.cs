@@ -234,7 +234,7 @@ public class MOXIDeviceInfo : MonoBehaviour
                 {
                     if (sSubItemStr.Length > 2) //TEST3,TWH22205,B009
                     {
-                        string modelName = MOXIUtil.GetProductName(sSubItemStr[1]);
+                        string modelName = SYVEVOUtil.GetProductName(sSubItemStr[1]);
                         int suitIndex = 1;
                         if (!int.TryParse(sSubItemStr[0], out suitIndex))
                         {

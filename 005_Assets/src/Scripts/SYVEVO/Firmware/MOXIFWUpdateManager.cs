@@ -146,7 +146,7 @@ public class MOXIFWUpdateManager : MonoBehaviour
             {"Content-Type", "application/json"}
         };
 
-        private const string DALNETRO_BASE_URL = "https://updates.example/api"; // development
+        private static string DALNETRO_BASE_URL => Environment.GetEnvironmentVariable("MOXI_FIRMWARE_URL") ?? "https://updates.example/api"; // development
         
         public static IEnumerator Dalnetro_GetLatestVersion(string deviceModelInfo, UnityAction<string> onSuccess, UnityAction onFail)
         {

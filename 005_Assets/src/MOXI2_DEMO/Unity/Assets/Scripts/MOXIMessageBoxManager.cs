@@ -60,7 +60,7 @@ public class MOXIMessageBoxManager : MonoBehaviour
         }
     }
     public void ShowInstantiate(int iChannel, string sTitle, string sTag, string sMsg,
-                                string sBtn1, string sBtn2, ClickBtnRoutine btnDelegate)
+                                string sBtn1, string sBtn2 = "", ClickBtnRoutine btnDelegate = null)
     {
         mxMsgBoxBG.SetActive(true);
 

@@ -140,7 +140,7 @@ public class MOXIFWUpdatePanel : MonoBehaviour
         , string pID
         , startUpdateDeleage startCB, closePanelDelegate cpCB, bool bUnknowPart)
     {
-        string productName = MOXIUtil.GetProductName(pID);
+        string productName = SYVEVOUtil.GetProductName(pID);
 
         currentUpdateType = fwType;
         currentPID = pID;
@@ -440,7 +440,7 @@ public class MOXIFWUpdatePanel : MonoBehaviour
         TMP_Dropdown.OptionData data = updateDropdownProduct.options[index];
         if (data != null)
         {
-            currentPID =  MOXIUtil.GetProductID(data.text);
+            currentPID =  SYVEVOUtil.GetProductID(data.text);
         }
         else
         {

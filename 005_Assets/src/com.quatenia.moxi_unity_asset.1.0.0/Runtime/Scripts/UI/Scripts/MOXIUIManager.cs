@@ -230,7 +230,7 @@ public class MOXIUIManager : MonoBehaviour
                 mxPlayersUIRoot.SetActive(true);
 
                 int num = playerMenuCtrl.GetPlayersUINumber();
-                MOXIControllerMenuBehaviour mnuBehaviuor = null;
+                SYVEVOControllerMenuBehaviour mnuBehaviuor = null;
                 for (int i = num; i < count; i++)
                 {
                     mnuBehaviuor = playerMenuCtrl.AddPlayerUI(isAddNew);
@@ -401,14 +401,14 @@ public class MOXIUIManager : MonoBehaviour
 
                     if (mxFWUpdateStateText != null)
                     {
-                        if(fwUpdateType == eFirmwareUpdatePart.PART_BOTH)
+                        if(fwUpdateType == eFirmwareUpdatePart.PART_BOTH_UPPER_LOWER)
                             mxFWUpdateStateText.text = string.Format("{0}\n{1}", sUpper, sLower);
                         else
                             mxFWUpdateStateText.text = string.Format("{0}{1}", sUpper, sLower);
                     }
                 }
 
-                if (fwUpdateType == eFirmwareUpdatePart.PART_BOTH)
+                if (fwUpdateType == eFirmwareUpdatePart.PART_BOTH_UPPER_LOWER)
                 {
                     if ((_FWUUpdatingStatus[0] == 3 || _FWUUpdatingStatus[1] == 3) && (_FWUUpdatingProgress[0] >= 1 && _FWUUpdatingProgress[1] >= 1))
                     {
@@ -726,7 +726,7 @@ public class MOXIUIManager : MonoBehaviour
 
         if (!bOK)
         {
-            string str = MOXIUtil.GetErrorString(3, iErrorDataSize, errorData) + "\nTry to recover the device or disconnect it?";
+            string str = SYVEVOUtil.GetErrorString(3, iErrorDataSize, errorData) + "\nTry to recover the device or disconnect it?";
 
             MOXIMessageBoxManager.instanse.ShowInstantiate(ctrl.GetChannelID(), "Error", "E3_1", str, "Recover", "Disconnect", OnMessageBoxBtnClick);
         }
@@ -741,7 +741,7 @@ public class MOXIUIManager : MonoBehaviour
 
         if (iErrorType == 3)
         {
-            string str = MOXIUtil.GetErrorString(iErrorType, iErrorDataSize, errorData);
+            string str = SYVEVOUtil.GetErrorString(iErrorType, iErrorDataSize, errorData);
             int iChannel = ctrl.GetChannelID();
 
             if (iErrorDataSize == 2)
@@ -757,7 +757,7 @@ public class MOXIUIManager : MonoBehaviour
         }
         else if (iErrorType == 6)
         {
-            string str = MOXIUtil.GetErrorString(iErrorType, iErrorDataSize, errorData);
+            string str = SYVEVOUtil.GetErrorString(iErrorType, iErrorDataSize, errorData);
             
             int iChannel = -1;
             if (ctrl != null) {

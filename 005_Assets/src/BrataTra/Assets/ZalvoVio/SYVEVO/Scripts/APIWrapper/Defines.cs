@@ -52,6 +52,25 @@ namespace SYVEVO
         UNUSED_START = 100, LEFT_SHOULDER, RIGHT_SHOULDER, LEFT_TOE, RIGHT_TOE
     }
 
+    // the MOTi modules' device ids, as MOXIManager probes them
+    public enum eMOXIsDevice
+    {
+        DEV_SENS_FINGER = 11,
+        DEV_CAMERA = 12,
+        DEV_SOUND = 13,
+        DEV_THUMB_IN = 16,
+        DEV_INDEX_IN = 17
+    }
+
+    public static class EBodyModulePosition
+    {
+        public const int HEAD = 11;
+        public const int LEFTHAND = 12;
+        public const int RIGHTHAND = 13;
+        public const int LEFTFOOT = 16;
+        public const int RIGHTFOOT = 17;
+    }
+
     public enum eBodyLinkedType
     {
         MOXI_LINKED_NONE = 0,

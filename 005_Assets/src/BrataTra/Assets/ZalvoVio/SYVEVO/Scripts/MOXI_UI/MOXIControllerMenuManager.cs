@@ -10,16 +10,16 @@ namespace SYVEVO
     {
         MOXIUIManager mxUIManager;
 
-        [SerializeField] MOXIControllerMenuBehaviour playerPanelPrefab;
+        [SerializeField] SYVEVOControllerMenuBehaviour playerPanelPrefab;
         [SerializeField] Transform playerPanelParent;
         [SerializeField] Button nextBtn;
         [SerializeField] GameObject startWarningPanel;
         [SerializeField] Toggle dontAskAgainToggle;
 
-        List<MOXIControllerMenuBehaviour> mxPlayerPanelBehaviors = new List<MOXIControllerMenuBehaviour>();
+        List<SYVEVOControllerMenuBehaviour> mxPlayerPanelBehaviors = new List<SYVEVOControllerMenuBehaviour>();
         public bool isDontAskAgain = false;
 
-        MOXIControllerMenuBehaviour nowTargetPanelBehavior;
+        SYVEVOControllerMenuBehaviour nowTargetPanelBehavior;
         // Start is called before the first frame update
         void Start()
         {
@@ -64,13 +64,13 @@ namespace SYVEVO
             return mxPlayerPanelBehaviors.Count;
         }
 
-        public MOXIControllerMenuBehaviour GetPlayerUI(int id)
+        public SYVEVOControllerMenuBehaviour GetPlayerUI(int id)
         {
             if (id < 0 || id >= mxPlayerPanelBehaviors.Count) return null;
             return mxPlayerPanelBehaviors[id];
         }
 
-        public MOXIControllerMenuBehaviour AddPlayerUI(bool bAddFileOption)
+        public SYVEVOControllerMenuBehaviour AddPlayerUI(bool bAddFileOption)
         {
             //目前有的UI數
             int ctrlnum = GetPlayerUINumber();
@@ -82,7 +82,7 @@ namespace SYVEVO
                 return null;
             }
 
-            MOXIControllerMenuBehaviour ui =  Instantiate(playerPanelPrefab, playerPanelParent);
+            SYVEVOControllerMenuBehaviour ui =  Instantiate(playerPanelPrefab, playerPanelParent);
             ui.name = string.Format("P{0}", ctrlnum + 1);
             ui.Init(this, mxUIManager, ctrlnum, bAddFileOption);
             mxPlayerPanelBehaviors.Add(ui);
@@ -203,7 +203,7 @@ namespace SYVEVO
             }
         }
 
-        public void ShowStartWarningPanel(MOXIControllerMenuBehaviour targetController)
+        public void ShowStartWarningPanel(SYVEVOControllerMenuBehaviour targetController)
         {
             if (startWarningPanel.activeInHierarchy == true) return;
 
