@@ -49,6 +49,7 @@ typedef struct {
 } Joint;
 
 typedef struct {
+    uint32_t id;
     int used, channel, status, connected, link, capture_format, file_mode;
     ErrorCb error_cb;
     ConnectionCb connection_cb;
@@ -75,6 +76,7 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static DebugCb debug_cb;
 static char app_path[1024] = ".";
 static int fw_status[2] = {-2, -2};
+static int fw_generation; /* a newer update ends an older one */
 static float fw_progress[2];
 
 static double now(void) {
@@ -94,7 +96,13 @@ static void logf_(const char *fmt, ...) {
     debug_cb(buf);
 }
 
-static Mocap *get(uint32_t id) { return id >= 1 && id <= MAX_IDS && ids[id].used ? &ids[id] : NULL; }
+static uint32_t next_id = 1;
+/* ids are never reused, so that a late answer for a finished id reaches no one */
+static Mocap *get(uint32_t id)
+{
+    for (int i = 1; i <= MAX_IDS; i++) if (ids[i].used && ids[i].id == id) return &ids[i];
+    return NULL;
+}
 static int env_int(const char *name, int def) { const char *v = getenv(name); return v && *v ? atoi(v) : def; }
 static int fail_sensor(void) { return env_int("MOXISDK_FAIL_SENSOR", 0); }
 
@@ -145,7 +153,7 @@ static void post(int kind, int ms, uint32_t id, int channel, void *cb, int a, in
 static void set_status(uint32_t id, int status) {
     pthread_mutex_lock(&lock);
     Mocap *m = get(id);
-    if (m) m->status = status;
+    if (m && m->connected) m->status = status;
     pthread_mutex_unlock(&lock);
 }
 
@@ -168,12 +176,18 @@ static void *run_job(void *arg) {
         break;
     case J_CALIBRATE: {
         static const int order[] = {1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 16, 17};
+        int last = 0;
+        pthread_mutex_lock(&lock);
+        Mocap *c = get(j->id);
+        for (int i = 0; c && i < 15; i++) if (device_present(c, order[i])) last = order[i];
+        pthread_mutex_unlock(&lock);
         for (int i = 0; i < 15; i++) {
             pthread_mutex_lock(&lock);
-            Mocap *c = get(j->id);
+            c = get(j->id);
             int running = c && c->status == 10, present = c && device_present(c, order[i]);
             int ok = present && order[i] != fail_sensor();
             if (c && ok) c->calibrated[order[i]] = 1;
+            if (c && running && order[i] == last) c->status = 11; /* the last sensor's answer ends the calibration */
             int link = c ? c->link : 0;
             pthread_mutex_unlock(&lock);
             if (!running) return free(j), NULL;
@@ -181,10 +195,6 @@ static void *run_job(void *arg) {
             ((CalibrationCb)j->cb)(j->channel, (uint8_t)link, order[i], ok, 0);
             usleep(120 * 1000);
         }
-        pthread_mutex_lock(&lock);
-        Mocap *c = get(j->id);
-        if (c && c->status == 10) c->status = 11;
-        pthread_mutex_unlock(&lock);
         break;
     }
     case J_POSE: {
@@ -209,7 +219,10 @@ static void *run_job(void *arg) {
         break;
     }
     case J_STOP:
-        set_status(j->id, j->a);
+        pthread_mutex_lock(&lock);
+        Mocap *st = get(j->id);
+        if (st && st->status == j->b) st->status = j->a; /* unless a newer command moved on */
+        pthread_mutex_unlock(&lock);
         ((StopCb)j->cb)(j->channel, 1);
         break;
     case J_RECOVER: {
@@ -223,16 +236,15 @@ static void *run_job(void *arg) {
         break;
     }
     case J_FIRMWARE: {
-        int part = j->a, slots = part == 0 ? 2 : 1;
-        for (int s = 0; s < 2; s++) { fw_status[s] = 0; fw_progress[s] = 0; }
+        int part = j->a, slots = part == 0 ? 2 : 1, gen = j->c;
         usleep(300 * 1000);
-        for (int s = 0; s < slots; s++) fw_status[s] = 1;
+        for (int s = 0; s < slots && gen == fw_generation; s++) fw_status[s] = 1;
         usleep(300 * 1000);
-        for (int step = 0; step <= 20; step++) {
+        for (int step = 0; step <= 20 && gen == fw_generation; step++) {
             for (int s = 0; s < slots; s++) { fw_status[s] = 2; fw_progress[s] = step / 20.0f; }
             usleep(100 * 1000);
         }
-        for (int s = 0; s < slots; s++) { fw_status[s] = 3; fw_progress[s] = 1; }
+        for (int s = 0; s < slots && gen == fw_generation; s++) { fw_status[s] = 3; fw_progress[s] = 1; }
         break;
     }
     }
@@ -250,8 +262,9 @@ EXPORT uint32_t MxCStartMocap(int channel, int sensorType) {
     uint32_t id = 0;
     for (uint32_t i = 1; i <= MAX_IDS && !id; i++)
         if (!ids[i].used) {
-            id = i;
+            id = next_id++;
             memset(&ids[i], 0, sizeof ids[i]);
+            ids[i].id = id;
             ids[i].used = 1;
             ids[i].channel = channel;
             ids[i].link = env_int("MOXISDK_LINK", 3);
@@ -430,7 +443,7 @@ EXPORT int32_t MxCStopCalibration(uint32_t id, StopCb cb) {
     Mocap *m = get(id);
     if (!m || !cb) return 0;
     m->status = 101;
-    post(J_STOP, 100, id, m->channel, (void *)cb, 101, 0, 0);
+    post(J_STOP, 100, id, m->channel, (void *)cb, 101, 101, 0);
     return 1;
 }
 EXPORT int32_t MxCSetCaptureDataFormat(uint32_t id, int format, int32_t gait, int latency, int mode) {
@@ -451,7 +464,7 @@ EXPORT int32_t MxCStopCapture(uint32_t id, StopCb cb) {
     Mocap *m = get(id);
     if (!m || !cb) return 0;
     m->status = 30;
-    post(J_STOP, 200, id, m->channel, (void *)cb, m->connected ? 4 : 0, 0, 0);
+    post(J_STOP, 200, id, m->channel, (void *)cb, m->connected ? 4 : 0, 30, 0);
     return 1;
 }
 EXPORT int32_t MxCRecoverDevice(uint32_t id, RecoverCb cb) {
@@ -771,11 +784,13 @@ EXPORT int32_t MxCSwitchTransponderSettingMode(uint32_t id) {
 EXPORT int32_t MxCUpdateDeviceFirmware(const char *path, const char *name, int32_t block, int part, int type) {
     struct stat st;
     if (!path || stat(path, &st) != 0) {
+        fw_generation++;
         fw_status[0] = fw_status[1] = -1; /* eFirmwareUpdateStatus.ERROR_FIRMWARE */
         return 0;
     }
     logf_("MOXISDK stand-in: updating part %d with %s", part, name ? name : path);
-    post(J_FIRMWARE, 0, 0, 0, NULL, part, type, 0);
+    for (int s = 0; s < 2; s++) { fw_status[s] = 0; fw_progress[s] = 0; } /* finding the device */
+    post(J_FIRMWARE, 0, 0, 0, NULL, part, type, ++fw_generation);
     return 1;
 }
 EXPORT void MxCQueryFirmwareUpdateStatus(int *status, float *progress) {

@@ -306,6 +306,9 @@ namespace UnityStandIn
             FrameEnded?.Invoke();
         }
 
+        /// <summary>Whether a live behaviour draws an immediate-mode GUI (OnGUI).</summary>
+        public static bool DrawsGui => behaviours.Any(b => Live(b) && FindMethod(b.GetType(), "OnGUI") != null);
+
         static bool Live(MonoBehaviour b) => !b.destroyed && b.enabled && b.go != null && b.go.activeInHierarchy;
 
         /// <summary>Runs frames at Application.targetFrameRate (60 when unset) for the given real seconds.</summary>
@@ -434,7 +437,7 @@ namespace UnityStandIn
         }
 
         // ---------- queries ----------
-        internal static IEnumerable<GameObject> AllGameObjects(bool includeInactive)
+        public static IEnumerable<GameObject> AllGameObjects(bool includeInactive)
         {
             IEnumerable<GameObject> Walk(GameObject g)
             {

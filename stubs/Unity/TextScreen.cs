@@ -119,7 +119,8 @@ namespace UnityStandIn
             while (!Engine.QuitRequested)
             {
                 Engine.RunFor(1f / 30, () => Pending);
-                while (Time.time >= waitUntil && commands.TryDequeue(out var cmd)) Execute(cmd);
+                // one command a frame, as a user's clicks come
+                if (Time.time >= waitUntil && commands.TryDequeue(out var cmd)) { Execute(cmd); Engine.Frame(); }
                 if (inputClosed && commands.IsEmpty && Time.time >= waitUntil) Engine.Quit();
             }
         }
@@ -193,6 +194,8 @@ namespace UnityStandIn
             var g = Target(name);
             if (g == null)
             {
+                // an immediate-mode button (GUI.Button in OnGUI) of that label, if any behaviour draws one
+                if (!Engine.DrawsGui) return Fail("nothing named " + name + " is shown");
                 guiClicks.Add(name);
                 return true;
             }

@@ -32,6 +32,11 @@ namespace Moxi.Tests
             return condition();
         }
 
-        protected static void Type(string command) => Assert.True(TextScreen.Execute(command), command);
+        /// <summary>A typed command, then the frame it happens in.</summary>
+        protected static void Type(string command)
+        {
+            Assert.True(TextScreen.Execute(command), command);
+            Engine.Frame();
+        }
     }
 }

@@ -15,6 +15,7 @@ namespace Moxi.Tests
     {
         [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
         [DllImport("libc")] static extern int unsetenv(string name);
+        static readonly MOXIRecoverDeviceCallback recover = MOXIManager.MOXIRecoverDeviceResponse;
 
         readonly MOXIManager manager;
         readonly List<string> events = new List<string>();
@@ -281,7 +282,7 @@ namespace Moxi.Tests
             Assert.True(Saw("mocap 0 True 2"));
             Assert.Equal("Motion capture failed : sensors disconnect\n[Left Arm] ", SYVEVOUtil.GetErrorString(3, 2, new byte[] { 0, 1 }));
 
-            MOXICFunction.MxCRecoverDevice(ctrl.GetMoxiID(), MOXIManager.MOXIRecoverDeviceResponse);
+            MOXICFunction.MxCRecoverDevice(ctrl.GetMoxiID(), recover);
             Assert.True(Saw("recover 0 False 8"));
         }
     }

@@ -221,6 +221,10 @@ namespace SYVEVO
 	    }
 
 
+		// delegates handed to native code are kept, so that they are never collected
+		static readonly MxDebugCallback debugCallback = OnDebugCallback;
+		public static readonly MOXICheckDeviceCallback checkDeviceCallback = MOXICheckDeviceResponse;
+
 		[AOT.MonoPInvokeCallback(typeof(MxDebugCallback))]
 		public static void OnDebugCallback(IntPtr requestLog)
 		{
@@ -234,7 +238,7 @@ namespace SYVEVO
 		    
             SetupMOXIConfig();
 
-			MOXICFunction.MxCBindDebugLogCallback(OnDebugCallback);
+			MOXICFunction.MxCBindDebugLogCallback(debugCallback);
             MOXICFunction.MxCSetAppDataPath(Application.persistentDataPath);
             Debug.Log(Application.persistentDataPath);
 

@@ -136,7 +136,7 @@ public class MOXIDeviceInfo : MonoBehaviour
         }
 
 
-        MOXICFunction.MxCCheckDevice(mxCtrl.GetMoxiID(), MOXIManager.MOXICheckDeviceResponse);
+        MOXICFunction.MxCCheckDevice(mxCtrl.GetMoxiID(), MOXIManager.checkDeviceCallback);
 
 
         moxiUpperSuitUpdateBtn.gameObject.SetActive(false);

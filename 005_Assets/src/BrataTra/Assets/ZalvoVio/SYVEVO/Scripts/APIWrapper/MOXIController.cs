@@ -39,7 +39,6 @@ namespace SYVEVO
 
         // delegates handed to native code live as long as the program, so that they are never collected
         static readonly MOXIConnectionCallback connectionCB = MOXIManager.MOXIConnectionResponse;
-        static readonly MOXICheckDeviceCallback checkDeviceCB = MOXIManager.MOXICheckDeviceResponse;
         static readonly MOXICalibrationCallback calibrationCB = MOXIManager.MOXICalibrationResponse;
         static readonly MOXIStopMocapDataCallback stopCB = MOXIManager.MOXIStopMocapDataResponse;
         static readonly MOXIStartMocapDataCallback startMocapCB = MOXIManager.MOXIStartMocapDataResponse;
@@ -268,7 +267,7 @@ namespace SYVEVO
             bConnected = code == eConnectionCode.CONNECTED;
             if (bConnected)
             {
-                MOXICFunction.MxCCheckDevice(mxID, checkDeviceCB);
+                MOXICFunction.MxCCheckDevice(mxID, MOXIManager.checkDeviceCallback);
             }
             else
             {
