@@ -9,7 +9,7 @@ public class MOXIHelper : MonoBehaviour
     public MOXIManager moxiManager;
     private bool isAutoConnecting = false;
 
-    private eDeviceID[] MOTiDeviceId = { eDeviceID.Left_Arm , eDeviceID.Left_Hand, eDeviceID.Right_Arm, eDeviceID.Right_Hand , eDeviceID.Chest};
+    private eDeviceID[] MOTiDeviceId = { eDeviceID.LEFT_ARM , eDeviceID.LEFT_WRIST, eDeviceID.RIGHT_ARM, eDeviceID.RIGHT_WRIST , eDeviceID.CHEST};
     public bool IsConnected => GetConntedDevice() != null;
     public bool IsCalibrating => GetConntedDevice()?.GetCurrentDeviceStatus() == 10;
     public bool IsMotionCapture => GetConntedDevice()?.GetCurrentDeviceStatus() == 21;
@@ -30,7 +30,7 @@ public class MOXIHelper : MonoBehaviour
         {
             return GetConntedDevice().GetCurrentLinkedBody();
         }
-        return eBodyLinkedType.eLinkType_Unknow;
+        return eBodyLinkedType.MOXI_LINKED_NONE;
     }
 
     public byte[] GetCurrentMOTiLink() {
@@ -96,9 +96,9 @@ public class MOXIHelper : MonoBehaviour
         foreach (var ctrl in moxiManager.GetMxControllers())
         {
             if (ctrl.GetChannelID()==0)
-                ctrl.DoCapture(eMocapDataType.eDataType_ALL_Rotation);
+                ctrl.DoCapture(eMocapDataType.MOXI_MOCAP_TYPE_MOTION);
             else
-                ctrl.DoCapture(eMocapDataType.eDataType_ALL_Acceleration);
+                ctrl.DoCapture(eMocapDataType.MOXI_MOCAP_TYPE_RAWMOTION);
         }
     }
 
@@ -191,7 +191,7 @@ public class MOXIHelper : MonoBehaviour
 
     public void onMoxiConnectionResponse(MOXIController ctrl, eConnectionCode connectionCode) {
         Debug.Log(string.Format("onMoxiConnectionResponse {0} {1} {2}", ctrl.mxChannel, connectionCode, isAutoConnecting));
-        if (connectionCode == eConnectionCode.STATE_CONNECTED)
+        if (connectionCode == eConnectionCode.CONNECTED)
         {
             if (ctrl.GetChannelID() == 0)
                 moxiManager.GetMOXIController(1).Disconnect();

@@ -302,7 +302,7 @@ public class MOXI2SetupController : MonoBehaviour
                 ConnectionFinish();
                 break;
             case 4:
-                if ((MoxiEnum.DeviceLinkStatus)moxiHelper.GetCurrentLink() == MoxiEnum.DeviceLinkStatus.None)
+                if ((MoxiEnum.DeviceLinkStatus)moxiHelper.GetCurrentLink() == MoxiEnum.DeviceLinkStatus.NoLink)
                 {
                     ShowErrorMessage(R.rstring.error_no_device);
                 }
@@ -523,7 +523,7 @@ public class MOXI2SetupController : MonoBehaviour
             case MoxiConnectionMode.USB:
                 StartConnectDeviceUsb();
                 break;
-            case MoxiConnectionMode.Wi_Fi:
+            case MoxiConnectionMode.WIFI:
                 StartConnectDeviceWifi();
                 break;
             case MoxiConnectionMode.AUTO:
@@ -595,7 +595,7 @@ public class MOXI2SetupController : MonoBehaviour
             string message = "";
             if (_isDeviceAuto)
             {
-                if (code == MoxiEnum.MoxiConnectionCode.MOXI_DONT_HAVE)
+                if (code == MoxiEnum.MoxiConnectionCode.Error_NoDevice)
                 {
                     MainThreadHandler.AddRunOnUiAction(() =>
                     {
@@ -608,10 +608,10 @@ public class MOXI2SetupController : MonoBehaviour
             _isDeviceAuto = false;
             switch (code)
             {
-                case MoxiEnum.MoxiConnectionCode.SUCCESS:
+                case MoxiEnum.MoxiConnectionCode.Success:
                     NextStep();
                     break;
-                case MoxiEnum.MoxiConnectionCode.FAIL_HAVE_NOT:
+                case MoxiEnum.MoxiConnectionCode.Error_DeviceSensorCheckFail:
                     string b = "";
                     if (positions != null)
                     {
@@ -622,7 +622,7 @@ public class MOXI2SetupController : MonoBehaviour
                     }
                     message = string.Format(R.rstring.error_connect_fail_code_2, (int)code, b);
                     break;
-                case MoxiEnum.MoxiConnectionCode.MOTi_RECONNECTION_3:
+                case MoxiEnum.MoxiConnectionCode.Error_DeviceCrash:
                     string a = "";
                     if (positions != null)
                     {
@@ -672,7 +672,7 @@ public class MOXI2SetupController : MonoBehaviour
         {
             if (SetupStep == 3)
             {
-                ui.SetNextButtonEnable((MoxiEnum.DeviceLinkStatus)moxiHelper.GetCurrentLink() != MoxiEnum.DeviceLinkStatus.None || isError);
+                ui.SetNextButtonEnable((MoxiEnum.DeviceLinkStatus)moxiHelper.GetCurrentLink() != MoxiEnum.DeviceLinkStatus.NoLink || isError);
                 ui.SetNextButtonText(R.rstring.button_finish);
             }
             else
@@ -693,7 +693,7 @@ public class MOXI2SetupController : MonoBehaviour
             case 3:
                 if (moxiHelper.IsConnected)
                 {
-                    ui.UpdateMOXIStatus(moxiHelper.GetCurrentLink());
+                    ui.UpdateMOXIStatus((MoxiEnum.DeviceLinkStatus)moxiHelper.GetCurrentLink());
                     ui.UpdateMotiStatus(moxiHelper.GetCurrentMOTiLink());
                 }
                 break;
@@ -716,8 +716,8 @@ public class MOXI2SetupController : MonoBehaviour
     private void InitCalibrationUI()
     {
         var curPart = (MoxiEnum.DeviceLinkStatus)moxiHelper.GetCurrentLink();
-        enableUpper = (curPart == MoxiEnum.DeviceLinkStatus.FullBody || curPart == MoxiEnum.DeviceLinkStatus.UpperBody);
-        enableLower = (curPart == MoxiEnum.DeviceLinkStatus.FullBody || curPart == MoxiEnum.DeviceLinkStatus.LowerBody);
+        enableUpper = (curPart == MoxiEnum.DeviceLinkStatus.All || curPart == MoxiEnum.DeviceLinkStatus.Upper);
+        enableLower = (curPart == MoxiEnum.DeviceLinkStatus.All || curPart == MoxiEnum.DeviceLinkStatus.Lower);
         enableWearable = moxiHelper.GetCurrentMOTiLink().Count((byte b) => b != 0) > 0;
         ui.InitCalibrationStatus(curPart, moxiHelper.GetCurrentMOTiLink());
     }
@@ -973,42 +973,42 @@ public class MOXI2SetupController : MonoBehaviour
     #endregion
 
     #region MOXI API EventHanlding
-    public void onMoxiConnectionResponse(MOXI.MOXIController ctrl, MOXI.eConnectionCode connectionCode)
+    public void onMoxiConnectionResponse(MOXIController ctrl, eConnectionCode connectionCode)
     {
         Debug.Log(string.Format("Channel : {0} ,onMoxiConnectionResponse {1}", ctrl.GetChannelID(), connectionCode));
-        if (connectionCode == MOXI.eConnectionCode.MOXI_CHECK_2)
+        if (connectionCode == eConnectionCode.BL_MODE)
         {
             ui.ShowRepairDialog(-1);
         }
-        else if (connectionCode == MOXI.eConnectionCode.MOXI_CHECK_3)
+        else if (connectionCode == eConnectionCode.TRANSPONDER_BL_MODE)
         {
             ui.ShowRepairDialog(-2);
         }
         else
         {
-            if (connectionCode == MOXI.eConnectionCode.DISCONNECTED)
+            if (connectionCode == eConnectionCode.DISCONNECTED)
             {
                 if (ctrl.GetChannelID() != 0 && isConnecting == false)
                 {
                     OnDeviceDisconnected();
                 }
             }
-            else if (connectionCode == MOXI.eConnectionCode.AVAILABLE_DEVICE)
+            else if (connectionCode == eConnectionCode.CONNECTED)
             {
                 isConnecting = false;
-                OnDeviceConnected(MoxiEnum.MoxiConnectionCode.SUCCESS, null);
+                OnDeviceConnected(MoxiEnum.MoxiConnectionCode.Success, null);
             }
         }
     }
 
-    public void onCheckDeviceResponse(MOXI.MOXIController ctrl, byte linkStatus)
+    public void onCheckDeviceResponse(MOXIController ctrl, byte linkStatus)
     {
-        MOXI.eBodyLinkedType link = (MOXI.eBodyLinkedType)linkStatus;
+        eBodyLinkedType link = (eBodyLinkedType)linkStatus;
         Debug.Log(string.Format("onCheckDeviceResponse {0}", link));
         ctrl.SetCurrentLinkedBody(link);
     }
 
-    public void onMoxiCalibrationResponse(MOXI.MOXIController ctrl, byte linkStatus, int nIMU, bool isOK)
+    public void onMoxiCalibrationResponse(MOXIController ctrl, byte linkStatus, int nIMU, bool isOK)
     {
         for (int i = 1; i <= 17; ++i)
         {
@@ -1016,7 +1016,7 @@ public class MOXI2SetupController : MonoBehaviour
         }
     }
 
-    public void onMoxiStartMocapDataResponse(MOXI.MOXIController ctrl, bool isDeviceOK, int result)
+    public void onMoxiStartMocapDataResponse(MOXIController ctrl, bool isDeviceOK, int result)
     {
         if (!isError)
         {
@@ -1024,7 +1024,7 @@ public class MOXI2SetupController : MonoBehaviour
         }
     }
 
-    public void onMoxiErrorResponse(MOXI.MOXIController ctrl, int iErrorType, int iErrorDataSize, byte[] errorData)
+    public void onMoxiErrorResponse(MOXIController ctrl, int iErrorType, int iErrorDataSize, byte[] errorData)
     {
         Debug.Log(string.Format("onMoxiErrorResponse {0} {1} {2}", iErrorType, iErrorDataSize, errorData.Length));
         if (iErrorDataSize == 2)

@@ -345,15 +345,15 @@ public class MainController : MonoBehaviour
                 return R.rstring.position_right_arm;
             case MoxiEnum.MoxiPosition.RightForearm:
                 return R.rstring.position_right_forearm;
-            case MoxiEnum.MoxiPosition.Waist:
+            case MoxiEnum.MoxiPosition.Hip:
                 return R.rstring.position_hip;
             case MoxiEnum.MoxiPosition.LeftThigh:
                 return R.rstring.position_left_thigh;
-            case MoxiEnum.MoxiPosition.LeftShank:
+            case MoxiEnum.MoxiPosition.LeftCalf:
                 return R.rstring.position_left_calf;
             case MoxiEnum.MoxiPosition.RightThigh:
                 return R.rstring.position_right_thigh;
-            case MoxiEnum.MoxiPosition.RightShank:
+            case MoxiEnum.MoxiPosition.RightCalf:
                 return R.rstring.position_right_calf;
         }
 
@@ -511,7 +511,7 @@ public class MainController : MonoBehaviour
     {
         this.deviceType = deviceType;
         this.deviceModelInfo = deviceModelInfo;
-        dfuFile = DfuApiController.GetDfuFilePath(deviceModelInfo);
+        dfuFile = MOXIFWUpdateManager.GetDfuFilePath(deviceModelInfo);
 
         return dfuFile != null;
     }
@@ -526,16 +526,16 @@ public class MainController : MonoBehaviour
 
         this.onDfuProgressUpdate = onDfuProgressUpdate;
 
-        eFirmwareType firmwareType = eFirmwareType.MOXI;
+        eFirmwareType firmwareType = eFirmwareType.MOXI_S100;
 
         switch (deviceModelInfo)
         {
             case "IR23071":
             case "IR23072":
-                firmwareType = eFirmwareType.MOXI;
+                firmwareType = eFirmwareType.MOXI_S100;
                 break;
             case "IC-18121":
-                firmwareType = eFirmwareType.MOTI;
+                firmwareType = eFirmwareType.MOXI_V100;
                 break;
         }
 
@@ -550,19 +550,19 @@ public class MainController : MonoBehaviour
 
             case 0:
                 IsDfuExecuting = true;
-                moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.UPDATE_PACK_DATA, firmwareType);
+                moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.PART_TRANSPONDER, firmwareType);
                 StartCoroutine(QueryDFUStatus());
                 break;
             case 1:
             case -2:
                 IsDfuExecuting = true;
-                moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.UPDATE_PACK_MCU, firmwareType);
+                moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.PART_UPPER, firmwareType);
                 StartCoroutine(QueryDFUStatus());
                 break;
             case 4:
             case -1:
                 IsDfuExecuting = true;
-                moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.UPDATE_PACK_ALL, firmwareType);
+                moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.PART_BOTH_UPPER_LOWER, firmwareType);
                 StartCoroutine(QueryDFUStatus());
                 break;
             case 2:
@@ -572,7 +572,7 @@ public class MainController : MonoBehaviour
 
             case 5:
                 IsDfuExecuting = true;
-                moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.UPDATE_PACK_MOTIONSENSOR, firmwareType);
+                moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.PART_LOWER, firmwareType);
                 StartCoroutine(QueryDFUStatus());
 
 
@@ -617,7 +617,7 @@ public class MainController : MonoBehaviour
         onDfuProgressUpdate.Invoke((eFirmwareUpdateStatus)status, progress);
 
 
-        if (status == (int)eFirmwareUpdateStatus.UPDATE_PACK_SUCCEED)
+        if (status == (int)eFirmwareUpdateStatus.FINISH)
         {
             IsDfuExecuting = false;
         }
@@ -656,7 +656,7 @@ public class MainController : MonoBehaviour
 
         switch (type)
         {
-            case MoxiEnum.MoxiDeviceType.MOXI:
+            case MoxiEnum.MoxiDeviceType.Upper:
                 if (isSensor1Fail)
                     retPosition.Add(MoxiEnum.MoxiPosition.LeftArm);
                 if (isSensor2Fail)
@@ -668,17 +668,17 @@ public class MainController : MonoBehaviour
                 if (isSensor5Fail)
                     retPosition.Add(MoxiEnum.MoxiPosition.Chest);
                 break;
-            case MoxiEnum.MoxiDeviceType.MOTI:
+            case MoxiEnum.MoxiDeviceType.Lower:
                 if (isSensor1Fail)
                     retPosition.Add(MoxiEnum.MoxiPosition.LeftThigh);
                 if (isSensor2Fail)
-                    retPosition.Add(MoxiEnum.MoxiPosition.LeftShank);
+                    retPosition.Add(MoxiEnum.MoxiPosition.LeftCalf);
                 if (isSensor3Fail)
                     retPosition.Add(MoxiEnum.MoxiPosition.RightThigh);
                 if (isSensor4Fail)
-                    retPosition.Add(MoxiEnum.MoxiPosition.RightShank);
+                    retPosition.Add(MoxiEnum.MoxiPosition.RightCalf);
                 if (isSensor5Fail)
-                    retPosition.Add(MoxiEnum.MoxiPosition.Waist);
+                    retPosition.Add(MoxiEnum.MoxiPosition.Hip);
                 break;
             default:
                 break;

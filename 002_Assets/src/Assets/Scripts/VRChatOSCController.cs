@@ -19,17 +19,17 @@ public class VRChatOSCController : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        scale = userHeight / avatar.Skeleton[MoxiEnum.MoxiPosition.HEAD].position.y;
+        scale = userHeight / avatar.Skeleton[MoxiEnum.MoxiPosition.Head].position.y;
         
-        SendHeadOSC(avatar.Skeleton[MoxiEnum.MoxiPosition.HEAD].position);
-        SendTrackerOSC(1, avatar.Skeleton[MoxiEnum.MoxiPosition.HIP].position, avatar.Skeleton[MoxiEnum.MoxiPosition.HIP].eulerAngles);
-        SendTrackerOSC(2, avatar.Skeleton[MoxiEnum.MoxiPosition.CHEST].position, avatar.Skeleton[MoxiEnum.MoxiPosition.CHEST].eulerAngles);
-        SendTrackerOSC(3, avatar.Skeleton[MoxiEnum.MoxiPosition.LEFTLOWERLEG].position, avatar.Skeleton[MoxiEnum.MoxiPosition.LEFTUPPERLEG].eulerAngles);
-        SendTrackerOSC(4, avatar.Skeleton[MoxiEnum.MoxiPosition.RIGHTLOWERLEG].position, avatar.Skeleton[MoxiEnum.MoxiPosition.RIGHTUPPERLEG].eulerAngles);
-        SendTrackerOSC(5, avatar.Skeleton[MoxiEnum.MoxiPosition.LEFTFOOT].position, avatar.Skeleton[MoxiEnum.MoxiPosition.LEFTLOWERLEG].eulerAngles);
-        SendTrackerOSC(6, avatar.Skeleton[MoxiEnum.MoxiPosition.RIGHTFOOT].position, avatar.Skeleton[MoxiEnum.MoxiPosition.RIGHTLOWERLEG].eulerAngles);
-        SendTrackerOSC(7, avatar.Skeleton[MoxiEnum.MoxiPosition.LEFTLOWERARM].position, avatar.Skeleton[MoxiEnum.MoxiPosition.LEFTUPPERARM].eulerAngles);
-        SendTrackerOSC(8, avatar.Skeleton[MoxiEnum.MoxiPosition.RIGHTLOWERARM].position, avatar.Skeleton[MoxiEnum.MoxiPosition.RIGHTUPPERARM].eulerAngles);
+        SendHeadOSC(avatar.Skeleton[MoxiEnum.MoxiPosition.Head].position);
+        SendTrackerOSC(1, avatar.Skeleton[MoxiEnum.MoxiPosition.Hip].position, avatar.Skeleton[MoxiEnum.MoxiPosition.Hip].eulerAngles);
+        SendTrackerOSC(2, avatar.Skeleton[MoxiEnum.MoxiPosition.Chest].position, avatar.Skeleton[MoxiEnum.MoxiPosition.Chest].eulerAngles);
+        SendTrackerOSC(3, avatar.Skeleton[MoxiEnum.MoxiPosition.LeftCalf].position, avatar.Skeleton[MoxiEnum.MoxiPosition.LeftThigh].eulerAngles);
+        SendTrackerOSC(4, avatar.Skeleton[MoxiEnum.MoxiPosition.RightCalf].position, avatar.Skeleton[MoxiEnum.MoxiPosition.RightThigh].eulerAngles);
+        SendTrackerOSC(5, avatar.Skeleton[MoxiEnum.MoxiPosition.LeftFoot].position, avatar.Skeleton[MoxiEnum.MoxiPosition.LeftCalf].eulerAngles);
+        SendTrackerOSC(6, avatar.Skeleton[MoxiEnum.MoxiPosition.RightFoot].position, avatar.Skeleton[MoxiEnum.MoxiPosition.RightCalf].eulerAngles);
+        SendTrackerOSC(7, avatar.Skeleton[MoxiEnum.MoxiPosition.LeftForearm].position, avatar.Skeleton[MoxiEnum.MoxiPosition.LeftArm].eulerAngles);
+        SendTrackerOSC(8, avatar.Skeleton[MoxiEnum.MoxiPosition.RightForearm].position, avatar.Skeleton[MoxiEnum.MoxiPosition.RightArm].eulerAngles);
     }
     public void SendHeadOSC(Vector3 position)
     {

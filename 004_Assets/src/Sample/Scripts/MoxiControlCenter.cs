@@ -28,7 +28,7 @@ namespace SYVEVO
         {
             get
             {
-                return MoxiManager.Instance.DeviceRunningStatus == MoxiEnum.DeviceRunningStatus.CALIBRATION_RUNNING;
+                return MoxiManager.Instance.DeviceRunningStatus == MoxiEnum.DeviceRunningStatus.Calibration;
             }
         }
 
@@ -36,7 +36,7 @@ namespace SYVEVO
         {
             get
             {
-                return MoxiManager.Instance.DeviceRunningStatus == MoxiEnum.DeviceRunningStatus.MC_RUNNING;
+                return MoxiManager.Instance.DeviceRunningStatus == MoxiEnum.DeviceRunningStatus.Motion;
             }
         }
 
@@ -44,7 +44,7 @@ namespace SYVEVO
         {
             get
             {
-                return MoxiManager.Instance.DeviceRunningStatus == MoxiEnum.DeviceRunningStatus.RAWMOTION_RUNNING;
+                return MoxiManager.Instance.DeviceRunningStatus == MoxiEnum.DeviceRunningStatus.RawMotion;
             }
         }
 

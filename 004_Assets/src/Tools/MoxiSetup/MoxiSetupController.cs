@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 public class MoxiSetupController : MonoBehaviour
 {
     public GameObject SetupUIPrefab;
-    private MoxiSetupUI ui;
+    private MOXI2SetupUI ui;
 
     public Transform uiAnchor;
 
@@ -311,7 +311,7 @@ public class MoxiSetupController : MonoBehaviour
     private void InitUI()
     {
         CloseUI();
-        ui = Object.Instantiate(SetupUIPrefab).GetComponent<MoxiSetupUI>();
+        ui = Object.Instantiate(SetupUIPrefab).GetComponent<MOXI2SetupUI>();
         ui.SetResourceString(rstring);
 
         if (uiAnchor != null)
@@ -545,7 +545,7 @@ public class MoxiSetupController : MonoBehaviour
         {
             string errorMessage = "";
 
-            if (_isDeviceAuto && code == MoxiEnum.MoxiConnectionCode.NOT_FOUND)
+            if (_isDeviceAuto && code == MoxiEnum.MoxiConnectionCode.Error_NoDevice)
             {
                 MainThreadHandler.AddRunOnUiAction(StartConnectDeviceWifi);
                 _isDeviceAuto = false;
@@ -555,10 +555,10 @@ public class MoxiSetupController : MonoBehaviour
             _isDeviceAuto = false;
             switch (code)
             {
-                case MoxiEnum.MoxiConnectionCode.OK:
+                case MoxiEnum.MoxiConnectionCode.Success:
                     NextStep();
                     break;
-                case MoxiEnum.MoxiConnectionCode.TIMEOUT:
+                case MoxiEnum.MoxiConnectionCode.Error_DeviceSensorCheckFail:
                     string timeoutPosition = "";
                     if (positions != null)
                     {
@@ -570,7 +570,7 @@ public class MoxiSetupController : MonoBehaviour
 
                     errorMessage = string.Format(rstring.error_connect_fail_code_2, (int)code, timeoutPosition);
                     break;
-                case MoxiEnum.MoxiConnectionCode.SET_LIVE_MODE_FAILED:
+                case MoxiEnum.MoxiConnectionCode.Error_DeviceCrash:
                     string liveModeErrorPosition = "";
                     if (positions != null)
                     {
@@ -671,10 +671,10 @@ public class MoxiSetupController : MonoBehaviour
 
     private void InitCalibrationUI()
     {
-        enableUpper = MoxiManager.Instance.DeviceLinkStatus == MoxiEnum.DeviceLinkStatus.BOTH ||
-                      MoxiManager.Instance.DeviceLinkStatus == MoxiEnum.DeviceLinkStatus.ONLY_UPPER;
-        enableLower = MoxiManager.Instance.DeviceLinkStatus == MoxiEnum.DeviceLinkStatus.BOTH ||
-                      MoxiManager.Instance.DeviceLinkStatus == MoxiEnum.DeviceLinkStatus.ONLY_LOWER;
+        enableUpper = MoxiManager.Instance.DeviceLinkStatus == MoxiEnum.DeviceLinkStatus.All ||
+                      MoxiManager.Instance.DeviceLinkStatus == MoxiEnum.DeviceLinkStatus.Upper;
+        enableLower = MoxiManager.Instance.DeviceLinkStatus == MoxiEnum.DeviceLinkStatus.All ||
+                      MoxiManager.Instance.DeviceLinkStatus == MoxiEnum.DeviceLinkStatus.Lower;
         enableWearable = MoxiManager.Instance.MotiLink.Count(b => b != 0) > 0;
         ui.InitCalibrationStatus(MoxiManager.Instance.DeviceLinkStatus, MoxiManager.Instance.MotiLink);
     }
@@ -739,7 +739,7 @@ public class MoxiSetupController : MonoBehaviour
                 bool isAllCalibrated = true;
                 if (enableUpper)
                 {
-                    for (int i = (int)MoxiEnum.MoxiPosition.UPPER_BACK; i <= (int)MoxiEnum.MoxiPosition.UPPER_LEFT_ARM; i++)
+                    for (int i = (int)MoxiEnum.MoxiPosition.Chest; i <= (int)MoxiEnum.MoxiPosition.RightArm; i++)
                     {
                         isAllCalibrated &= status[(MoxiEnum.MoxiPosition) i];
                     }
@@ -747,7 +747,7 @@ public class MoxiSetupController : MonoBehaviour
 
                 if (enableLower)
                 {
-                    for (int i = (int)MoxiEnum.MoxiPosition.HIP; i <= (int)MoxiEnum.MoxiPosition.LEFT_FOOT; i++)
+                    for (int i = (int)MoxiEnum.MoxiPosition.Hip; i <= (int)MoxiEnum.MoxiPosition.RightThigh; i++)
                     {
                         isAllCalibrated &= status[(MoxiEnum.MoxiPosition) i];
                     }

@@ -82,20 +82,20 @@ public class VmcSender : MonoBehaviour
         switch (did)
         {
             case eDeviceID.CHEST : return HumanBodyBones.Spine;
-            case eDeviceID.LEFTUPPERARM : return HumanBodyBones.LeftUpperArm;
-            case eDeviceID.LEFTLOWERARM : return HumanBodyBones.LeftLowerArm;
-            case eDeviceID.RIGHTUPPERARM : return HumanBodyBones.RightUpperArm;
-            case eDeviceID.RIGHTLOWERARM : return HumanBodyBones.RightLowerArm;
+            case eDeviceID.LEFT_ARM : return HumanBodyBones.LeftUpperArm;
+            case eDeviceID.LEFT_FOREARM : return HumanBodyBones.LeftLowerArm;
+            case eDeviceID.RIGHT_ARM : return HumanBodyBones.RightUpperArm;
+            case eDeviceID.RIGHT_FOREARM : return HumanBodyBones.RightLowerArm;
             case eDeviceID.HIP : return HumanBodyBones.Hips;
-            case eDeviceID.LEFTUPPERLEG : return HumanBodyBones.LeftUpperLeg;
-            case eDeviceID.LEFTLOWERLEG : return HumanBodyBones.LeftLowerLeg;
-            case eDeviceID.RIGHTUPPERLEG : return HumanBodyBones.RightUpperLeg;
-            case eDeviceID.RIGHTLOWERLEG : return HumanBodyBones.RightLowerLeg;
+            case eDeviceID.LEFT_THIGH : return HumanBodyBones.LeftUpperLeg;
+            case eDeviceID.LEFT_CALF : return HumanBodyBones.LeftLowerLeg;
+            case eDeviceID.RIGHT_THIGH : return HumanBodyBones.RightUpperLeg;
+            case eDeviceID.RIGHT_CALF : return HumanBodyBones.RightLowerLeg;
             case eDeviceID.HEAD : return HumanBodyBones.Head;
-            case eDeviceID.LEFTHAND : return HumanBodyBones.LeftHand;
-            case eDeviceID.RIGHTHAND : return HumanBodyBones.RightHand;
-            case eDeviceID.LEFTFOOT : return HumanBodyBones.LeftFoot;
-            case eDeviceID.RIGHTFOOT : return HumanBodyBones.RightFoot;
+            case eDeviceID.LEFT_WRIST : return HumanBodyBones.LeftHand;
+            case eDeviceID.RIGHT_WRIST : return HumanBodyBones.RightHand;
+            case eDeviceID.LEFT_FOOT : return HumanBodyBones.LeftFoot;
+            case eDeviceID.RIGHT_FOOT : return HumanBodyBones.RightFoot;
             default: return HumanBodyBones.Chest;
         }
     }

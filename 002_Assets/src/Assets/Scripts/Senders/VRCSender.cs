@@ -58,12 +58,12 @@ public class VrcSender : MonoBehaviour
         SendHeadOSC(avatar.FindDeviceBone(eDeviceID.HEAD).bone.position - currentPosition);
         SendTrackerOSC(1, avatar.FindDeviceBone(eDeviceID.HIP).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.HIP).bone.eulerAngles);
         SendTrackerOSC(2, chest.position - currentPosition, avatar.FindDeviceBone(eDeviceID.CHEST).bone.eulerAngles);
-        SendTrackerOSC(3, avatar.FindDeviceBone(eDeviceID.LEFTLOWERLEG).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.LEFTUPPERLEG).bone.eulerAngles);
-        SendTrackerOSC(4, avatar.FindDeviceBone(eDeviceID.RIGHTLOWERLEG).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.RIGHTUPPERLEG).bone.eulerAngles);
-        SendTrackerOSC(5, avatar.FindDeviceBone(eDeviceID.LEFTFOOT).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.LEFTLOWERLEG).bone.eulerAngles);
-        SendTrackerOSC(6, avatar.FindDeviceBone(eDeviceID.RIGHTFOOT).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.RIGHTLOWERLEG).bone.eulerAngles);
-        SendTrackerOSC(7, avatar.FindDeviceBone(eDeviceID.LEFTLOWERARM).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.LEFTUPPERARM).bone.eulerAngles);
-        SendTrackerOSC(8, avatar.FindDeviceBone(eDeviceID.RIGHTLOWERARM).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.RIGHTUPPERARM).bone.eulerAngles);
+        SendTrackerOSC(3, avatar.FindDeviceBone(eDeviceID.LEFT_CALF).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.LEFT_THIGH).bone.eulerAngles);
+        SendTrackerOSC(4, avatar.FindDeviceBone(eDeviceID.RIGHT_CALF).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.RIGHT_THIGH).bone.eulerAngles);
+        SendTrackerOSC(5, avatar.FindDeviceBone(eDeviceID.LEFT_FOOT).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.LEFT_CALF).bone.eulerAngles);
+        SendTrackerOSC(6, avatar.FindDeviceBone(eDeviceID.RIGHT_FOOT).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.RIGHT_CALF).bone.eulerAngles);
+        SendTrackerOSC(7, avatar.FindDeviceBone(eDeviceID.LEFT_FOREARM).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.LEFT_ARM).bone.eulerAngles);
+        SendTrackerOSC(8, avatar.FindDeviceBone(eDeviceID.RIGHT_FOREARM).bone.position - currentPosition, avatar.FindDeviceBone(eDeviceID.RIGHT_ARM).bone.eulerAngles);
     }
     public void SendHeadOSC(Vector3 position)
     {

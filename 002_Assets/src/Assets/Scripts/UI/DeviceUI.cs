@@ -164,37 +164,37 @@ public class DeviceUI : MoxiUI
 
             switch (mainController.moxiHelper.GetCurrentLink())
             {
-                case SYVEVO.eBodyLinkedType.Upper:
+                case SYVEVO.eBodyLinkedType.MOXI_LINKED_UPPER:
                     // 上半身の場合
                     {
                         DeviceInfo uMoxiInfo = deviceInfoList[0];
-                        string latestUBFwVersion = DfuApiController.GetLatestVersion(uMoxiInfo.pid);
+                        string latestUBFwVersion = MOXIFWUpdateManager.GetLatestVersion(uMoxiInfo.pid);
                         uBDeviceType.text = MOXIVistaUtil.GetProductName(uMoxiInfo.pid);
                         uBFirmwareVersion.text = uMoxiInfo.version;
                         uBButton.gameObject.SetActive(latestUBFwVersion != "" && uMoxiInfo.version.CompareTo(latestUBFwVersion) < 0 || Debug.isDebugBuild);
                         break;
                     }
-                case SYVEVO.eBodyLinkedType.Lower:
+                case SYVEVO.eBodyLinkedType.MOXI_LINKED_LOWER:
                     // 下半身の場合
                     {
                         DeviceInfo lMoxiInfo = deviceInfoList[0];
-                        string latestLBFwVersion = DfuApiController.GetLatestVersion(lMoxiInfo.pid);
+                        string latestLBFwVersion = MOXIFWUpdateManager.GetLatestVersion(lMoxiInfo.pid);
                         lBDeviceType.text = MOXIVistaUtil.GetProductName(lMoxiInfo.pid);
                         lBFirmwareVersion.text = lMoxiInfo.version;
                         lBButton.gameObject.SetActive(latestLBFwVersion != "" && lMoxiInfo.version.CompareTo(latestLBFwVersion) < 0 || Debug.isDebugBuild);
                         break;
                     }
-                case SYVEVO.eBodyLinkedType.Both:
+                case SYVEVO.eBodyLinkedType.MOXI_LINKED_ALL:
                     // 全身の場合
                     {
                         DeviceInfo uMoxiInfo = deviceInfoList[0];
                         DeviceInfo lMoxiInfo = deviceInfoList[1];
-                        string latestUBFwVersion = DfuApiController.GetLatestVersion(uMoxiInfo.pid);
+                        string latestUBFwVersion = MOXIFWUpdateManager.GetLatestVersion(uMoxiInfo.pid);
                         uBDeviceType.text = MOXIVistaUtil.GetProductName(uMoxiInfo.pid);
                         uBFirmwareVersion.text = uMoxiInfo.version;
                         uBButton.gameObject.SetActive(latestUBFwVersion != "" && uMoxiInfo.version.CompareTo(latestUBFwVersion) < 0 || Debug.isDebugBuild);
 
-                        string latestLBFwVersion = DfuApiController.GetLatestVersion(lMoxiInfo.pid);
+                        string latestLBFwVersion = MOXIFWUpdateManager.GetLatestVersion(lMoxiInfo.pid);
                         lBDeviceType.text = MOXIVistaUtil.GetProductName(lMoxiInfo.pid);
                         lBFirmwareVersion.text = lMoxiInfo.version;
                         lBButton.gameObject.SetActive(latestLBFwVersion != "" && lMoxiInfo.version.CompareTo(latestLBFwVersion) < 0 || Debug.isDebugBuild);
@@ -236,7 +236,7 @@ public class DeviceUI : MoxiUI
             tBluetoothVersion.text = versions[1];
 
             // 最新バージョンを取得
-            string[] latestVersions = DfuApiController.GetLatestVersion(transponderDeviceInfo.pid).Split(",");
+            string[] latestVersions = MOXIFWUpdateManager.GetLatestVersion(transponderDeviceInfo.pid).Split(",");
             if (latestVersions[0] != "")
             {
                 tUpdateButton.gameObject.SetActive(versions[0].CompareTo(latestVersions[0]) < 0 || Debug.isDebugBuild);
@@ -267,7 +267,7 @@ public class DeviceUI : MoxiUI
                     DeviceInfo motiInfo = motiInfoList[i];
 
                     // 最新FWバージョンを取得
-                    string latestFwVersion = DfuApiController.GetLatestVersion(motiInfo.pid);
+                    string latestFwVersion = MOXIFWUpdateManager.GetLatestVersion(motiInfo.pid);
                     // 表示更新
                     motiCards[i].nameText.text = R.rstring.position[int.Parse(motiInfo.position)] ?? "";
                     motiCards[i].versionText.text = motiInfo.version;
@@ -477,22 +477,22 @@ public class DeviceUI : MoxiUI
     {
         switch (status)
         {
-            case SYVEVO.eFirmwareUpdateStatus.Dfu_Status_Scanning:
+            case SYVEVO.eFirmwareUpdateStatus.FIND_DEVICE:
                 // ファームウェア更新対象検索中
                 updateStatusText.text = R.rstring.update_status_finding_device;
                 updateSlider.value = progress;
                 break;
-            case SYVEVO.eFirmwareUpdateStatus.Dfu_Status_Checking:
+            case SYVEVO.eFirmwareUpdateStatus.CHECK_DEVICE:
                 // ファームウェア更新対象検出
                 updateStatusText.text = R.rstring.update_status_checking_device;
                 updateSlider.value = progress;
                 break;
-            case SYVEVO.eFirmwareUpdateStatus.Dfu_Status_Updating:
+            case SYVEVO.eFirmwareUpdateStatus.UPDATE_PACKET:
                 // ファームウェア転送中
                 updateStatusText.text = R.rstring.update_status_updating;
                 updateSlider.value = progress;
                 break;
-            case SYVEVO.eFirmwareUpdateStatus.Dfu_Status_Finishing:
+            case SYVEVO.eFirmwareUpdateStatus.FINISH:
                 // ファームウェア更新処理完了
                 updateStatusText.text = "";
                 OnDfuFinish();
@@ -540,9 +540,9 @@ public class DeviceUI : MoxiUI
         // アラート
         string errorMessage = error switch
         {
-            SYVEVO.eFirmwareUpdateStatus.Dfu_Error_Update_Fail => R.rstring.error_device_update_fw_fail,
-            SYVEVO.eFirmwareUpdateStatus.Dfu_Error_Device_Not_Find => R.rstring.error_dfu_device_not_found,
-            SYVEVO.eFirmwareUpdateStatus.Dfu_Error_Device_Not_Match => R.rstring.error_dfu_device_not_match,
+            SYVEVO.eFirmwareUpdateStatus.ERROR_FIRMWARE => R.rstring.error_device_update_fw_fail,
+            SYVEVO.eFirmwareUpdateStatus.ERROR_DEVICE_NOT_FOUND => R.rstring.error_dfu_device_not_found,
+            SYVEVO.eFirmwareUpdateStatus.ERROR_DEVICE_NOT_MATCH => R.rstring.error_dfu_device_not_match,
             _ => R.rstring.error_dfu_fail,
         };
 

@@ -28,6 +28,14 @@ namespace MoxiEnum
         /// <summary>
         /// 허브에 센서 default 값이 없음.
         /// </summary>
-        HubNoDefaultCalibrationValue
+        HubNoDefaultCalibrationValue,
+        /// <summary>
+        /// 녹화 파일 재생 중
+        /// </summary>
+        ERROR_PALAYING_RECORD = 7,
+        /// <summary>
+        /// UDP 데이터 수신 없음
+        /// </summary>
+        ERROR_UDP_DONT_RECEIVE = 8
     };
 }

@@ -27,7 +27,7 @@ namespace SYVEVO
                     HumanBodyBones.LeftLowerArm, MoxiEnum.MoxiPosition.LeftForearm
                 },
                 { // LeftHand
-                    HumanBodyBones.LeftHand, MoxiEnum.MoxiPosition.LeftHand
+                    HumanBodyBones.LeftHand, MoxiEnum.MoxiPosition.LeftWrist
                 },
                 { // RightShoulder
                     HumanBodyBones.RightShoulder, MoxiEnum.MoxiPosition.RightShoulder
@@ -39,7 +39,7 @@ namespace SYVEVO
                     HumanBodyBones.RightLowerArm, MoxiEnum.MoxiPosition.RightForearm
                 },
                 { // RightHand
-                    HumanBodyBones.RightHand, MoxiEnum.MoxiPosition.RightHand
+                    HumanBodyBones.RightHand, MoxiEnum.MoxiPosition.RightWrist
                 },
                 { // Hips
                     HumanBodyBones.Hips, MoxiEnum.MoxiPosition.Hip
@@ -211,7 +211,7 @@ namespace SYVEVO
             var retargetMotionDatas = moxiAvatar.RetargetMotion(currentMxMotionDatas);
             foreach (var bc in this.BoneControlMap)
             {
-                if (bc.status != eBoneControlStatus.Calculate)         // control by application
+                if (bc.status != eBoneControlStatus.ENABLE)         // control by application
                 {
                     continue;
                 }
@@ -272,7 +272,7 @@ namespace SYVEVO
             var retargetMotionDatas = moxiAvatar.RetargetMotion(currentMxMotionDatas);
             foreach (var bc in this.BoneControlMap)
             {
-                if (bc.status != eBoneControlStatus.Calculate)         // control by application
+                if (bc.status != eBoneControlStatus.ENABLE)         // control by application
                 {
                     continue;
                 }
@@ -803,11 +803,11 @@ namespace SYVEVO
                     {MoxiEnum.MoxiPosition.LeftShoulder, leftShoulder},
                     {MoxiEnum.MoxiPosition.LeftArm, leftArm},
                     {MoxiEnum.MoxiPosition.LeftForearm, leftForearm},
-                    {MoxiEnum.MoxiPosition.LeftHand, leftHand},
+                    {MoxiEnum.MoxiPosition.LeftWrist, leftHand},
                     {MoxiEnum.MoxiPosition.RightShoulder, rightShoulder},
                     {MoxiEnum.MoxiPosition.RightArm, rightArm},
                     {MoxiEnum.MoxiPosition.RightForearm, rightForearm},
-                    {MoxiEnum.MoxiPosition.RightHand, rightHand},
+                    {MoxiEnum.MoxiPosition.RightWrist, rightHand},
                     {MoxiEnum.MoxiPosition.Hip, hip},
                     {MoxiEnum.MoxiPosition.LeftThigh, leftThigh},
                     {MoxiEnum.MoxiPosition.LeftCalf, leftCalf},
@@ -881,14 +881,14 @@ namespace SYVEVO
             }
             bones.Add(CreateBone(MoxiEnum.MoxiPosition.LeftForearm, MoxiEnum.MoxiPosition.LeftArm, skeleton[MoxiEnum.MoxiPosition.LeftForearm]));
             bones.Add(CreateBone(MoxiEnum.MoxiPosition.RightForearm, MoxiEnum.MoxiPosition.RightArm, skeleton[MoxiEnum.MoxiPosition.RightForearm]));
-            if (skeleton[MoxiEnum.MoxiPosition.LeftHand] != null)
+            if (skeleton[MoxiEnum.MoxiPosition.LeftWrist] != null)
             {
-                bones.Add(CreateBone(MoxiEnum.MoxiPosition.LeftHand, MoxiEnum.MoxiPosition.LeftForearm, skeleton[MoxiEnum.MoxiPosition.LeftHand]));
+                bones.Add(CreateBone(MoxiEnum.MoxiPosition.LeftWrist, MoxiEnum.MoxiPosition.LeftForearm, skeleton[MoxiEnum.MoxiPosition.LeftWrist]));
             }
             
-            if (skeleton[MoxiEnum.MoxiPosition.RightHand] != null)
+            if (skeleton[MoxiEnum.MoxiPosition.RightWrist] != null)
             {
-                bones.Add(CreateBone(MoxiEnum.MoxiPosition.RightHand, MoxiEnum.MoxiPosition.RightForearm, skeleton[MoxiEnum.MoxiPosition.RightHand]));
+                bones.Add(CreateBone(MoxiEnum.MoxiPosition.RightWrist, MoxiEnum.MoxiPosition.RightForearm, skeleton[MoxiEnum.MoxiPosition.RightWrist]));
             }
             bones.Add(CreateBone(MoxiEnum.MoxiPosition.Hip, MoxiEnum.MoxiPosition.None, skeleton[MoxiEnum.MoxiPosition.Hip]));
             bones.Add(CreateBone(MoxiEnum.MoxiPosition.LeftThigh, MoxiEnum.MoxiPosition.Hip, skeleton[MoxiEnum.MoxiPosition.LeftThigh]));
@@ -1034,10 +1034,10 @@ namespace SYVEVO
                 case MoxiEnum.MoxiPosition.RightShoulder:
                     rightShoulder = obj;
                     break;
-                case MoxiEnum.MoxiPosition.LeftHand:
+                case MoxiEnum.MoxiPosition.LeftWrist:
                     leftHand = obj;
                     break;
-                case MoxiEnum.MoxiPosition.RightHand:
+                case MoxiEnum.MoxiPosition.RightWrist:
                     rightHand = obj;
                     break;
                 case MoxiEnum.MoxiPosition.LeftFoot:

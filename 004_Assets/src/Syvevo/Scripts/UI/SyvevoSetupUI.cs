@@ -155,7 +155,7 @@ public class SyvevoSetupUI : MonoBehaviour
         }
     }
 
-    SyvevoConnectionMode connectionMode;
+    MoxiConnectionMode connectionMode;
     
     void Awake()
     {
@@ -215,7 +215,7 @@ public class SyvevoSetupUI : MonoBehaviour
     //----------------
     // ConnectionView
     //----------------
-    public void SetConnectionMode(SyvevoConnectionMode connectionMode)
+    public void SetConnectionMode(MoxiConnectionMode connectionMode)
     {
         this.connectionMode = connectionMode;
     }
@@ -237,15 +237,15 @@ public class SyvevoSetupUI : MonoBehaviour
         connectedPanel.SetActive(false);
 
         switch(connectionMode){
-            case SyvevoConnectionMode.USB:
+            case MoxiConnectionMode.USB:
                 usbConnectionView.SetActive(true);
                 wifiConnectionView.SetActive(false);
                 break;
-            case SyvevoConnectionMode.WIFI:
+            case MoxiConnectionMode.WIFI:
                 usbConnectionView.SetActive(false);
                 wifiConnectionView.SetActive(true);
                 break;
-            case SyvevoConnectionMode.AUTO:
+            case MoxiConnectionMode.AUTO:
                 usbConnectionView.SetActive(true);
                 wifiConnectionView.SetActive(true);
                 break;
@@ -275,12 +275,12 @@ public class SyvevoSetupUI : MonoBehaviour
         connectingPanel.SetActive(false);
     }
 
-    public void UpdateSYVEVOStatus(SyvevoEnum.DeviceLinkStatus status)
+    public void UpdateMOXIStatus(MoxiEnum.DeviceLinkStatus status)
     {
         avatarStatusImage.ChangeStatus(status);
 
         var statusStr = "";
-        if(status == SyvevoEnum.DeviceLinkStatus.LinkLost)
+        if(status == MoxiEnum.DeviceLinkStatus.NoLink)
         {
             statusStr = rstring.connection_wait_device;
         }
@@ -307,7 +307,7 @@ public class SyvevoSetupUI : MonoBehaviour
         calibrationFinishPanel.SetActive(false);
     }
 
-    public void InitCalibrationStatus(SyvevoEnum.DeviceLinkStatus status, byte[] motiStatus)
+    public void InitCalibrationStatus(MoxiEnum.DeviceLinkStatus status, byte[] motiStatus)
     {
         calibrationAvatarImage.ShowPositionByLink(status);
         calibrationAvatarImage.ShowPositionMoti(motiStatus);
@@ -332,9 +332,9 @@ public class SyvevoSetupUI : MonoBehaviour
 
     }
 
-    public void UpdateSensorStatus(Dictionary<SyvevoEnum.SyvevoPosition, bool> status)
+    public void UpdateSensorStatus(Dictionary<MoxiEnum.MoxiPosition, bool> status)
     {
-        var d = new Dictionary<SyvevoEnum.SyvevoPosition, bool>(status);
+        var d = new Dictionary<MoxiEnum.MoxiPosition, bool>(status);
 
         foreach(var pair in d)
         {
@@ -391,7 +391,7 @@ public class SyvevoSetupUI : MonoBehaviour
         }
 
         //为什么要销毁，以前的逻辑会导致3D模型动的，现在不需要计算3D模型了
-        DestroyImmediate(_avatarObject.GetComponent<SyvevoVRAvatarController>());
+        DestroyImmediate(_avatarObject.GetComponent<MoxiVRAvatarController>());
 
         avatarRawImage.texture = avatarRT;
         avatarCamera.enabled = true;
@@ -443,7 +443,7 @@ public class SyvevoSetupUI : MonoBehaviour
         
     }
 
-    public void ShowMocapInitializationFinishView(SyvevoEnum.InitializationResult result)
+    public void ShowMocapInitializationFinishView(MoxiEnum.InitializationResult result)
     {
         mocapPanel.SetActive(true);
         mocapInitializationStartPanel.SetActive(false);
@@ -451,17 +451,17 @@ public class SyvevoSetupUI : MonoBehaviour
         mocapInitializationFinishPanel.SetActive(true);
 
         switch(result){
-            case SyvevoEnum.InitializationResult.Good:
+            case MoxiEnum.InitializationResult.Good:
                 resultIcon.sprite = Resources.Load<Sprite>("Image/initial_good");
                 resultText.color = new Color(0f, 1f, 39f/255f);
                 resultText.text = rstring.good;
                 break;
-            case SyvevoEnum.InitializationResult.Poor:
+            case MoxiEnum.InitializationResult.Poor:
                 resultIcon.sprite = Resources.Load<Sprite>("Image/initial_poor");;
                 resultText.color = new Color(1f, 204f/255f, 0f);
                 resultText.text = rstring.poor;
                 break;
-            case SyvevoEnum.InitializationResult.Bad:
+            case MoxiEnum.InitializationResult.Bad:
                 resultIcon.sprite = Resources.Load<Sprite>("Image/initial_bad");;
                 resultText.color = new Color(204f/255f, 82f/255f, 82f/255f);
                 resultText.text = rstring.bad;

@@ -217,15 +217,15 @@ public class MOXI2SetupUI : MonoBehaviour
 
         switch (connectionMode)
         {
-            case MoxiConnectionMode.UsbOnly:
+            case MoxiConnectionMode.USB:
                 usbConnectionView.SetActive(true);
                 wifiConnectionView.SetActive(false);
                 break;
-            case MoxiConnectionMode.WifiOnly:
+            case MoxiConnectionMode.WIFI:
                 usbConnectionView.SetActive(false);
                 wifiConnectionView.SetActive(true);
                 break;
-            case MoxiConnectionMode.UsbAndWifi:
+            case MoxiConnectionMode.AUTO:
                 usbConnectionView.SetActive(true);
                 wifiConnectionView.SetActive(true);
                 break;
@@ -269,7 +269,7 @@ public class MOXI2SetupUI : MonoBehaviour
     public void UpdateMOXIStatus(MoxiEnum.DeviceLinkStatus status)
     {
         avatarStatusImage.ChangeStatus(status);
-        connectedText.text = status == MoxiEnum.DeviceLinkStatus.DISCONNECT ? rstring.connection_wait_device : rstring.connection_successful;
+        connectedText.text = status == MoxiEnum.DeviceLinkStatus.NoLink ? rstring.connection_wait_device : rstring.connection_successful;
     }
 
     public void UpdateMotiStatus(byte[] status)
@@ -314,11 +314,11 @@ public class MOXI2SetupUI : MonoBehaviour
         {
             if (kv.Value)
             {
-                calibrationAvatarImage.ChangeStatus(kv.Key, AvatarStatusImage.AvatarStatus.NORMAL);
+                calibrationAvatarImage.ChangeStatus(kv.Key, AvatarStatusImage.AvatarStatus.Active);
             }
             else
             {
-                calibrationAvatarImage.ChangeStatus(kv.Key, AvatarStatusImage.AvatarStatus.CHECK);
+                calibrationAvatarImage.ChangeStatus(kv.Key, AvatarStatusImage.AvatarStatus.Disable);
             }
         }
         cloneStatus.Clear();
@@ -429,17 +429,17 @@ public class MOXI2SetupUI : MonoBehaviour
 
         switch (result)
         {
-            case MoxiEnum.InitializationResult.GOOD:
+            case MoxiEnum.InitializationResult.Good:
                 resultIcon.sprite = Resources.Load<Sprite>("Image/initial_good");
                 resultText.color = new Color(0f, 1f, 39f / 255f);
                 resultText.text = rstring.good;
                 break;
-            case MoxiEnum.InitializationResult.POOR:
+            case MoxiEnum.InitializationResult.Poor:
                 resultIcon.sprite = Resources.Load<Sprite>("Image/initial_poor");
                 resultText.color = new Color(1f, 0.8f, 0f);
                 resultText.text = rstring.poor;
                 break;
-            case MoxiEnum.InitializationResult.BAD:
+            case MoxiEnum.InitializationResult.Bad:
                 resultIcon.sprite = Resources.Load<Sprite>("Image/initial_bad");
                 resultText.color = new Color(0.8f, 82f / 255f, 82f / 255f);
                 resultText.text = rstring.bad;

@@ -103,12 +103,12 @@ public class MainUI : MoxiUI {
         }
 
         if (mainController.IsConnected) {
-            MoxiEnum.DeviceLinkStatus status = mainController.GetLinkedStatus();
+            MoxiEnum.DeviceLinkStatus status = (MoxiEnum.DeviceLinkStatus)mainController.GetLinkedStatus();
             avatarStatusImage.ChangeStatus(status);
             avatarStatusImage.ChangeMotiLinkStatus(mainController.moxiHelper.GetCurrentMOTiLink());
 
             connectionButton.Status = 2;
-            if (status != MoxiEnum.DeviceLinkStatus.NONE) {
+            if (status != MoxiEnum.DeviceLinkStatus.NoLink) {
                 var isCalibrating = mainController.IsCalibrating || calibrationPanel.activeSelf;
                 var isMocap = mainController.IsMotionCapture || initializationPanel.activeSelf;
 
@@ -132,7 +132,7 @@ public class MainUI : MoxiUI {
             calibrationButton.Status = 0;
 
             wifiConnectionText.text = R.rstring.disconnected;
-            avatarStatusImage.ChangeStatus(MoxiEnum.DeviceLinkStatus.NONE);
+            avatarStatusImage.ChangeStatus(MoxiEnum.DeviceLinkStatus.NoLink);
             avatarStatusImage.ChangeMotiLinkStatus(new byte[5]);
 
             CloseCalibrationPanel();
@@ -188,7 +188,7 @@ public class MainUI : MoxiUI {
         if (mainController.IsConnected) {
             mainController.Disconnect();
         } else {
-            mainController.Connect(MoxiConnectionMode.VMCProtcol);
+            mainController.Connect(MoxiConnectionMode.AUTO);
         }
     }
 
@@ -286,7 +286,7 @@ public class MainUI : MoxiUI {
         positions = new List<Toggle>();
         var status = MoxiManager.Instance.DeviceLinkStatus;
 
-        if (status == MoxiEnum.DeviceLinkStatus.UPPER_AND_LOWER || status == MoxiEnum.DeviceLinkStatus.UPPER) {
+        if (status == MoxiEnum.DeviceLinkStatus.All || status == MoxiEnum.DeviceLinkStatus.Upper) {
             upperPosition.SetActive(true);
             positions.AddRange(upperPosition.GetComponentsInChildren<Toggle>(false));
         } else {
@@ -294,7 +294,7 @@ public class MainUI : MoxiUI {
             upperPosition.SetActive(false);
         }
 
-        if (status == MoxiEnum.DeviceLinkStatus.UPPER_AND_LOWER || status == MoxiEnum.DeviceLinkStatus.LOWER) {
+        if (status == MoxiEnum.DeviceLinkStatus.All || status == MoxiEnum.DeviceLinkStatus.Lower) {
             lowerPosition.SetActive(true);
             positions.AddRange(lowerPosition.GetComponentsInChildren<Toggle>(false));
         } else {
@@ -431,15 +431,15 @@ public class MainUI : MoxiUI {
         ShowInitializationView(initializationFinish);
 
         switch (result) {
-            case MoxiEnum.InitializationResult.GOOD:
+            case MoxiEnum.InitializationResult.Good:
             initializationResultText.text = R.rstring.result_good;
             initializationResultText.color = new Color(0x81 / 255.0f, 0xc3 / 255.0f, 0x1f / 255.0f);  // #81c31f
                 break;
-            case MoxiEnum.InitializationResult.POOR:
+            case MoxiEnum.InitializationResult.Poor:
             initializationResultText.text = R.rstring.result_poor;
             initializationResultText.color = new Color(0xff / 255.0f, 0xb8 / 255.0f, 0x00 / 255.0f);  // #ffb800
                 break;
-            case MoxiEnum.InitializationResult.BAD:
+            case MoxiEnum.InitializationResult.Bad:
             initializationResultText.text = R.rstring.result_bad;
             initializationResultText.color = new Color(0xff / 255.0f, 0x40 / 255.0f, 0x00 / 255.0f);  // #ff4000
                 break;
