@@ -15,6 +15,11 @@ namespace MoxiPlayer
                     StartUpdateServer();
                     Studio.Build();
                     break;
+                case "vista":
+                    if (Environment.GetEnvironmentVariable("MOXISDK_CHANNELS") == null) setenv("MOXISDK_CHANNELS", "0", 0);   // the suit on USB
+                    StartUpdateServer();
+                    Vista.Build();
+                    break;
                 default:
                     Console.Error.WriteLine("usage: dotnet run --project player -- <scene>");
                     return 2;
@@ -22,6 +27,9 @@ namespace MoxiPlayer
             TextScreen.Run(Console.In);
             return 0;
         }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int setenv(string name, string value, int overwrite);
 
         /// <summary>The update server stand-in, unless MOXI_FIRMWARE_URL points elsewhere on this machine.</summary>
         static void StartUpdateServer()

@@ -9,6 +9,8 @@
  *   MOXISDK_FAIL_SENSOR  a device id (1..17) that fails: its calibration is not OK, it reports as not
  *                        connected, and setting up the pose calls the error callback (type 3) and gives Bad
  *   MOXISDK_CONNECT      "notfound" or "bootloader": connecting fails with that code
+ *   MOXISDK_CHANNELS     the channels the suit answers on, comma separated (default every channel); on
+ *                        the others connecting finds no device
  *   MOXISDK_LINK         1 upper, 2 lower, 3 both garments (default 3)
  *   MOXISDK_MOTI         the MOTi module ids that are present, comma separated (default "12,13")
  *   MOXISDK_POSE_RESULT  0 Good, 1 Poor, 2 Bad (default 0)
@@ -50,7 +52,7 @@ typedef struct {
 
 typedef struct {
     uint32_t id;
-    int used, channel, status, connected, link, capture_format, file_mode;
+    int used, channel, status, connected, link, capture_format, file_mode, bootloader;
     ErrorCb error_cb;
     ConnectionCb connection_cb;
     int njoints;
@@ -106,13 +108,17 @@ static Mocap *get(uint32_t id)
 static int env_int(const char *name, int def) { const char *v = getenv(name); return v && *v ? atoi(v) : def; }
 static int fail_sensor(void) { return env_int("MOXISDK_FAIL_SENSOR", 0); }
 
+static int in_list(const char *list, int n) {
+    char buf[128];
+    snprintf(buf, sizeof buf, ",%s,", list);
+    char key[16];
+    snprintf(key, sizeof key, ",%d,", n);
+    return strstr(buf, key) != NULL;
+}
+
 static int moti_present(int device) {
     const char *v = getenv("MOXISDK_MOTI");
-    char buf[128];
-    snprintf(buf, sizeof buf, ",%s,", v ? v : "12,13");
-    char key[16];
-    snprintf(key, sizeof key, ",%d,", device);
-    return strstr(buf, key) != NULL;
+    return in_list(v ? v : "12,13", device);
 }
 
 static int moti_count(void) {
@@ -166,6 +172,7 @@ static void *run_job(void *arg) {
         Mocap *m = get(j->id);
         if (m && j->a == 1) { m->connected = 1; m->status = 2; }
         if (m && j->a != 1) { m->connected = 0; m->status = 0; }
+        if (m) m->bootloader = j->a == -2;
         const char *path = m ? m->file_path : "";
         pthread_mutex_unlock(&lock);
         ((ConnectionCb)j->cb)(j->channel, j->a, j->channel < 0 ? (intptr_t)path : 0);
@@ -236,15 +243,16 @@ static void *run_job(void *arg) {
         break;
     }
     case J_FIRMWARE: {
-        int part = j->a, slots = part == 0 ? 2 : 1, gen = j->c;
+        /* part 0 both garments, 1 upper (or the transponder, 3) in slot 0, 2 lower in slot 1 */
+        int part = j->a, first = part == 2 ? 1 : 0, last = part == 0 ? 1 : first, gen = j->c;
         usleep(300 * 1000);
-        for (int s = 0; s < slots && gen == fw_generation; s++) fw_status[s] = 1;
+        for (int s = first; s <= last && gen == fw_generation; s++) fw_status[s] = 1;
         usleep(300 * 1000);
         for (int step = 0; step <= 20 && gen == fw_generation; step++) {
-            for (int s = 0; s < slots; s++) { fw_status[s] = 2; fw_progress[s] = step / 20.0f; }
+            for (int s = first; s <= last; s++) { fw_status[s] = 2; fw_progress[s] = step / 20.0f; }
             usleep(100 * 1000);
         }
-        for (int s = 0; s < slots && gen == fw_generation; s++) { fw_status[s] = 3; fw_progress[s] = 1; }
+        for (int s = first; s <= last && gen == fw_generation; s++) { fw_status[s] = 3; fw_progress[s] = 1; }
         break;
     }
     }
@@ -377,6 +385,8 @@ EXPORT int32_t MxCConnect(uint32_t id, ConnectionCb cb) {
     int code = 1;
     if (mode && !strcmp(mode, "notfound")) code = -1;
     if (mode && !strcmp(mode, "bootloader")) code = -2;
+    const char *channels = getenv("MOXISDK_CHANNELS");
+    if (channels && *channels && !in_list(channels, m->channel)) code = -1;
     m->file_mode = 0;
     m->status = 1;
     m->connection_cb = cb;
@@ -405,11 +415,12 @@ EXPORT int32_t MxCConnectFile(uint32_t id, const char *file, ConnectionCb cb) {
 EXPORT void MxCDisconnect(uint32_t id) {
     Mocap *m = get(id);
     if (!m) return;
+    int linked = m->connected || m->status;
     m->connected = 0;
     m->status = 0;
     m->file_playing = 0;
-    /* the connection callback given to connect also reports the end of the link */
-    if (m->connection_cb) post(J_CONNECT, 100, id, m->channel, (void *)m->connection_cb, 0, 0, 0);
+    /* the connection callback given to connect also reports the end of a link or of a try */
+    if (linked && m->connection_cb) post(J_CONNECT, 100, id, m->channel, (void *)m->connection_cb, 0, 0, 0);
 }
 
 EXPORT int32_t MxCIsDeviceConnected(uint32_t id, int device) {
@@ -751,6 +762,7 @@ EXPORT int32_t MxCFinishRecordMotionData(uint32_t id) {
 /* ---------- device information ---------- */
 EXPORT int32_t MxCGetHubVersion(uint32_t id, char *out) {
     Mocap *m = get(id);
+    if (m && m->bootloader) { strcpy(out, "BL_B05"); return 1; }   /* the hub's boot loader answers its own version */
     if (!m || !m->connected || m->file_mode) { out[0] = 0; return 0; }
     out[0] = 0;
     if (m->link & 1) strcat(out, "1,IR23071,B010;");
@@ -759,7 +771,7 @@ EXPORT int32_t MxCGetHubVersion(uint32_t id, char *out) {
 }
 EXPORT int32_t MxCGetTransponderVersion(uint32_t id, char *out) {
     Mocap *m = get(id);
-    int ok = m && m->connected && !m->file_mode && m->channel > 0;
+    int ok = m && m->connected && !m->file_mode;   /* the transponder carries the link, by USB or Wi-Fi */
     strcpy(out, ok ? "IR23072,B010,B005,0" : "");
     return ok;
 }

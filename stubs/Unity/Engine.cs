@@ -157,6 +157,7 @@ namespace UnityStandIn
                     if (t.IsAbstract) continue;
                     var g = Placeholder(c, f.Name);
                     v = t == typeof(Transform) || t == typeof(RectTransform) ? g.transform : g.AddComponent(t);
+                    if (v is UnityEngine.UI.Button || v is UnityEngine.UI.Toggle) Caption(g);
                 }
                 else if (t.IsArray) v = Array.CreateInstance(t.GetElementType(), 0);
                 else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) v = Activator.CreateInstance(t);
@@ -179,6 +180,17 @@ namespace UnityStandIn
             g.transform.SetParent(panel.transform, false);
             loading = wasLoading;
             return g;
+        }
+
+        // a button's or a toggle's caption, as the scene's widgets hold one
+        static void Caption(GameObject widget)
+        {
+            var wasLoading = loading; loading = null;
+            var label = new GameObject("label");
+            label.transform.SetParent(widget.transform, false);
+            label.AddComponent<UnityEngine.UI.Text>();
+            label.AddComponent<TMPro.TMP_Text>();
+            loading = wasLoading;
         }
 
         /// <summary>The object's path without the placeholders' panels.</summary>

@@ -99,14 +99,15 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
-            Collect(this, includeInactive, list);
+            Collect(this, includeInactive, list);   // the object itself is searched even when inactive
             return list.ToArray();
         }
         static void Collect<T>(GameObject go, bool includeInactive, List<T> list)
         {
-            if (go.destroyed || (!includeInactive && !go.activeInHierarchy)) return;
+            if (go.destroyed) return;
             list.AddRange(go.components.OfType<T>());
-            foreach (var c in go.transform.children.ToArray()) Collect(c.gameObject, includeInactive, list);
+            foreach (var c in go.transform.children.ToArray())
+                if (includeInactive || c.gameObject.activeSelf) Collect(c.gameObject, includeInactive, list);
         }
         public T GetComponentInParent<T>()
         {

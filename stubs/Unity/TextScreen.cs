@@ -1,7 +1,7 @@
 // Stand-in for the Unity player's screen and input: the screen is text (one printed line per label change and
 // per object shown or hidden) and the user types commands that act on objects by name or path:
 //   click NAME | type NAME TEXT | toggle NAME on|off | select NAME INDEX | key KEYCODE | hold KEYCODE on|off
-//   axis NAME VALUE | wait SECONDS | show | quit
+//   axis NAME VALUE | mouse X Y | wait SECONDS | show | quit
 // Also where the project's folders are found (Resources folders, StreamingAssets). Not Unity.
 using System;
 using System.Collections.Concurrent;
@@ -156,12 +156,17 @@ namespace UnityStandIn
                         var i = rest.LastIndexOf(' ');
                         if (i < 0 || !float.TryParse(rest.Substring(i + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out var av)) return Fail("axis NAME VALUE");
                         Input.SetAxis(rest.Substring(0, i), av); return true;
+                    case "mouse":
+                        var mp = rest.Split(' ');
+                        if (mp.Length != 2 || !float.TryParse(mp[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var mx)
+                            || !float.TryParse(mp[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var my)) return Fail("mouse X Y");
+                        Input.mousePosition = new Vector3(mx, my, 0); return true;
                     case "wait":
                         if (!float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out var s)) return Fail("wait SECONDS");
                         waitUntil = Time.time + s; return true;
                     case "show": Show(); return true;
                     case "quit": Engine.Quit(); return true;
-                    default: return Fail("commands: click NAME | type NAME TEXT | toggle NAME on|off | select NAME INDEX | key KEYCODE | hold KEYCODE on|off | axis NAME VALUE | wait SECONDS | show | quit");
+                    default: return Fail("commands: click NAME | type NAME TEXT | toggle NAME on|off | select NAME INDEX | key KEYCODE | hold KEYCODE on|off | axis NAME VALUE | mouse X Y | wait SECONDS | show | quit");
                 }
             }
             finally { Typing = false; Flush(); }

@@ -154,7 +154,7 @@ public class MOXIHelper : MonoBehaviour
             {
                 ret = ctrl.GetHubVersion();
                 if (string.IsNullOrEmpty(ret))
-                    MOXICFunction.MxCCheckDevice(ctrl.GetMoxiID(), new MOXICheckDeviceCallback(MOXIManager.MOXICheckDeviceResponse));
+                    MOXICFunction.MxCCheckDevice(ctrl.GetMoxiID(), MOXIManager.checkDeviceCallback);
             }
         }
         return ret;
@@ -186,7 +186,11 @@ public class MOXIHelper : MonoBehaviour
     }
 
     public void CheckSensor() { 
-
+        foreach (var ctrl in moxiManager.GetMxControllers())
+        {
+            if (ctrl.IsConnected())
+                MOXICFunction.MxCRecoverDevice(ctrl.GetMoxiID(), MOXIManager.recoverDeviceCallback);
+        }
     }
 
     public void onMoxiConnectionResponse(MOXIController ctrl, eConnectionCode connectionCode) {

@@ -711,7 +711,7 @@ public class MOXI2SetupController : MonoBehaviour
     {
         isCalibrating = false;
 
-        moxiHelper.StopMocap();
+        moxiHelper.StopCalibration();
     }
     private void InitCalibrationUI()
     {

@@ -173,7 +173,7 @@ public class MainController : MonoBehaviour
     #region
     public void SetAvatar(GameObject avatar)
     {
-        if (currentAvatar != null)
+        if (currentAvatar != null && currentAvatar != avatar)
         {
             Destroy(currentAvatar);
         }

@@ -15,7 +15,8 @@ public class VrcSender : MonoBehaviour
 
     uOscClient client;
 
-    float scale;
+    float headHeight;
+    float scale => userHeight / headHeight;
     Vector3 rootPosition;
 
     UniHumanoid.Humanoid hd;
@@ -41,7 +42,7 @@ public class VrcSender : MonoBehaviour
         }
 
         rootPosition = mc.FindDeviceBone(eDeviceID.HIP).bone.position;
-        scale = userHeight / mc.FindDeviceBone(eDeviceID.HEAD).bone.position.y;
+        headHeight = mc.FindDeviceBone(eDeviceID.HEAD).bone.position.y;
     }
     public void SetIp(string ip, int port)
     {

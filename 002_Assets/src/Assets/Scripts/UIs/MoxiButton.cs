@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// A button with a text per status: 0 disabled, 1 clickable, 2 active (not clickable)
+/// A button with a text per status: 0 disabled, 1 clickable, 2 running (clickable: it stops what runs)
 /// </summary>
 [RequireComponent(typeof(Button))]
 public class MoxiButton : MonoBehaviour
@@ -18,7 +18,7 @@ public class MoxiButton : MonoBehaviour
         set
         {
             status = value;
-            GetComponent<Button>().interactable = value == 1;
+            GetComponent<Button>().interactable = value != 0;
             if (texts.TryGetValue(value, out var text))
             {
                 Label().text = text;

@@ -224,6 +224,7 @@ namespace SYVEVO
 		// delegates handed to native code are kept, so that they are never collected
 		static readonly MxDebugCallback debugCallback = OnDebugCallback;
 		public static readonly MOXICheckDeviceCallback checkDeviceCallback = MOXICheckDeviceResponse;
+		public static readonly MOXIRecoverDeviceCallback recoverDeviceCallback = MOXIRecoverDeviceResponse;
 
 		[AOT.MonoPInvokeCallback(typeof(MxDebugCallback))]
 		public static void OnDebugCallback(IntPtr requestLog)

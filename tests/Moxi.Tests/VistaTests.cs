@@ -1,0 +1,250 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using MoxiPlayer;
+using SYVEVO;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+using Xunit;
+
+namespace Moxi.Tests
+{
+    /// <summary>The vista scene as the player builds it, driven by typed commands.</summary>
+    public class VistaTests : SceneTest
+    {
+        [DllImport("libc")] protected static extern int setenv(string name, string value, int overwrite);
+        [DllImport("libc")] protected static extern int unsetenv(string name);
+
+        static readonly Lazy<MoxiStandIn.FirmwareServer> server = new Lazy<MoxiStandIn.FirmwareServer>(() =>
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return new MoxiStandIn.FirmwareServer(port, MoxiStandIn.FirmwareServer.DefaultFolder);
+        });
+
+        protected MainController mc;
+        protected readonly StringWriter screen = new StringWriter();
+
+        public VistaTests()
+        {
+            Environment.SetEnvironmentVariable("MOXI_FIRMWARE_URL", server.Value.Url + "api");
+            setenv("MOXISDK_CHANNELS", "0", 1);
+            TextScreen.Out = screen;
+            Start();
+        }
+
+        /// <summary>A start of the app: the strings of the saved language are loaded again.</summary>
+        void Start()
+        {
+            typeof(MoxiLanguageController).GetProperty("Rstring").SetValue(null, null);
+            mc = Vista.Build();
+            Engine.Frame();
+        }
+
+        public override void Dispose()
+        {
+            foreach (var name in new[] { "MOXISDK_FAIL_SENSOR", "MOXISDK_CONNECT", "MOXISDK_CHANNELS" }) unsetenv(name);
+            TextScreen.Out = Console.Out;
+            base.Dispose();
+        }
+
+        protected static T Widget<T>(string path) where T : Component =>
+            Engine.AllGameObjects(true).First(g => Engine.Matches(g, path)).GetComponent<T>();
+        protected static bool Shown(string path) => Engine.AllGameObjects(false).Any(g => g.activeInHierarchy && Engine.Matches(g, path));
+        protected static string Text(string path) => Widget<TMP_Text>(path)?.text ?? Widget<Text>(path).text;
+
+        /// <summary>The wizard's Next, once it can be pressed.</summary>
+        protected static void Next()
+        {
+            Assert.True(RunUntil(() => Widget<Button>("SetupUI(Clone)/nextButton").interactable, 8));
+            Type("click nextButton");
+        }
+        protected Transform Bone(HumanBodyBones b) => mc.currentAvatar.GetComponent<Animator>().GetBoneTransform(b);
+
+        protected void Connect()
+        {
+            Type("click connectionButton");
+            Type("click nextButton");
+            Assert.True(RunUntil(() => Shown("SetupUI(Clone)/connectedPanel")), screen.ToString());
+            Next();
+            Assert.False(Shown("SetupUI(Clone)/deviceConnectionPanel"));
+            Assert.True(RunUntil(() => Widget<Button>("mocapButton").interactable));   // the link is known
+        }
+
+        protected void Capture()
+        {
+            Connect();
+            Type("click mocapButton");
+            Type("click nextButton");
+            Assert.True(RunUntil(() => Shown("SetupUI(Clone)/mocapInitializationFinishPanel"), 8), screen.ToString());
+            Assert.Equal("initial_good", Widget<Image>("SetupUI(Clone)/resultIcon").sprite.name);
+            Next();
+            Assert.True(mc.IsMotionCapture);
+        }
+
+        [Fact]
+        public void WizardConnectsAndCalibratesWithPerSensorStatus()
+        {
+            Connect();
+            Assert.Equal("Connected", Text("Main/wifiConnectionText"));
+            Assert.Equal("Disconnect", Text("connectionButton/label"));
+            Assert.Equal(0, mc.moxiHelper.GetConntedDevice().GetChannelID());
+
+            Type("click calibrationButton");
+            Type("click nextButton");
+            Assert.True(mc.IsCalibrating);
+            Assert.Equal("Stop Calibration", Text("calibrationButton/label"));
+            Assert.True(RunUntil(() => Shown("SetupUI(Clone)/calibrationFinishPanel"), 8), screen.ToString());
+            Assert.True(mc.moxiHelper.GetConntedDevice().IsDeviceCalibration((int)eDeviceID.LEFT_ARM));
+            Next();
+            Assert.False(Shown("SetupUI(Clone)"));
+        }
+
+        [Fact]
+        public void WifiConnectsOnTheSecondChannel()
+        {
+            setenv("MOXISDK_CHANNELS", "1", 1);
+            Connect();
+            Assert.Equal(1, mc.moxiHelper.GetConntedDevice().GetChannelID());
+        }
+
+        [Fact]
+        public void CalibrationStopsFromTheMainScreen()
+        {
+            Connect();
+            Type("click calibrationButton");
+            Type("click nextButton");
+            Type("click calibrationButton");
+            Assert.False(RunUntil(() => Shown("SetupUI(Clone)/calibrationFinishPanel"), 3));
+            Assert.False(mc.IsCalibrating);
+            Assert.True(RunUntil(() => Text("calibrationButton/label") == "Start Calibration"));
+        }
+
+        [Fact]
+        public void CaptureMovesTheAvatarRefusesCalibrationAndStops()
+        {
+            Capture();
+            var arm = Bone(HumanBodyBones.LeftLowerArm).localRotation;
+            Assert.True(RunUntil(() => Bone(HumanBodyBones.LeftLowerArm).localRotation != arm));
+
+            Assert.False(TextScreen.Execute("click calibrationButton"));   // refused while capturing
+            Type("click repositionButton");
+            Type("click mocapButton");
+            Assert.True(RunUntil(() => !mc.IsMotionCapture));
+            Assert.Equal("Start Mocap", Text("mocapButton/label"));
+
+            Type("click connectionButton");
+            Assert.True(RunUntil(() => !mc.IsConnected));
+            Assert.Equal("Disconnected", Text("Main/wifiConnectionText"));
+            Assert.False(TextScreen.Execute("click mocapButton"));
+        }
+
+        [Fact]
+        public void FailedSensorShowsTheErrorAndRetryClosesTheWizard()
+        {
+            setenv("MOXISDK_FAIL_SENSOR", "3", 1);
+            Connect();
+            Type("click mocapButton");
+            Type("click nextButton");
+            Assert.True(RunUntil(() => Widget<Text>("SetupUI(Clone)/errorText").text != "", 8), screen.ToString());
+            Assert.Equal("Error 3: sensor Right Forearm failed.", Widget<Text>("SetupUI(Clone)/errorText").text);
+            Assert.True(RunUntil(() => Widget<Text>("SetupUI(Clone)/nextButton/label").text == "Retry"));
+            Type("click nextButton");
+            Assert.False(Shown("SetupUI(Clone)"));
+            Assert.True(RunUntil(() => !mc.IsMotionCapture));
+        }
+
+        [Fact]
+        public void BootLoaderModeOffersTheRepairThatUpdatesTheSuit()
+        {
+            setenv("MOXISDK_CONNECT", "bootloader", 1);
+            Assert.True(RunUntil(() => MOXIFWUpdateManager.GetDfuFilePath("IR23071") != null, 8));
+            Type("click connectionButton");
+            Type("click nextButton");
+            Assert.True(RunUntil(() => Shown("AlertDialog")), screen.ToString());
+            Type("click positiveButton");
+            Assert.True(Shown("Main/deviceCanvas"));
+            Assert.Equal("MOXI Mocap Suit Update", Text("deviceCanvas/title"));
+            Type("click updateButton");
+            Assert.True(Shown("deviceCanvas/updateSlider"));
+            Assert.True(RunUntil(() => Text("updateButton/label") == "Finish", 8), screen.ToString());
+        }
+
+        [Fact]
+        public void DeviceScreenShowsVersionsAndSwitchesTheTransponderToSettingMode()
+        {
+            Connect();
+            Type("click deviceButton");
+            Assert.True(RunUntil(() => Text("deviceCanvas/tBluetoothVersion") == "B005"));
+            Assert.Equal("MOXI S100", Text("deviceCanvas/uBDeviceType"));
+            Assert.Equal("B010", Text("deviceCanvas/uBFirmwareVersion"));
+            Assert.Equal("B010", Text("deviceCanvas/tVersion"));
+            Assert.Equal("Left Wrist", Text("MOTi card 1/nameText"));
+            Assert.Equal("B054", Text("MOTi card 2/versionText"));
+            Assert.False(Shown("MOTi card 3"));
+
+            Type("click bUpdateButton");
+            Assert.Equal("Transponder Bluetooth Update", Text("deviceCanvas/title"));
+            Type("click updateButton");
+            Assert.False(Shown("Main/deviceCanvas"));
+        }
+
+        [Fact]
+        public void SettingsChangeTheLanguageAndAreRestoredAtTheNextStart()
+        {
+            Type("click settingButton");
+            Type("select languageSelector 0");
+            Assert.Equal("連線", Text("connectionButton/label"));
+            Type("toggle movingModeToggle off");
+            Type("toggle vmcToggle on");
+            Type("type vmcPortInput 39541");
+            Type("type vrcHeightInput 150");
+            Type("toggle dynamicTerrainToggle on");
+
+            Engine.Reset();
+            Start();
+            Assert.Equal("連線", Text("connectionButton/label"));
+            Assert.False(Widget<Toggle>("movingModeToggle").isOn);
+            Assert.True(Widget<Toggle>("vmcToggle").isOn);
+            Assert.Equal("39541", Widget<TMP_InputField>("vmcPortInput").text);
+            Assert.Equal("150", Widget<TMP_InputField>("vrcHeightInput").text);
+            Assert.True(Widget<Toggle>("dynamicTerrainToggle").isOn);
+        }
+
+        [Fact]
+        public void CheckSensorShowsTheSensorMap()
+        {
+            Connect();
+            Type("click Check Sensor");
+            Assert.True(RunUntil(() => Shown("AlertDialog")));
+            Assert.Contains("00 11 11 10 00 11 11 10", Widget<Text>("AlertDialog/message").text);
+        }
+
+        [Fact]
+        public void MouseZoomsPansAndOrbitsTheCameraAndTheWelcomeFades()
+        {
+            Assert.True(RunUntil(() => !Shown("welcomeCanvas")));
+            var camera = Camera.main;
+            var size = camera.orthographicSize;
+            Type("axis Mouse ScrollWheel 1");
+            Assert.True(camera.orthographicSize < size);
+            Type("axis Mouse ScrollWheel 0");
+
+            var position = camera.transform.localPosition;
+            Type("hold Mouse2 on");
+            Type("mouse 100 0");
+            Assert.NotEqual(position, camera.transform.localPosition);
+            Type("hold Mouse2 off");
+
+            var rotation = camera.transform.rotation;
+            Type("hold Mouse1 on");
+            Type("mouse 200 50");
+            Assert.NotEqual(rotation, camera.transform.rotation);
+        }
+    }
+}
