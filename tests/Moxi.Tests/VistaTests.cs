@@ -13,7 +13,7 @@ using Xunit;
 namespace Moxi.Tests
 {
     /// <summary>The vista scene as the player builds it, driven by typed commands.</summary>
-    public class VistaTests : SceneTest
+    public abstract class VistaScene : SceneTest
     {
         [DllImport("libc")] protected static extern int setenv(string name, string value, int overwrite);
         [DllImport("libc")] protected static extern int unsetenv(string name);
@@ -30,7 +30,7 @@ namespace Moxi.Tests
         protected MainController mc;
         protected readonly StringWriter screen = new StringWriter();
 
-        public VistaTests()
+        protected VistaScene()
         {
             Environment.SetEnvironmentVariable("MOXI_FIRMWARE_URL", server.Value.Url + "api");
             setenv("MOXISDK_CHANNELS", "0", 1);
@@ -39,7 +39,7 @@ namespace Moxi.Tests
         }
 
         /// <summary>A start of the app: the strings of the saved language are loaded again.</summary>
-        void Start()
+        protected void Start()
         {
             typeof(MoxiLanguageController).GetProperty("Rstring").SetValue(null, null);
             mc = Vista.Build();
@@ -87,6 +87,10 @@ namespace Moxi.Tests
             Assert.True(mc.IsMotionCapture);
         }
 
+    }
+
+    public class VistaTests : VistaScene
+    {
         [Fact]
         public void WizardConnectsAndCalibratesWithPerSensorStatus()
         {
