@@ -20,6 +20,10 @@ namespace MoxiPlayer
                     StartUpdateServer();
                     Vista.Build();
                     break;
+                case "sample":
+                    StartSuit();
+                    Sample.Build();
+                    break;
                 default:
                     Console.Error.WriteLine("usage: dotnet run --project player -- <scene>");
                     return 2;
@@ -30,6 +34,21 @@ namespace MoxiPlayer
 
         [System.Runtime.InteropServices.DllImport("libc")]
         static extern int setenv(string name, string value, int overwrite);
+
+        static System.Threading.Timer failTimer;
+
+        /// <summary>The suit stand-in on a pseudo-terminal per garment and TCP, unless MOXI_SERIAL_PORTS points elsewhere.</summary>
+        static void StartSuit()
+        {
+            if (Environment.GetEnvironmentVariable("MOXI_SERIAL_PORTS") != null) return;
+            var suit = new MoxiStandIn.MoxiSuit();
+            Environment.SetEnvironmentVariable("MOXI_SERIAL_PORTS", suit.SerialPorts);
+            Environment.SetEnvironmentVariable("MOXI_WIFI_SUIT", suit.WifiEndpoints);
+            // MOXI_SUIT_FAIL=SECONDS:BITS: after that time the upper garment's sensors of those bits fail
+            var fail = Environment.GetEnvironmentVariable("MOXI_SUIT_FAIL")?.Split(':');
+            if (fail?.Length == 2)
+                failTimer = new System.Threading.Timer(_ => suit.Upper.FailSensors = byte.Parse(fail[1]), null, (int)(float.Parse(fail[0], System.Globalization.CultureInfo.InvariantCulture) * 1000), -1);
+        }
 
         /// <summary>The update server stand-in, unless MOXI_FIRMWARE_URL points elsewhere on this machine.</summary>
         static void StartUpdateServer()

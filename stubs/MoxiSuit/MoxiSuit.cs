@@ -240,9 +240,10 @@ namespace MoxiStandIn
                 Thread.Sleep(600);
                 if (streamKind != k) return;
                 Notify(s, 0xD0, PoseResult);   // the initial pose is taken
-                byte counter = 0;
+                byte counter = 0, reported = FailSensors;
                 while (streamKind == k)
                 {
+                    if (FailSensors != reported && (reported = FailSensors) != 0) Ack(s, 3, reported);   // a sensor fails while streaming
                     Send(s, k == 6 ? RawMotionPacket(counter++) : MotionPacket(counter++));
                     Thread.Sleep(16);
                 }
@@ -250,10 +251,11 @@ namespace MoxiStandIn
             catch (Exception) { }
         }
 
-        // each sensor turns about its own axis as a wearer moves
+        // each sensor turns about its own axis as a wearer moves: the arms and chest widely, the legs of a
+        // standing wearer a little
         float[] Rotation(int sensor, double t)
         {
-            double angle = 0.6 * Math.Sin(2 * Math.PI * 0.5 * t + sensor + type), h = angle / 2;
+            double angle = (type == 1 ? 0.6 : 0.05) * Math.Sin(2 * Math.PI * 0.5 * t + sensor + type), h = angle / 2;
             var q = new float[] { (float)Math.Cos(h), 0, 0, 0 };
             q[1 + (sensor + type) % 3] = (float)Math.Sin(h);
             return q;

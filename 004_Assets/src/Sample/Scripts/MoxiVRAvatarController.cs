@@ -394,18 +394,6 @@ namespace SYVEVO
                     Quaternion qRotation = handRigging.leftHandRigData.TargetTo.rotation;
 
                     leftHand.rotation = qRotation;
-                    rightHandGrabWeight = 0.7f;
-                }
-                else
-                {
-                    rightHandGrabWeight = 0.0f;
-                }
-
-                if (handRigging.sourceRightController.gameObject.activeSelf)
-                {
-                    Quaternion qRotation = handRigging.rightHandRigData.TargetTo.rotation;
-
-                    rightHand.rotation = qRotation;
                     leftHandGrabWeight = 0.8f;
                 }
                 else
@@ -413,7 +401,20 @@ namespace SYVEVO
                     leftHandGrabWeight = 0.0f;
                 }
 
+                if (handRigging.sourceRightController.gameObject.activeSelf)
+                {
+                    Quaternion qRotation = handRigging.rightHandRigData.TargetTo.rotation;
+
+                    rightHand.rotation = qRotation;
+                    rightHandGrabWeight = 0.7f;
+                }
+                else
+                {
+                    rightHandGrabWeight = 0.0f;
+                }
+
                 targetAnimator.SetLayerWeight(1, leftHandGrabWeight);
+                targetAnimator.SetLayerWeight(2, rightHandGrabWeight);
 
                 checkHandItemVisibility();
 

@@ -411,6 +411,11 @@ namespace SYVEVO
 
                 if (bBestResult)
                     bUseIK = false;
+                else if (bUseIK)
+                {
+                    leftFootIK.Init();
+                    rightFootIK.Init();
+                }
 
                 defaultFeetRots.Add(MoxiEnum.MoxiPosition.LeftFoot, Skeleton[MoxiEnum.MoxiPosition.LeftFoot].rotation);
                 defaultFeetRots.Add(MoxiEnum.MoxiPosition.RightFoot, Skeleton[MoxiEnum.MoxiPosition.RightFoot].rotation);

@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.Linq;
+using MoxiEnum;
+using MoxiPlayer;
+using MoxiSdk.Avatar;
+using MoxiStandIn;
+using SYVEVO;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityStandIn;
+using Xunit;
+
+namespace Moxi.Tests
+{
+    /// <summary>The sample scene (004) as the player builds it, over the managed SDK and the suit stand-in.</summary>
+    public class SampleTests : SceneTest
+    {
+        readonly MoxiSuit suit = new MoxiSuit();
+        readonly StringWriter screen = new StringWriter();
+        readonly MoxiControlCenter mcc;
+
+        public SampleTests()
+        {
+            Environment.SetEnvironmentVariable("MOXI_SERIAL_PORTS", suit.SerialPorts);
+            Environment.SetEnvironmentVariable("MOXI_WIFI_SUIT", suit.WifiEndpoints);
+            TextScreen.Out = screen;
+            mcc = Sample.Build();
+            Engine.Frame();
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            MoxiManager.Instance.Disconnect();
+            suit.Dispose();
+            Environment.SetEnvironmentVariable("MOXI_SERIAL_PORTS", null);
+            Environment.SetEnvironmentVariable("MOXI_WIFI_SUIT", null);
+            TextScreen.Out = Console.Out;
+        }
+
+        static T Widget<T>(string path) where T : Component =>
+            Engine.AllGameObjects(true).First(g => Engine.Matches(g, path)).GetComponent<T>();
+        static bool Shown(string path) => Engine.AllGameObjects(false).Any(g => g.activeInHierarchy && Engine.Matches(g, path));
+        MoxiAvatarController Driver => mcc.moxiAvatars[0];
+        MoxiVRAvatarController VR => (MoxiVRAvatarController)mcc.moxiAvatars[1];
+
+        static void Next()
+        {
+            Assert.True(RunUntil(() => Widget<Button>("SetupUI(Clone)/nextButton").interactable, 8));
+            Type("click nextButton");
+        }
+
+        /// <summary>The wizard that opens on start, through connection, calibration and capture.</summary>
+        void Setup()
+        {
+            Type("click nextButton");
+            Assert.False(TextScreen.Execute("click nextButton"));   // Next before the suit is connected
+            Assert.True(RunUntil(() => Shown("SetupUI(Clone)/connectedPanel"), 8), screen.ToString());
+            Next();
+            Type("click nextButton");
+            Assert.True(RunUntil(() => Shown("SetupUI(Clone)/calibrationFinishPanel"), 8), screen.ToString());
+            Next();
+            Type("click nextButton");
+            Assert.True(RunUntil(() => Shown("SetupUI(Clone)/mocapInitializationFinishPanel"), 8), screen.ToString());
+            Assert.Equal("initial_good", Widget<Image>("SetupUI(Clone)/resultIcon").sprite.name);
+            Next();
+            Assert.True(mcc.GetMoxiSetupController().IsFinishSetup());
+        }
+
+        [Fact]
+        public void TheWizardOnStartLeadsToAnAvatarDrivenByTheSuit()
+        {
+            Setup();
+            Assert.True(mcc.IsMotionCapturing);
+            var forearm = Driver.leftForearm.localRotation;
+            Assert.True(RunUntil(() => Quaternion.Angle(Driver.leftForearm.localRotation, forearm) > 1f));
+            var avatar = Inspector.Get<MoxiAvatar>(Driver, "moxiAvatar");
+            Assert.Equal(2, avatar.inActivePivotFoot);   // standing on both feet
+            Assert.Equal(new[] { MoxiPosition.LeftFoot, MoxiPosition.RightFoot }, avatar.pivotFoot.Take(2).Select(p => p.posId).OrderBy(p => p));
+        }
+
+        [Fact]
+        public void TheControlCenterConnectsCalibratesCapturesRawMotionAndDisconnects()
+        {
+            Type("click closeButton");
+            Type("click usbButton");
+            Type("click nextButton");
+            Assert.True(RunUntil(() => MoxiManager.Instance.IsDeviceConnected, 8));
+            Next();
+            Type("click calibrationButton");
+            Type("click nextButton");
+            Assert.True(RunUntil(() => mcc.IsCalibrating));
+            Type("click stopCalibrationButton");
+            Assert.True(RunUntil(() => !mcc.IsCalibrating));
+            Type("click closeButton");
+            Type("click rawMotionButton");
+            Type("click nextButton");
+            Assert.True(RunUntil(() => mcc.IsRawMotionCapturing, 8));
+            Type("click stopRawMotionButton");
+            Assert.True(RunUntil(() => !mcc.IsRawMotionCapturing));
+            Type("click disconnectButton");
+            Assert.True(RunUntil(() => !MoxiManager.Instance.IsDeviceConnected));
+        }
+
+        [Fact]
+        public void ABoneTurnedOffInTheControlMapIsLeftAloneAndTheOtherFootCarriesTheBody()
+        {
+            var map = Driver.BoneControlMap;
+            var thigh = map.FindIndex(b => b.controllerPosition == MoxiPosition.RightThigh);
+            Driver.UpdateBoneControlMap(thigh, eBoneControlStatus.DISABLE);
+            Driver.UpdateBoneControlMap(map.FindIndex(b => b.controllerPosition == MoxiPosition.RightCalf), eBoneControlStatus.DISABLE);
+            Setup();
+            var lifted = Quaternion.Euler(-80, 0, 0);
+            Driver.rightThigh.localRotation = lifted;   // the right leg held up by the application
+            Engine.RunFor(1f, () => false);
+            Assert.Equal(lifted, Driver.rightThigh.localRotation);
+            Assert.Equal(MoxiPosition.LeftFoot, Inspector.Get<MoxiAvatar>(Driver, "moxiAvatar").pivotFoot[0].posId);
+        }
+
+        [Fact]
+        public void TheLandingFootIkAimsThePivotFootAtWhereItLanded()
+        {
+            Setup();
+            Assert.True(Driver.bUseIK);
+            Assert.True(RunUntil(() => Inspector.Get<bool>(Driver, "bFootIK")), string.Join("\n", Engine.Exceptions));   // a foot stood still long enough
+            Engine.Frame();
+            var pivot = Inspector.Get<CPivotFoot>(Driver, "curIKPivot");
+            var ik = pivot.posId == MoxiPosition.LeftFoot ? Driver.leftFootIK : Driver.rightFootIK;
+            var landed = Inspector.Get<System.Collections.Generic.Dictionary<MoxiPosition, MoxiAvatarController.MoxiPivotTransform>>(Driver, "pivotsTransform")[pivot.posId].position;
+            Assert.Equal(landed, Inspector.Get<Vector3>(ik, "targetWorldPosition"));
+            Assert.Empty(Engine.Exceptions);   // the foot IKs were initialised
+        }
+
+        [Fact]
+        public void TheVrAvatarFollowsTheHeadsetAndControllersAndItsPoseReplicates()
+        {
+            Setup();
+            var headset = GameObject.Find("XR Rig/Headset").transform;
+            headset.rotation = Quaternion.Euler(0, 40, 0);
+            GameObject.Find("XR Rig/RightController").SetActive(false);
+            Engine.Frame();
+            Assert.Equal(0.8f, VR.GetLeftHandGrabWeight());
+            Assert.Equal(0f, VR.GetRightHandGrabWeight());
+            var animator = VR.targetAvatar.GetComponent<Animator>();
+            Assert.Equal(0.8f, animator.GetLayerWeight(1));
+            Assert.Equal(0f, animator.GetLayerWeight(2));
+            Assert.True(Quaternion.Angle(VR.head.rotation, headset.rotation) < 45f);
+
+            var rotations = VR.QueryCacheRotations().ToArray();
+            var positions = VR.QueryCachePositions().ToArray();
+            mcc.enabled = false;   // the pose now comes from the network
+            VR.hip.localRotation = Quaternion.Euler(0, 0, 90);
+            VR.UpdateAvatarByNetwork(rotations, positions, 0.8f, 0.7f);
+            Assert.Equal(rotations[0], VR.hip.localRotation);
+            Assert.Equal(0.7f, animator.GetLayerWeight(2));
+        }
+
+        [Fact]
+        public void BonesAreMappedFromAHumanoidOrByNameAndThePresetRestoresThem()
+        {
+            var named = new GameObject("Named");
+            var hips = new GameObject("Hips").transform;
+            hips.SetParent(named.transform, false);
+            new GameObject("Head").transform.SetParent(hips, false);
+            var byName = named.AddComponent<MoxiAvatarController>();
+            byName.targetAvatar = named;
+            byName.AutoMappingAvatar();
+            Assert.Same(hips, byName.hip);
+            Assert.Equal("Head", byName.head.name);
+            Assert.Null(byName.chest);
+
+            var preset = Driver.preset;
+            Assert.Equal("MOXI Avatar_LeftLowerArm", preset.GetSkeleton()[MoxiPosition.LeftForearm]);
+            var forearm = Driver.leftForearm;
+            Driver.ClearSkeleton();
+            Assert.Null(Driver.leftForearm);
+            Driver.LoadPreset();
+            Assert.Same(forearm, Driver.leftForearm);
+        }
+
+        [Fact]
+        public void AnSdkErrorDuringCaptureShowsThePopupThatStopsCapture()
+        {
+            Setup();
+            suit.Upper.FailSensors = 0x01;
+            Assert.True(RunUntil(() => Shown("ErrorUI(Clone)"), 5), screen.ToString());
+            Assert.Equal("Error 3: sensor Left Arm failed.", Widget<Text>("ErrorUI(Clone)/errorText").text);
+            Type("click errorButton");
+            Assert.False(Shown("ErrorUI(Clone)"));
+            Assert.True(RunUntil(() => !mcc.IsMotionCapturing));
+        }
+    }
+}
