@@ -60,6 +60,7 @@ namespace MoxiPlayer
             listener.Stop();
             var server = new MoxiStandIn.FirmwareServer(port, MoxiStandIn.FirmwareServer.DefaultFolder);
             Environment.SetEnvironmentVariable("MOXI_FIRMWARE_URL", server.Url + "api");
+            if (Environment.GetEnvironmentVariable("MOXI_UPDATE_URL") == null) Environment.SetEnvironmentVariable("MOXI_UPDATE_URL", server.Url + "moxi-vista");
         }
     }
 }

@@ -116,6 +116,15 @@ namespace MoxiPlayer
             deviceUI.updateButton.gameObject.AddComponent<Outline>();
             deviceUI.updateBodyContent.SetActive(false);
 
+            // the app's auto-update dialog
+            var autoUpdate = new GameObject("AutoUpdate").AddComponent<MoxiAutoUpdateController>();
+            autoUpdate.autoUpdateCanvas = Child(autoUpdate, "autoUpdateCanvas");
+            Filled(autoUpdate);
+            foreach (var t in Widgets(autoUpdate)) Into(autoUpdate.autoUpdateCanvas, t);
+            autoUpdate.autoUpdateCanvas.SetActive(false);
+            OnClick(autoUpdate.updateButton.gameObject.AddComponent<Button>(), autoUpdate.OnClickUpdateButton);
+            Inspector.Button(autoUpdate.autoUpdateCanvas, "laterButton", autoUpdate.CloseAutoUpdateDialog);
+
             main.AddComponent<CameraController>();
             var welcome = new GameObject("Welcome").AddComponent<WelcomeUI>();
             welcome.welcomeCanvas = Child(welcome, "welcomeCanvas").AddComponent<CanvasGroup>();

@@ -1,8 +1,10 @@
-// Stand-in for the update server that MOXIFWUpdateManager downloads firmware from (it can't be had): a small
+// Stand-in for the update server that MOXIFWUpdateManager downloads firmware from, and that MOXI Vista's
+// auto-update reads its version, release notes and installer from (files/moxi-vista; it can't be had): a small
 // local HTTP server that serves the files of a folder. GET <base>/firmware/{model}/{revision}/latest answers the
 // text of files/api/firmware/{model}/{revision}/latest/version.txt, and .../latest/download the bytes of
 // .../latest/firmware.bin; any other path is the file of that path under the folder.
 // Start: dotnet run --project stubs/FirmwareServer -- [port] [folder]; then MOXI_FIRMWARE_URL=http://127.0.0.1:<port>/api
+// and MOXI_UPDATE_URL=http://127.0.0.1:<port>/moxi-vista
 using System;
 using System.IO;
 using System.Net;

@@ -33,6 +33,7 @@ namespace Moxi.Tests
         protected VistaScene()
         {
             Environment.SetEnvironmentVariable("MOXI_FIRMWARE_URL", server.Value.Url + "api");
+            Environment.SetEnvironmentVariable("MOXI_UPDATE_URL", server.Value.Url + "moxi-vista");
             setenv("MOXISDK_CHANNELS", "0", 1);
             TextScreen.Out = screen;
             Start();
@@ -218,6 +219,17 @@ namespace Moxi.Tests
             Assert.Equal("39541", Widget<TMP_InputField>("vmcPortInput").text);
             Assert.Equal("150", Widget<TMP_InputField>("vrcHeightInput").text);
             Assert.True(Widget<Toggle>("dynamicTerrainToggle").isOn);
+        }
+
+        [Fact]
+        public void ANewerVersionShowsItsReleaseNoteAndDownloadsTheInstaller()
+        {
+            Assert.True(RunUntil(() => Shown("AutoUpdate/autoUpdateCanvas")));
+            Assert.StartsWith("MOXI Vista 1.0.1", Text("autoUpdateCanvas/message"));
+            Type("click AutoUpdate/updateButton");
+            Assert.True(Shown("autoUpdateCanvas/progressPanel"));
+            Assert.True(RunUntil(() => Directory.GetFiles(Application.temporaryCachePath, "*.exe").Length == 1));
+            Assert.Contains("installer placeholder", File.ReadAllText(Directory.GetFiles(Application.temporaryCachePath, "*.exe")[0]));
         }
 
         [Fact]

@@ -13,10 +13,11 @@ using Process = System.Diagnostics.Process;
 
 public class MoxiAutoUpdateController : MoxiUI
 {
-    private const string VERSION_URL = "https://updates.example/moxi-vista/version.txt";
-    private const string AUTO_UPDATE_URL = "https://updates.example/moxi-vista/MOXI Vista-AutoUpdate.exe";
-    private const string RELEASE_NOTE_TW_URL = "https://updates.example/moxi-vista/ReleaseNote_TW.txt";
-    private const string RELEASE_NOTE_EN_URL = "https://updates.example/moxi-vista/ReleaseNote_EN.txt";
+    private static string UPDATE_BASE_URL => Environment.GetEnvironmentVariable("MOXI_UPDATE_URL") ?? "https://updates.example/moxi-vista";
+    private static string VERSION_URL => UPDATE_BASE_URL + "/version.txt";
+    private static string AUTO_UPDATE_URL => UPDATE_BASE_URL + "/MOXI Vista-AutoUpdate.exe";
+    private static string RELEASE_NOTE_TW_URL => UPDATE_BASE_URL + "/ReleaseNote_TW.txt";
+    private static string RELEASE_NOTE_EN_URL => UPDATE_BASE_URL + "/ReleaseNote_EN.txt";
 
     public GameObject autoUpdateCanvas;
     public GameObject messagePanel;
