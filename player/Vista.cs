@@ -116,6 +116,30 @@ namespace MoxiPlayer
             deviceUI.updateButton.gameObject.AddComponent<Outline>();
             deviceUI.updateBodyContent.SetActive(false);
 
+            // the characters screen: local VRM files and the VRoid Hub tab
+            new GameObject("VroidHubController").AddComponent<VroidHubController>();
+            Resources.Register("Prefab/CharaterCard", Engine.Prefab("CharaterCard", g =>
+            {
+                g.AddComponent<Toggle>();
+                Filled(g.AddComponent<CharaterCard>());
+            }));
+            charatersCanvas.SetActive(true);   // its tagged panels are found when the screen wakes
+            Child(charatersCanvas, "info").AddComponent<CanvasGroup>().gameObject.tag = "info";
+            Child(charatersCanvas, "vrm0Details").tag = "vrm";
+            Child(charatersCanvas, "vrm1Details").tag = "vrm";
+            Child(charatersCanvas, "localModels").tag = "ModeChange";
+            Child(charatersCanvas, "vroidHubModels").tag = "ModeChange";
+            var charatersUI = main.AddComponent<CharatersUI>();
+            charatersUI.charatersCanvas = charatersCanvas;
+            Filled(charatersUI);
+            foreach (var t in Widgets(charatersUI)) Into(charatersCanvas, t);
+            OnClick(charatersUI.addButton, charatersUI.OnClickAddCharaterButton);
+            OnClick(charatersUI.startButton, charatersUI.OnClickStartButton);
+            OnClick(charatersUI.deleteButton, charatersUI.OnClickDeleteButton);
+            OnClick(charatersUI.localModelFileButton, charatersUI.OnClickLocalModelFileButton);
+            OnClick(charatersUI.VroidHubButton, charatersUI.OnClickVRoidHubButton);
+            Inspector.Button(charatersCanvas, "closeCharaters", charatersUI.OnClickCloseButton);
+
             // the app's auto-update dialog
             var autoUpdate = new GameObject("AutoUpdate").AddComponent<MoxiAutoUpdateController>();
             autoUpdate.autoUpdateCanvas = Child(autoUpdate, "autoUpdateCanvas");
@@ -166,6 +190,7 @@ namespace MoxiPlayer
             Inspector.Button(settingCanvas, "closeSetting", settingUI.OnClickCloseButton);
 
             Engine.EndLoad();
+            charatersCanvas.SetActive(false);
 
             // the settings screen's widgets (wired after it has shown the saved settings)
             settingUI.languageSelector.onValueChanged.AddListener(settingUI.OnLanguageValueChange);

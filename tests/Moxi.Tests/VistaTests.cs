@@ -222,6 +222,56 @@ namespace Moxi.Tests
         }
 
         [Fact]
+        public void AChosenCharacterShowsItsMetaAndBecomesTheCapturedAvatar()
+        {
+            Type("click charactersButton");
+            Assert.Equal("MOXI Placeholder", Text("CharaterCard(Clone)/nameText"));
+            Type("click CharaterCard(Clone)");
+            Assert.True(RunUntil(() => Text("charatersCanvas/title") == "MOXI Placeholder"));
+            Assert.Equal("CC0", Text("charatersCanvas/licenseType"));   // the VRM 0 licence, not its permission URL
+            Assert.Equal("Everyone", Text("charatersCanvas/personPerformPermission"));
+            Assert.True(Shown("charatersCanvas/vrm0Details"));
+            Type("click startButton");
+            Assert.False(Shown("Main/charatersCanvas"));
+            Assert.Equal("MOXI Placeholder", mc.currentAvatar.name);
+            Assert.Same(mc.currentAvatar, mc.moxiHelper.moxiManager.GetMxControllers()[0].GetTargetAvatar().gameObject);
+            Assert.NotNull(mc.currentAvatar.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.LeftLowerArm));
+        }
+
+        [Fact]
+        public void AnAddedCharacterFileKeepsTheActiveAvatarAndVroidHubListsNothing()
+        {
+            var file = Path.Combine(dataRoot, "Mine.vrm");
+            Directory.CreateDirectory(dataRoot);
+            File.Copy(Directory.GetFiles(Path.Combine(Application.streamingAssetsPath, "MOXI Model"), "*.vrm")[0], file);
+            var avatar = mc.currentAvatar;
+            Type("click charactersButton");
+            Type("click addButton");
+            Type($"type filePath {file}");
+            Assert.True(RunUntil(() => Engine.AllGameObjects(false).Count(g => g.name == "CharaterCard(Clone)") == 2));
+            Assert.Contains(file, File.ReadAllLines(Path.Combine(Application.persistentDataPath, "CharaterList.ini")));
+            Assert.True(avatar != null && mc.currentAvatar == avatar);
+
+            Type("click VroidHubButton");
+            Assert.True(Shown("charatersCanvas/vroidHubModels"));
+            Assert.False(Shown("charatersCanvas/localModels"));
+            Assert.False(Shown("charatersCanvas/deleteButton"));
+            Type("click startButton");
+            Assert.Equal("Choose a character first.", Widget<Text>("AlertDialog/message").text);
+        }
+
+        [Fact]
+        public void TheCharacterScreenStaysOpenWithNoAvatarChosen()
+        {
+            UnityEngine.Object.Destroy(mc.currentAvatar);
+            mc.currentAvatar = null;
+            Type("click charactersButton");
+            Type("click closeCharaters");
+            Assert.True(Shown("Main/charatersCanvas"));
+            Assert.Equal("Choose a character first.", Widget<Text>("AlertDialog/message").text);
+        }
+
+        [Fact]
         public void ANewerVersionShowsItsReleaseNoteAndDownloadsTheInstaller()
         {
             Assert.True(RunUntil(() => Shown("AutoUpdate/autoUpdateCanvas")));

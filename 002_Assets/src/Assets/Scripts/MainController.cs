@@ -321,10 +321,7 @@ public class MainController : MonoBehaviour
             if (currentAvatar != null)
             {
                 pos = currentAvatar.transform.position;
-                Destroy(currentAvatar.gameObject);
             }
-
-            currentAvatar = null;
 
             onLoadFinish.Invoke(path);
 

@@ -583,7 +583,7 @@ public class CharatersUI : MoxiUI
             violentPermission.text = GetUssage10Text(meta0.violentUsage.ToString());
             sexualityPermission.text = GetUssage10Text(meta0.sexualUsage.ToString());
             commercialUsePermission.text = GetUssage10Text(meta0.commercialUsage.ToString());
-            licenseType.text = meta0.otherPermissionUrl;
+            licenseType.text = GetLicenseTypeText(meta0.licenseType.ToString());
             licenseUrl.text = meta0.otherLicenseUrl;
         }
         if (meta != null)
