@@ -80,6 +80,12 @@ namespace UniGLTF.Extensions.VRMC_vrm
     }
 }
 
+namespace UniGLTF.Extensions.VRMC_vrm
+{
+    /// <summary>A VRM 1.0 file's VRMC_vrm extension.</summary>
+    public class VRMC_vrm { public Meta Meta; }
+}
+
 namespace VRMShaders
 {
     public interface IAwaitCaller { }
@@ -165,6 +171,18 @@ namespace UniVRM10
     public delegate void VrmMetaInformationCallback(Texture2D thumbnail, UniGLTF.Extensions.VRMC_vrm.Meta vrm10Meta, Migration.Vrm0Meta vrm0Meta);
 
     public class Vrm10Instance : MonoBehaviour { }
+
+    /// <summary>A VRM 1.0 file's data; Parse gives null for a file that is not VRM 1.0.</summary>
+    public class Vrm10Data
+    {
+        public UniGLTF.Extensions.VRMC_vrm.VRMC_vrm VrmExtension;
+
+        public static Vrm10Data Parse(UniGLTF.GltfData data)
+        {
+            var x = data.Extension("VRMC_vrm");
+            return x == null ? null : new Vrm10Data { VrmExtension = new UniGLTF.Extensions.VRMC_vrm.VRMC_vrm { Meta = UniGLTF.Extensions.VRMC_vrm.Meta.Read(x.Value.GetProperty("meta")) } };
+        }
+    }
 
     public static class Vrm10
     {

@@ -235,23 +235,63 @@ namespace Moxi.Tests
             Assert.False(Shown("Main/charatersCanvas"));
             Assert.Equal("MOXI Placeholder", mc.currentAvatar.name);
             Assert.Same(mc.currentAvatar, mc.moxiHelper.moxiManager.GetMxControllers()[0].GetTargetAvatar().gameObject);
-            Assert.NotNull(mc.currentAvatar.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.LeftLowerArm));
+            var forearm = mc.currentAvatar.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.LeftLowerArm);
+            Capture();
+            var rotation = forearm.localRotation;
+            Assert.True(RunUntil(() => forearm.localRotation != rotation));
+        }
+
+        /// <summary>A VRM 1.0 file: a hips and a head node and its meta.</summary>
+        static byte[] Vrm10File()
+        {
+            var json = "{\"asset\":{\"version\":\"2.0\"},\"nodes\":[{\"name\":\"Hips\",\"translation\":[0,1,0],\"children\":[1]},{\"name\":\"Head\",\"translation\":[0,0.6,0]}]," +
+                "\"extensions\":{\"VRMC_vrm\":{\"specVersion\":\"1.0\",\"humanoid\":{\"humanBones\":{\"hips\":{\"node\":0},\"head\":{\"node\":1}}}," +
+                "\"meta\":{\"name\":\"Ten\",\"version\":\"2\",\"authors\":[\"Someone\"],\"avatarPermission\":\"everyone\",\"commercialUsage\":\"corporation\"," +
+                "\"allowExcessivelyViolentUsage\":true,\"creditNotation\":\"unnecessary\",\"modification\":\"allowModification\"}}}}";
+            while (json.Length % 4 != 0) json += " ";
+            var glb = new System.Collections.Generic.List<byte>();
+            glb.AddRange(System.Text.Encoding.ASCII.GetBytes("glTF"));
+            glb.AddRange(BitConverter.GetBytes(2));
+            glb.AddRange(BitConverter.GetBytes(20 + json.Length));
+            glb.AddRange(BitConverter.GetBytes(json.Length));
+            glb.AddRange(BitConverter.GetBytes(0x4E4F534A));
+            glb.AddRange(System.Text.Encoding.ASCII.GetBytes(json));
+            return glb.ToArray();
         }
 
         [Fact]
-        public void AnAddedCharacterFileKeepsTheActiveAvatarAndVroidHubListsNothing()
+        public void AnAddedVrm10FileIsListedShownAndDeletedAndTheActiveAvatarStays()
         {
-            var file = Path.Combine(dataRoot, "Mine.vrm");
+            var file = Path.Combine(dataRoot, "Ten.vrm");
             Directory.CreateDirectory(dataRoot);
-            File.Copy(Directory.GetFiles(Path.Combine(Application.streamingAssetsPath, "MOXI Model"), "*.vrm")[0], file);
+            File.WriteAllBytes(file, Vrm10File());
             var avatar = mc.currentAvatar;
             Type("click charactersButton");
             Type("click addButton");
+            Type("click cancel");
+            Type("click addButton");
             Type($"type filePath {file}");
-            Assert.True(RunUntil(() => Engine.AllGameObjects(false).Count(g => g.name == "CharaterCard(Clone)") == 2));
+            Assert.Equal(2, Engine.AllGameObjects(false).Count(g => g.name == "CharaterCard(Clone)"));
             Assert.Contains(file, File.ReadAllLines(Path.Combine(Application.persistentDataPath, "CharaterList.ini")));
             Assert.True(avatar != null && mc.currentAvatar == avatar);
 
+            Type("click CharaterCard(Clone)");   // the newest card comes first
+            Assert.True(RunUntil(() => Text("charatersCanvas/title") == "Ten"));
+            Assert.Equal("Someone", Text("charatersCanvas/author"));
+            Assert.Equal("Everyone", Text("charatersCanvas/avatarPermission"));
+            Assert.Equal("Allow", Text("charatersCanvas/violentPermission"));
+            Assert.Equal("Everyone", Text("charatersCanvas/commercialUsePermission"));
+            Assert.True(Shown("charatersCanvas/vrm1Details"));
+
+            Type("click deleteButton");
+            Assert.Equal(1, Engine.AllGameObjects(false).Count(g => g.name == "CharaterCard(Clone)"));
+            Assert.DoesNotContain(file, File.ReadAllLines(Path.Combine(Application.persistentDataPath, "CharaterList.ini")));
+        }
+
+        [Fact]
+        public void TheVroidHubTabListsNothingWithNobodySignedIn()
+        {
+            Type("click charactersButton");
             Type("click VroidHubButton");
             Assert.True(Shown("charatersCanvas/vroidHubModels"));
             Assert.False(Shown("charatersCanvas/localModels"));
@@ -280,6 +320,23 @@ namespace Moxi.Tests
             Assert.True(Shown("autoUpdateCanvas/progressPanel"));
             Assert.True(RunUntil(() => Directory.GetFiles(Application.temporaryCachePath, "*.exe").Length == 1));
             Assert.Contains("installer placeholder", File.ReadAllText(Directory.GetFiles(Application.temporaryCachePath, "*.exe")[0]));
+        }
+
+        [Fact]
+        public void TheSameVersionShowsNoUpdate()
+        {
+            var folder = Path.Combine(dataRoot, "server");
+            Directory.CreateDirectory(Path.Combine(folder, "moxi-vista"));
+            File.WriteAllText(Path.Combine(folder, "moxi-vista", "version.txt"), Application.version);
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using var same = new MoxiStandIn.FirmwareServer(port, folder);
+            Environment.SetEnvironmentVariable("MOXI_UPDATE_URL", same.Url + "moxi-vista");
+            Engine.Reset();
+            Start();
+            Assert.False(RunUntil(() => Shown("AutoUpdate/autoUpdateCanvas"), 2));
         }
 
         [Fact]

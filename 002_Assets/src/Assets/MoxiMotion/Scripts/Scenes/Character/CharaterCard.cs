@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// A character file's card on the characters screen: its VRM meta, and a toggle that calls onClickListener
+/// A character file's card on the characters screen: its name and VRM 0.x meta, and a toggle that calls onClickListener
 /// </summary>
 [RequireComponent(typeof(Toggle))]
 public class CharaterCard : MonoBehaviour
@@ -14,7 +14,7 @@ public class CharaterCard : MonoBehaviour
     [HideInInspector]
     public string filePath;
     [HideInInspector]
-    public VRM.VRMMetaObject meta;
+    public VRM.VRMMetaObject meta;   // a VRM 0.x file's
     public Action onClickListener;
 
     void Awake()
@@ -28,11 +28,22 @@ public class CharaterCard : MonoBehaviour
     public bool Init(string path)
     {
         filePath = path;
+        string title;
         try
         {
-            using (var context = new VRM.VRMImporterContext(new VRM.VRMData(new UniGLTF.GlbFileParser(path).Parse())))
+            var data = new UniGLTF.GlbFileParser(path).Parse();
+            var vrm10 = UniVRM10.Vrm10Data.Parse(data);
+            if (vrm10 != null)
             {
-                meta = context.ReadMeta();
+                title = vrm10.VrmExtension.Meta.Name;
+            }
+            else
+            {
+                using (var context = new VRM.VRMImporterContext(new VRM.VRMData(data)))
+                {
+                    meta = context.ReadMeta();
+                }
+                title = meta.Title;
             }
         }
         catch (Exception e)
@@ -40,7 +51,7 @@ public class CharaterCard : MonoBehaviour
             Debug.LogWarning($"{path}: {e.Message}");
             return false;
         }
-        nameText.text = string.IsNullOrEmpty(meta.Title) ? System.IO.Path.GetFileNameWithoutExtension(path) : meta.Title;
+        nameText.text = string.IsNullOrEmpty(title) ? System.IO.Path.GetFileNameWithoutExtension(path) : title;
         return true;
     }
 }
