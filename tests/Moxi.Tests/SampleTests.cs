@@ -180,6 +180,21 @@ namespace Moxi.Tests
         }
 
         [Fact]
+        public void AnErrorInTheWizardOffersRetryWhichStartsAgainAtConnection()
+        {
+            suit.Upper.FailSensors = 0x01;
+            Type("click nextButton");
+            Assert.True(RunUntil(() => Shown("SetupUI(Clone)/connectedPanel"), 8), screen.ToString());
+            Next();
+            Type("click nextButton");
+            Assert.True(RunUntil(() => Widget<Text>("SetupUI(Clone)/errorText").text == "Error 3: sensor Left Arm failed.", 5), screen.ToString());
+            Assert.False(Shown("ErrorUI(Clone)"));   // the wizard shows it, not the popup
+            Type("click nextButton");
+            Assert.True(Shown("SetupUI(Clone)/connectionSelectorPanel"));
+            Assert.True(RunUntil(() => !MoxiManager.Instance.IsDeviceConnected));
+        }
+
+        [Fact]
         public void AnSdkErrorDuringCaptureShowsThePopupThatStopsCapture()
         {
             Setup();
