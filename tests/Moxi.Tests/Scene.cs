@@ -25,6 +25,21 @@ namespace Moxi.Tests
             try { Directory.Delete(dataRoot, true); } catch (IOException) { }
         }
 
+        static readonly Lazy<MoxiStandIn.FirmwareServer> server =
+            new Lazy<MoxiStandIn.FirmwareServer>(() => new MoxiStandIn.FirmwareServer(FreePort(), MoxiStandIn.FirmwareServer.DefaultFolder));
+
+        /// <summary>The update server stand-in with the files that ship beside it, one for all tests.</summary>
+        protected static MoxiStandIn.FirmwareServer UpdateServer => server.Value;
+
+        protected static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         /// <summary>Runs frames until the condition holds or the real time runs out.</summary>
         protected static bool RunUntil(Func<bool> condition, float seconds = 5f)
         {

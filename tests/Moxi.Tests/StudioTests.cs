@@ -19,21 +19,12 @@ namespace Moxi.Tests
         [DllImport("libc")] static extern int unsetenv(string name);
         static readonly MOXIRecoverDeviceCallback recover = MOXIManager.MOXIRecoverDeviceResponse;
 
-        static readonly Lazy<MoxiStandIn.FirmwareServer> server = new Lazy<MoxiStandIn.FirmwareServer>(() =>
-        {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return new MoxiStandIn.FirmwareServer(port, MoxiStandIn.FirmwareServer.DefaultFolder);
-        });
-
         readonly MOXIUIManager ui;
         readonly StringWriter screen = new StringWriter();
 
         public StudioTests()
         {
-            Environment.SetEnvironmentVariable("MOXI_FIRMWARE_URL", server.Value.Url + "api");
+            Environment.SetEnvironmentVariable("MOXI_FIRMWARE_URL", UpdateServer.Url + "api");
             TextScreen.Out = screen;
             ui = Studio.Build();
             Engine.Frame();

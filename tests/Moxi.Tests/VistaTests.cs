@@ -18,22 +18,13 @@ namespace Moxi.Tests
         [DllImport("libc")] protected static extern int setenv(string name, string value, int overwrite);
         [DllImport("libc")] protected static extern int unsetenv(string name);
 
-        static readonly Lazy<MoxiStandIn.FirmwareServer> server = new Lazy<MoxiStandIn.FirmwareServer>(() =>
-        {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return new MoxiStandIn.FirmwareServer(port, MoxiStandIn.FirmwareServer.DefaultFolder);
-        });
-
         protected MainController mc;
         protected readonly StringWriter screen = new StringWriter();
 
         protected VistaScene()
         {
-            Environment.SetEnvironmentVariable("MOXI_FIRMWARE_URL", server.Value.Url + "api");
-            Environment.SetEnvironmentVariable("MOXI_UPDATE_URL", server.Value.Url + "moxi-vista");
+            Environment.SetEnvironmentVariable("MOXI_FIRMWARE_URL", UpdateServer.Url + "api");
+            Environment.SetEnvironmentVariable("MOXI_UPDATE_URL", UpdateServer.Url + "moxi-vista");
             setenv("MOXISDK_CHANNELS", "0", 1);
             TextScreen.Out = screen;
             Start();
@@ -328,11 +319,7 @@ namespace Moxi.Tests
             var folder = Path.Combine(dataRoot, "server");
             Directory.CreateDirectory(Path.Combine(folder, "moxi-vista"));
             File.WriteAllText(Path.Combine(folder, "moxi-vista", "version.txt"), Application.version);
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            using var same = new MoxiStandIn.FirmwareServer(port, folder);
+            using var same = new MoxiStandIn.FirmwareServer(FreePort(), folder);
             Environment.SetEnvironmentVariable("MOXI_UPDATE_URL", same.Url + "moxi-vista");
             Engine.Reset();
             Start();

@@ -102,6 +102,7 @@ public class MoxiManager
     {
         controller?.Disconnect();
         DeviceRunningStatus = DeviceRunningStatus.None;
+        lock (lostGarments) lostGarments.Clear();
         UsbHelper.wifi = mode == DeviceConnectionMode.Wifi;
         var c = new UsbMoxiController();
         c.mode = mode;
@@ -291,12 +292,22 @@ public class MoxiManager
         onReceiveMotionData?.Invoke(GetMotionData());
     }
 
+    private readonly HashSet<MoxiDeviceType> lostGarments = new HashSet<MoxiDeviceType>();
+
     private void OnDeviceError(MoxiDeviceType type, MoxiErrorCode code, byte data)
     {
         // an acknowledged command is not an error
         if (code == MoxiErrorCode.NoErrorAndCommandCompleted) return;
         onMoxiError?.Invoke(type, code, GetSensorPosition(type, data));
-        if (code == MoxiErrorCode.SensorDisconnect && controller != null && !IsDeviceConnected)
+        bool lost;
+        lock (lostGarments)
+        {
+            // a garment whose five sensors are all gone has lost its link, though it may not be closed yet
+            if (code == MoxiErrorCode.SensorDisconnect && data == 0x2F) lostGarments.Add(type);
+            var c = controller;
+            lost = lostGarments.Contains(type) && c != null && c.GetAllConnectedDevice().All(d => lostGarments.Contains(d.clothingType));
+        }
+        if (lost)
         {
             // the link is lost
             controller.Disconnect();
