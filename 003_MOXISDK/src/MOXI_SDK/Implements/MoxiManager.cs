@@ -68,22 +68,22 @@ public class MoxiManager
     #region status
     public DeviceLinkStatus DeviceLinkStatus
     {
-        get { return controller == null ? DeviceLinkStatus.NoLink : controller.DeviceLinkStatus; }
+        get { var c = controller; return c == null ? DeviceLinkStatus.NoLink : c.DeviceLinkStatus; }
     }
 
     public byte[] MotiLink
     {
-        get { return controller == null ? new byte[5] : controller.MotiLink; }
+        get { var c = controller; return c == null ? new byte[5] : c.MotiLink; }
     }
 
     public bool IsDeviceConnected
     {
-        get { return controller != null && controller.GetAllConnectedDevice().Length > 0; }
+        get { var c = controller; return c != null && c.GetAllConnectedDevice().Length > 0; }
     }
 
     public bool IsDeviceRunning
     {
-        get { return controller != null && controller.IsDeviceRunning(); }
+        get { var c = controller; return c != null && c.IsDeviceRunning(); }
     }
     #endregion
 
@@ -119,9 +119,9 @@ public class MoxiManager
 
     public void Disconnect()
     {
-        if (controller == null) return;
-        controller.Disconnect();
-        controller = null;
+        var c = System.Threading.Interlocked.Exchange(ref controller, null);
+        if (c == null) return;
+        c.Disconnect();
         DeviceRunningStatus = DeviceRunningStatus.None;
         onDisconnected?.Invoke();
     }
@@ -246,10 +246,10 @@ public class MoxiManager
         lock (dataLock)
         {
             initialization[type] = (InitializationResult)data[0];
-            if (initialization.Count < controller.GetAllConnectedDevice().Length) return;
+            if (initialization.Count < (controller?.GetAllConnectedDevice().Length ?? 0)) return;
             worst = initialization.Values.Max();
         }
-        controller.CalibrationComplete();
+        controller?.CalibrationComplete();
         onInitializationFinish?.Invoke(worst);
     }
 
@@ -299,19 +299,19 @@ public class MoxiManager
         // an acknowledged command is not an error
         if (code == MoxiErrorCode.NoErrorAndCommandCompleted) return;
         onMoxiError?.Invoke(type, code, GetSensorPosition(type, data));
+        UsbMoxiController c;
         bool lost;
         lock (lostGarments)
         {
             // a garment whose five sensors are all gone has lost its link, though it may not be closed yet
             if (code == MoxiErrorCode.SensorDisconnect && data == 0x2F) lostGarments.Add(type);
-            var c = controller;
+            c = controller;
             lost = lostGarments.Contains(type) && c != null && c.GetAllConnectedDevice().All(d => lostGarments.Contains(d.clothingType));
         }
-        if (lost)
+        // the link is lost, unless the connection was closed meanwhile
+        if (lost && System.Threading.Interlocked.CompareExchange(ref controller, null, c) == c)
         {
-            // the link is lost
-            controller.Disconnect();
-            controller = null;
+            c.Disconnect();
             DeviceRunningStatus = DeviceRunningStatus.None;
             onDisconnected?.Invoke();
         }
