@@ -483,7 +483,7 @@ internal class UsbMoxiController : BaseMoxiController
     {
         if (errorType == MoxiErrorCode.SensorDisconnect && (data & 0x20) != 0)
         {
-            deviceList.Remove(deviceList.Find(device => device.clothingType == type));
+            lock (deviceList) deviceList.Remove(deviceList.Find(device => device.clothingType == type));   // both garments report from their own threads
         }
         if (onDeviceError != null)
         {
