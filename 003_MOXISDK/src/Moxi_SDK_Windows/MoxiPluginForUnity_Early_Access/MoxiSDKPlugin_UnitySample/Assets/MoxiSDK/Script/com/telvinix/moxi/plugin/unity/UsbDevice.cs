@@ -69,12 +69,19 @@ namespace Com.Telvinix.Moxi.Plugin.Unity
             serial.Open();
         }
 
+        // a write and a close of a serial port on two threads can leave the write waiting forever on Linux:
+        // they take turns
+        private readonly object writeLock = new object();
+
         internal void Close()
         {
-            closed = true;
-            serial?.Close();
-            stream?.Close();
-            tcp?.Close();
+            lock (writeLock)
+            {
+                closed = true;
+                serial?.Close();
+                stream?.Close();
+                tcp?.Close();
+            }
         }
 
         public void Dispose()
@@ -90,9 +97,13 @@ namespace Com.Telvinix.Moxi.Plugin.Unity
         {
             try
             {
-                if (serial != null) serial.Write(buffer, offset, count);
-                else if (stream != null) stream.Write(buffer, offset, count);
-                else throw new IOException("not open");
+                lock (writeLock)
+                {
+                    if (closed) throw new IOException("closed");
+                    if (serial != null) serial.Write(buffer, offset, count);
+                    else if (stream != null) stream.Write(buffer, offset, count);
+                    else throw new IOException("not open");
+                }
             }
             catch (Exception e) when (!(e is IOException))
             {
