@@ -25,6 +25,10 @@ namespace Moxi.Tests
             try { Directory.Delete(dataRoot, true); } catch (IOException) { }
         }
 
+        // the native SDK stand-in reads its settings from the process environment (getenv)
+        [System.Runtime.InteropServices.DllImport("libc")] protected static extern int setenv(string name, string value, int overwrite);
+        [System.Runtime.InteropServices.DllImport("libc")] protected static extern int unsetenv(string name);
+
         static readonly Lazy<MoxiStandIn.FirmwareServer> server =
             new Lazy<MoxiStandIn.FirmwareServer>(() => new MoxiStandIn.FirmwareServer(FreePort(), MoxiStandIn.FirmwareServer.DefaultFolder));
 

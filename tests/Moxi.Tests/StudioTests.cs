@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using MoxiPlayer;
 using SYVEVO;
 using TMPro;
@@ -15,8 +14,6 @@ namespace Moxi.Tests
     /// <summary>The studio scene as the player builds it, driven by typed commands.</summary>
     public class StudioTests : SceneTest
     {
-        [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-        [DllImport("libc")] static extern int unsetenv(string name);
         static readonly MOXIRecoverDeviceCallback recover = MOXIManager.MOXIRecoverDeviceResponse;
 
         readonly MOXIUIManager ui;

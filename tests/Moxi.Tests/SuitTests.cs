@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using MoxiPlayer;
 using SYVEVO;
 using UnityEngine;
@@ -13,8 +12,6 @@ namespace Moxi.Tests
     /// <summary>The suit's core jobs through MOXIManager and MOXIController, on the native MOXISDK stand-in.</summary>
     public class SuitTests : SceneTest
     {
-        [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-        [DllImport("libc")] static extern int unsetenv(string name);
         static readonly MOXIRecoverDeviceCallback recover = MOXIManager.MOXIRecoverDeviceResponse;
 
         readonly MOXIManager manager;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using MoxiPlayer;
 using SYVEVO;
 using TMPro;
@@ -15,8 +14,6 @@ namespace Moxi.Tests
     /// <summary>The vista scene as the player builds it, driven by typed commands.</summary>
     public abstract class VistaScene : SceneTest
     {
-        [DllImport("libc")] protected static extern int setenv(string name, string value, int overwrite);
-        [DllImport("libc")] protected static extern int unsetenv(string name);
 
         protected MainController mc;
         protected readonly StringWriter screen = new StringWriter();
