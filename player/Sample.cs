@@ -37,7 +37,6 @@ namespace MoxiPlayer
             vrAvatar.transform.position = new Vector3(2, 0, 0);
             var rig = new GameObject("XR Rig");
             var headset = Child(rig, "Headset").transform;
-            var cameraDummy = Child(headset.gameObject, "CameraDummy").transform;
             var leftController = Child(rig, "LeftController").transform;
             var rightController = Child(rig, "RightController").transform;
             var vr = Child(vrAvatar, "MoxiVRAvatarController").AddComponent<MoxiVRAvatarController>();
@@ -47,7 +46,8 @@ namespace MoxiPlayer
             vr.preset.SetSkeleton(vr.Skeleton);
             vr.preset.UpdateBoneControlMap();
             vr.vrHead = headset;
-            vr.cameraDummy = cameraDummy;
+            vr.cameraDummy = Child(vr.head.gameObject, "CameraDummy").transform;   // the avatar's eyes, where the headset goes
+            vr.cameraDummy.localPosition = new Vector3(0, 0.05f, 0.1f);
             var handRig = Child(vrAvatar, "HandRig").AddComponent<HandRig>();
             handRig.sourceLeftController = leftController;
             handRig.sourceRightController = rightController;
@@ -97,12 +97,13 @@ namespace MoxiPlayer
 
         static FabricFootIK FootIK(MoxiAvatarController driver, Transform foot, FabricFootIK.eFootType type)
         {
-            var ik = Child(driver, type + " IK").AddComponent<FabricFootIK>();
+            var ik = Filled(Child(driver, type + " IK").AddComponent<FabricFootIK>());
             ik.endBone = foot;
             ik.chainLength = 2;
             ik.baseTransform = driver.targetAvatar.transform;
             ik.footRoot = foot;
             ik.footType = type;
+            ik.target = null;   // driven by SetTargetWorldPosition: the landing point
             return ik;
         }
     }

@@ -119,16 +119,18 @@ namespace Moxi.Tests
         }
 
         [Fact]
-        public void TheLandingFootIkAimsThePivotFootAtWhereItLanded()
+        public void TheLandingFootIkHoldsAStandingFootWhereItLanded()
         {
             Setup();
-            Assert.True(Driver.bUseIK);
             Assert.True(RunUntil(() => Inspector.Get<bool>(Driver, "bFootIK")), string.Join("\n", Engine.Exceptions));   // a foot stood still long enough
-            Engine.Frame();
-            var pivot = Inspector.Get<CPivotFoot>(Driver, "curIKPivot");
-            var ik = pivot.posId == MoxiPosition.LeftFoot ? Driver.leftFootIK : Driver.rightFootIK;
-            var landed = Inspector.Get<System.Collections.Generic.Dictionary<MoxiPosition, MoxiAvatarController.MoxiPivotTransform>>(Driver, "pivotsTransform")[pivot.posId].position;
-            Assert.Equal(landed, Inspector.Get<Vector3>(ik, "targetWorldPosition"));
+            var pivot = Inspector.Get<CPivotFoot>(Driver, "curIKPivot").posId;
+            var foot = pivot == MoxiPosition.LeftFoot ? Driver.leftFoot : Driver.rightFoot;
+            var landed = Inspector.Get<System.Collections.Generic.Dictionary<MoxiPosition, MoxiAvatarController.MoxiPivotTransform>>(Driver, "pivotsTransform")[pivot].position;
+            for (var i = 0; i < 30; i++)
+            {
+                Engine.Frame();
+                Assert.True(Vector3.Distance(foot.position, landed) < 0.001f, $"frame {i}: {foot.position}, landed at {landed}");
+            }
             Assert.Empty(Engine.Exceptions);   // the foot IKs were initialised
         }
 
@@ -146,6 +148,8 @@ namespace Moxi.Tests
             Assert.Equal(0.8f, animator.GetLayerWeight(1));
             Assert.Equal(0f, animator.GetLayerWeight(2));
             Assert.True(Quaternion.Angle(VR.head.rotation, headset.rotation) < 45f);
+            Assert.Equal(VR.cameraDummy.position, headset.position);   // the headset at the avatar's eyes
+            Assert.InRange(VR.GetEyeHeight(), 1.5f, 1.8f);
 
             var rotations = VR.QueryCacheRotations().ToArray();
             var positions = VR.QueryCachePositions().ToArray();
@@ -194,13 +198,15 @@ namespace Moxi.Tests
             Assert.True(RunUntil(() => !MoxiManager.Instance.IsDeviceConnected));
         }
 
-        [Fact]
-        public void AnSdkErrorDuringCaptureShowsThePopupThatStopsCapture()
+        [Theory]
+        [InlineData(0x01, "Error 3: sensor Left Arm failed.")]
+        [InlineData(0x10, "Error 3: please check the device.")]   // a bit that names no sensor
+        public void AnSdkErrorDuringCaptureShowsThePopupThatStopsCapture(byte failed, string message)
         {
             Setup();
-            suit.Upper.FailSensors = 0x01;
+            suit.Upper.FailSensors = failed;
             Assert.True(RunUntil(() => Shown("ErrorUI(Clone)"), 5), screen.ToString());
-            Assert.Equal("Error 3: sensor Left Arm failed.", Widget<Text>("ErrorUI(Clone)/errorText").text);
+            Assert.Equal(message, Widget<Text>("ErrorUI(Clone)/errorText").text);
             Type("click errorButton");
             Assert.False(Shown("ErrorUI(Clone)"));
             Assert.True(RunUntil(() => !mcc.IsMotionCapturing));

@@ -298,7 +298,8 @@ public class MoxiManager
     {
         // an acknowledged command is not an error
         if (code == MoxiErrorCode.NoErrorAndCommandCompleted) return;
-        onMoxiError?.Invoke(type, code, GetSensorPosition(type, data));
+        var positions = GetSensorPosition(type, data);
+        onMoxiError?.Invoke(type, code, positions.Length > 0 ? positions : null);   // null: the error names no sensor
         UsbMoxiController c;
         bool lost;
         lock (lostGarments)
