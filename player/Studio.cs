@@ -97,6 +97,10 @@ namespace MoxiPlayer
 
             var firmware = Filled(Child(ui, "firmware").AddComponent<MOXIFWUpdatePanel>());
             firmware.root.SetActive(false);
+            // the dropdowns' options, as the inspector holds them: each update type, then the products that SYVEVOUtil names
+            for (var type = (MOXIFWUpdatePanel.eFWUpdateType)0; type < MOXIFWUpdatePanel.eFWUpdateType.TYPE_NUM; type++)
+                firmware.updateDropdownType.options.Add(new TMP_Dropdown.OptionData(type.ToString()));
+            firmware.updateDropdownProduct.AddOptions(new List<string> { SYVEVOUtil.PN_V100, SYVEVOUtil.PN_S100, SYVEVOUtil.PN_V100_R, SYVEVOUtil.PN_TRANSPONDER });
             ui.mxFirmwarePanel = firmware;
             ui.mxsPlaybackCtrl = Child(ui, "mxsPlayback").AddComponent<MOXIUIMXSPlayback>();
             ui.mxErrorInfo = Child(ui, "errorInfo").AddComponent<MOXIErrorInfo>();

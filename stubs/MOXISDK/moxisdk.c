@@ -3,7 +3,8 @@
  * It exports the MxC functions that 005's MOXICFunction declares and simulates one connected suit per
  * started mocap id: connection, device check, calibration, natural pose and capture, motion that changes
  * over time on the joints that have a device attached, recording to BVH / ASCII FBX / MXS (the stand-in's own
- * text layout, which MxCConnectFile plays back), versions, batteries and firmware update progress.
+ * text layout, which MxCConnectFile plays back), versions, batteries and firmware updates (with progress; the
+ * updated part then reports the version that the firmware file names).
  * C# bool is a 4-byte int here. Callbacks come from a helper thread, as the real SDK's do.
  * Settings (environment variables):
  *   MOXISDK_FAIL_SENSOR  a device id (1..17) that fails: its calibration is not OK, it reports as not
@@ -59,6 +60,7 @@ typedef struct {
     Joint joints[MAX_JOINTS];
     float base_q[4], base_p[3], hip_offset[3], hip_origin[3];
     int calibrated[18];
+    char versions[3][16]; /* firmware of the upper and lower hubs and the transponder: the parts 1, 2 and 3 of an update */
     double t0;
     /* recording */
     int recording, rec_format;
@@ -80,6 +82,7 @@ static char app_path[1024] = ".";
 static int fw_status[2] = {-2, -2};
 static int fw_generation; /* a newer update ends an older one */
 static float fw_progress[2];
+static char fw_version[16]; /* the version that the firmware file being written names */
 
 static double now(void) {
     struct timespec ts;
@@ -252,6 +255,11 @@ static void *run_job(void *arg) {
             for (int s = first; s <= last; s++) { fw_status[s] = 2; fw_progress[s] = step / 20.0f; }
             usleep(100 * 1000);
         }
+        pthread_mutex_lock(&lock);   /* the updated part of the suit reports the file's version */
+        for (int i = 1; i <= MAX_IDS && gen == fw_generation; i++)
+            for (int v = 0; v < 3; v++)
+                if (ids[i].used && (part == 0 ? v < 2 : part == v + 1)) strcpy(ids[i].versions[v], fw_version);
+        pthread_mutex_unlock(&lock);
         for (int s = first; s <= last && gen == fw_generation; s++) { fw_status[s] = 3; fw_progress[s] = 1; }
         break;
     }
@@ -277,6 +285,7 @@ EXPORT uint32_t MxCStartMocap(int channel, int sensorType) {
             ids[i].channel = channel;
             ids[i].link = env_int("MOXISDK_LINK", 3);
             ids[i].base_q[0] = 1;
+            for (int v = 0; v < 3; v++) strcpy(ids[i].versions[v], "B010");
         }
     pthread_mutex_unlock(&lock);
     return id;
@@ -765,14 +774,14 @@ EXPORT int32_t MxCGetHubVersion(uint32_t id, char *out) {
     if (m && m->bootloader) { strcpy(out, "BL_B05"); return 1; }   /* the hub's boot loader answers its own version */
     if (!m || !m->connected || m->file_mode) { out[0] = 0; return 0; }
     out[0] = 0;
-    if (m->link & 1) strcat(out, "1,IR23071,B010;");
-    if (m->link & 2) strcat(out, "2,IR23071,B010;");
+    if (m->link & 1) sprintf(out + strlen(out), "1,IR23071,%s;", m->versions[0]);
+    if (m->link & 2) sprintf(out + strlen(out), "2,IR23071,%s;", m->versions[1]);
     return 1;
 }
 EXPORT int32_t MxCGetTransponderVersion(uint32_t id, char *out) {
     Mocap *m = get(id);
     int ok = m && m->connected && !m->file_mode;   /* the transponder carries the link, by USB or Wi-Fi */
-    strcpy(out, ok ? "IR23072,B010,B005,0" : "");
+    if (ok) sprintf(out, "IR23072,%s,B005,0", m->versions[2]); else out[0] = 0;
     return ok;
 }
 EXPORT int32_t MxCGetMOTiVersion(uint32_t id, char *out) {
@@ -794,13 +803,17 @@ EXPORT int32_t MxCSwitchTransponderSettingMode(uint32_t id) {
 
 /* ---------- firmware ---------- */
 EXPORT int32_t MxCUpdateDeviceFirmware(const char *path, const char *name, int32_t block, int part, int type) {
-    struct stat st;
-    if (!path || stat(path, &st) != 0) {
+    /* the firmware file (as the update server stand-in serves it) reads "MOXI firmware MODEL-TYPE VERSION ..." */
+    FILE *f = path ? fopen(path, "r") : NULL;
+    char version[16] = "";
+    if (f) { if (fscanf(f, "MOXI firmware %*s %15s", version) != 1) version[0] = 0; fclose(f); }
+    if (!version[0]) {
         fw_generation++;
         fw_status[0] = fw_status[1] = -1; /* eFirmwareUpdateStatus.ERROR_FIRMWARE */
         return 0;
     }
-    logf_("MOXISDK stand-in: updating part %d with %s", part, name ? name : path);
+    logf_("MOXISDK stand-in: updating part %d to %s with %s", part, version, name ? name : path);
+    strcpy(fw_version, version);
     for (int s = 0; s < 2; s++) { fw_status[s] = 0; fw_progress[s] = 0; } /* finding the device */
     post(J_FIRMWARE, 0, 0, 0, NULL, part, type, ++fw_generation);
     return 1;

@@ -99,7 +99,7 @@ namespace UnityEngine.UI
             if (!value && groupValue != null && !groupValue.allowSwitchOff && TextScreen.Typing) return;
             on = value;
             if (value && groupValue != null)
-                foreach (var t in groupValue.toggles.ToArray()) if (t != this && t.on) t.isOn = false;
+                foreach (var t in groupValue.toggles.ToArray()) if (t != this && t.on) { t.on = false; if (notify) t.onValueChanged.Invoke(false); }
             if (notify) onValueChanged.Invoke(value);
         }
     }

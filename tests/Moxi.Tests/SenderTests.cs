@@ -117,18 +117,23 @@ namespace Moxi.Tests
         }
 
         [Fact]
-        public void StretchSenseFingerDataTurnsTheFingerBones()
+        public void StretchSenseFingerDataTurnsTheFingerBonesWhileTheSuitCaptures()
         {
             Type("click settingButton");
             Type("toggle stretchSenseToggle on");
             Type($"type stretchSensePortInput {Port + 1}");
             Assert.False(Shown("stretchSenseWrongText"));
+            Type("click closeSetting");
+            Capture();
 
             var rotation = Quaternion.Euler(0, 0, 40);
             using var glove = new UdpClient();
             var message = Osc("/VMC/Ext/Bone/Pos", "LeftIndexProximal", 0f, 0f, 0f, rotation.x, rotation.y, rotation.z, rotation.w);
             glove.Send(message, message.Length, new IPEndPoint(IPAddress.Loopback, Port + 1));
-            Assert.True(RunUntil(() => Quaternion.Angle(Bone(HumanBodyBones.LeftIndexProximal).localRotation, rotation) < 0.1f));
+            var finger = Bone(HumanBodyBones.LeftIndexProximal);
+            Assert.True(RunUntil(() => Quaternion.Angle(finger.localRotation, rotation) < 0.1f));
+            Engine.RunFor(0.3f, () => Quaternion.Angle(finger.localRotation, rotation) >= 0.1f);   // the suit's frames go on
+            Assert.True(Quaternion.Angle(finger.localRotation, rotation) < 0.1f);
         }
 
         [Fact]

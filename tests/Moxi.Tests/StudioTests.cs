@@ -315,15 +315,23 @@ namespace Moxi.Tests
         }
 
         [Fact]
-        public void FirmwareUpdateFromTheGlobalButton()
+        public void FirmwareUpdateFromTheGlobalButtonUpdatesThePartOfTheChosenTypeAndProduct()
         {
-            Players(1);
-            Assert.True(RunUntil(() => MOXIFWUpdateManager.GetLatestVersion("IR23072") != "" && MOXIFWUpdateManager.GetDfuFilePath("IR23072") != null));
+            Ready(1);
+            Assert.True(RunUntil(() => MOXIFWUpdateManager.GetLatestVersion("IR23071") != "" && MOXIFWUpdateManager.GetDfuFilePath("IR23071") != null));
             Type("click mxFWUpdateButton");
             Assert.True(Shown("firmware/root"));
-            Type("select updateDropdownType 3");   // transponder over USB
+            var type = Widget<TMP_Dropdown>("updateDropdownType");
+            var product = Widget<TMP_Dropdown>("updateDropdownProduct");
+            Assert.Equal("MOCAP_SUIT_UPPER_LOWER", type.options[type.value].text);
+            Type("select updateDropdownType 0");   // the upper part
+            Assert.Equal(SYVEVOUtil.PN_S100, product.options[product.value].text);
             Type("click updateBtn");
-            Assert.True(RunUntil(() => Widget<TMP_Text>("updateProgressText").text == "Update finished", 8));
+            Assert.True(RunUntil(() => Widget<TMP_Text>("updateProgressText").text == "Update finished", 8), screen.ToString());
+            Type("click okBtn");
+            Type("click P1/deviceInfoBtn");
+            Assert.Equal("B011", Widget<TMP_Text>("moxiUpperSuitFWVersion").text);
+            Assert.Equal("B010", Widget<TMP_Text>("moxiLowerSuitFWVersion").text);
         }
 
         [Fact]

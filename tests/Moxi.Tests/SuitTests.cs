@@ -246,29 +246,6 @@ namespace Moxi.Tests
         }
 
         [Fact]
-        public void FirmwareUpdateReportsProgressToTheEnd()
-        {
-            var status = new int[2];
-            var progress = new float[2];
-            Assert.False(MOXICFunction.MxCUpdateDeviceFirmware("/no/such/file", "file", false, 1, 0));
-            MOXICFunction.MxCQueryFirmwareUpdateStatus(status, progress);
-            Assert.Equal((int)eFirmwareUpdateStatus.ERROR_FIRMWARE, status[0]);
-
-            var dfu = Path.Combine(dataRoot, "fw.bin");
-            File.WriteAllBytes(dfu, new byte[64]);
-            Assert.True(MOXICFunction.MxCUpdateDeviceFirmware(dfu, "fw.bin", false, 1, 0));
-            var seen = new HashSet<int>();
-            Assert.True(RunUntil(() =>
-            {
-                MOXICFunction.MxCQueryFirmwareUpdateStatus(status, progress);
-                seen.Add(status[0]);
-                return status[0] == (int)eFirmwareUpdateStatus.FINISH;
-            }, 8));
-            Assert.Contains((int)eFirmwareUpdateStatus.UPDATE_PACKET, seen);
-            Assert.Equal(1f, progress[0]);
-        }
-
-        [Fact]
         public void SensorErrorAndRecoverReachTheManagersEvents()
         {
             setenv("MOXISDK_FAIL_SENSOR", "3", 1);

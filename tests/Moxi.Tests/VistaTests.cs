@@ -188,6 +188,25 @@ namespace Moxi.Tests
         }
 
         [Fact]
+        public void TheTransponderUpdateUpdatesTheTransponderWhichThenShowsItsNewVersion()
+        {
+            Assert.True(RunUntil(() => MOXIFWUpdateManager.GetDfuFilePath("IR23072") != null, 8));
+            Connect();
+            Type("click deviceButton");
+            Assert.True(RunUntil(() => Text("deviceCanvas/tVersion") == "B010"));
+            Type("click tUpdateButton");
+            Assert.Equal("Transponder Update", Text("deviceCanvas/title"));
+            Type("click updateButton");
+            Assert.True(Shown("deviceCanvas/updateSlider"));
+            Assert.True(RunUntil(() => Text("updateButton/label") == "Finish", 8), screen.ToString());
+            Type("click updateButton");
+            Connect();
+            Type("click deviceButton");
+            Assert.True(RunUntil(() => Text("deviceCanvas/tVersion") == "B011"), screen.ToString());
+            Assert.Equal("B010", Text("deviceCanvas/uBFirmwareVersion"));   // the suit is left as it was
+        }
+
+        [Fact]
         public void SettingsChangeTheLanguageAndAreRestoredAtTheNextStart()
         {
             Type("click settingButton");
@@ -248,13 +267,14 @@ namespace Moxi.Tests
         }
 
         [Fact]
-        public void AnAddedVrm10FileIsListedShownAndDeletedAndTheActiveAvatarStays()
+        public void AnAddedVrm10FileIsListedShownAndDeletedAndOneCardIsChosenAtATime()
         {
             var file = Path.Combine(dataRoot, "Ten.vrm");
             Directory.CreateDirectory(dataRoot);
             File.WriteAllBytes(file, Vrm10File());
             var avatar = mc.currentAvatar;
             Type("click charactersButton");
+            Type("click CharaterCard(Clone)");   // the placeholder
             Type("click addButton");
             Type("click cancel");
             Type("click addButton");
@@ -274,6 +294,10 @@ namespace Moxi.Tests
             Type("click deleteButton");
             Assert.Equal(1, Engine.AllGameObjects(false).Count(g => g.name == "CharaterCard(Clone)"));
             Assert.DoesNotContain(file, File.ReadAllLines(Path.Combine(Application.persistentDataPath, "CharaterList.ini")));
+            Type("click CharaterCard(Clone)");   // the placeholder again: choosing Ten switched it off
+            Type("click startButton");
+            Assert.False(Shown("AlertDialog"));
+            Assert.Equal("MOXI Placeholder", mc.currentAvatar.name);
         }
 
         [Fact]

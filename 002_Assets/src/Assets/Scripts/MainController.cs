@@ -553,7 +553,7 @@ public class MainController : MonoBehaviour
             case 1:
             case -2:
                 IsDfuExecuting = true;
-                moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.PART_UPPER, firmwareType);
+                moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.PART_TRANSPONDER, firmwareType);
                 StartCoroutine(QueryDFUStatus());
                 break;
             case 4:

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using uOSC;
 using UnityEngine;
 
@@ -12,6 +13,7 @@ public class StretchSenseController : MonoBehaviour
 {
     private Animator targetAvatar;
     private uOscServer server;
+    private readonly Dictionary<Transform, Quaternion> fingers = new Dictionary<Transform, Quaternion>();
 
     void Awake()
     {
@@ -23,6 +25,7 @@ public class StretchSenseController : MonoBehaviour
     public void SetTargetAvatar(Animator avatar)
     {
         targetAvatar = avatar;
+        fingers.Clear();
     }
 
     /// <summary>
@@ -55,6 +58,13 @@ public class StretchSenseController : MonoBehaviour
         if (!Enum.TryParse((string)message.values[0], out HumanBodyBones bone) || !IsFinger(bone)) return;
         Transform t = targetAvatar.GetBoneTransform(bone);
         if (t == null) return;
-        t.localRotation = new Quaternion((float)message.values[4], (float)message.values[5], (float)message.values[6], (float)message.values[7]);
+        fingers[t] = new Quaternion((float)message.values[4], (float)message.values[5], (float)message.values[6], (float)message.values[7]);
+    }
+
+    // while the suit captures, MOXIManager sets the avatar's bones in its LateUpdate: the glove's fingers stand over them
+    void LateUpdate()
+    {
+        if (!server.enabled) fingers.Clear();
+        foreach (var finger in fingers) finger.Key.localRotation = finger.Value;
     }
 }
