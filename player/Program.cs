@@ -29,6 +29,7 @@ namespace MoxiPlayer
                     return 2;
             }
             TextScreen.Run(Console.In);
+            suit?.Dispose();   // its ports' folder goes with it
             return 0;
         }
 
@@ -36,12 +37,13 @@ namespace MoxiPlayer
         static extern int setenv(string name, string value, int overwrite);
 
         static System.Threading.Timer failTimer;
+        static MoxiStandIn.MoxiSuit suit;
 
         /// <summary>The suit stand-in on a pseudo-terminal per garment and TCP, unless MOXI_SERIAL_PORTS points elsewhere.</summary>
         static void StartSuit()
         {
             if (Environment.GetEnvironmentVariable("MOXI_SERIAL_PORTS") != null) return;
-            var suit = new MoxiStandIn.MoxiSuit();
+            suit = new MoxiStandIn.MoxiSuit();
             Environment.SetEnvironmentVariable("MOXI_SERIAL_PORTS", suit.SerialPorts);
             Environment.SetEnvironmentVariable("MOXI_WIFI_SUIT", suit.WifiEndpoints);
             // MOXI_SUIT_FAIL=SECONDS:BITS: after that time the upper garment's sensors of those bits fail

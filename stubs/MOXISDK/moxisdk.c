@@ -688,9 +688,30 @@ static void write_bvh(FILE *f, Mocap *m) {
     }
 }
 
+#define FBX_KTIME 46186158000LL /* FBX time units a second */
+
+/* a joint's animation curve node and its X, Y, Z curves: its rotation (R, Euler degrees) or, for a root, its
+   position with the hips' sway (T) */
+static void fbx_curve_node(FILE *f, Mocap *m, int i, int t) {
+    int stride = 3 + 4 * m->njoints, node = (t ? 4000 : 3000) + i;
+    fprintf(f, "\tAnimationCurveNode: %d, \"AnimCurveNode::%c\", \"\" {\n\t\tProperties70:  {\n", node, t ? 'T' : 'R');
+    fprintf(f, "\t\t\tP: \"d|X\", \"Number\", \"\", \"A\",0\n\t\t\tP: \"d|Y\", \"Number\", \"\", \"A\",0\n\t\t\tP: \"d|Z\", \"Number\", \"\", \"A\",0\n\t\t}\n\t}\n");
+    for (int axis = 0; axis < 3; axis++) {
+        fprintf(f, "\tAnimationCurve: %d, \"AnimCurve::\", \"\" {\n\t\tDefault: 0\n\t\tKeyVer: 4009\n", node * 10 + axis);
+        fprintf(f, "\t\tKeyTime: *%d {\n\t\t\ta: ", m->nframes);
+        for (int n = 0; n < m->nframes; n++) fprintf(f, "%s%lld", n ? "," : "", (long long)(n / m->rec_fps * FBX_KTIME));
+        fprintf(f, "\n\t\t}\n\t\tKeyValueFloat: *%d {\n\t\t\ta: ", m->nframes);
+        for (int n = 0; n < m->nframes; n++) {
+            const float *fr = m->frames + (size_t)stride * n;
+            float e[3];
+            euler(fr + 3 + 4 * i, e);
+            fprintf(f, "%s%f", n ? "," : "", t ? (m->joints[i].defp[axis] + fr[axis]) * m->rec_scale : e[axis]);
+        }
+        fprintf(f, "\n\t\t}\n\t}\n");
+    }
+}
+
 static void write_fbx(FILE *f, Mocap *m) {
-    const long long ktime = 46186158000LL;
-    int stride = 3 + 4 * m->njoints;
     fprintf(f, "; FBX 7.4.0 project file\n; MOXISDK stand-in export\n\n");
     fprintf(f, "FBXHeaderExtension:  {\n\tFBXHeaderVersion: 1003\n\tFBXVersion: 7400\n\tCreator: \"MOXISDK stand-in\"\n}\n");
     fprintf(f, "GlobalSettings:  {\n\tVersion: 1000\n\tProperties70:  {\n\t\tP: \"UpAxis\", \"int\", \"Integer\", \"\",1\n");
@@ -705,31 +726,22 @@ static void write_fbx(FILE *f, Mocap *m) {
         fprintf(f, "\t\t\tP: \"Lcl Rotation\", \"Lcl Rotation\", \"\", \"A\",%f,%f,%f\n\t\t}\n\t}\n", e[0], e[1], e[2]);
     }
     fprintf(f, "\tAnimationStack: 1, \"AnimStack::Take 001\", \"\" {\n\t\tProperties70:  {\n");
-    fprintf(f, "\t\t\tP: \"LocalStop\", \"KTime\", \"Time\", \"\",%lld\n\t\t}\n\t}\n", (long long)(m->nframes / m->rec_fps * ktime));
+    fprintf(f, "\t\t\tP: \"LocalStop\", \"KTime\", \"Time\", \"\",%lld\n\t\t}\n\t}\n", (long long)(m->nframes / m->rec_fps * FBX_KTIME));
     fprintf(f, "\tAnimationLayer: 2, \"AnimLayer::BaseLayer\", \"\" {\n\t}\n");
     for (int i = 0; i < m->njoints; i++) {
-        fprintf(f, "\tAnimationCurveNode: %d, \"AnimCurveNode::R\", \"\" {\n\t\tProperties70:  {\n", 3000 + i);
-        fprintf(f, "\t\t\tP: \"d|X\", \"Number\", \"\", \"A\",0\n\t\t\tP: \"d|Y\", \"Number\", \"\", \"A\",0\n\t\t\tP: \"d|Z\", \"Number\", \"\", \"A\",0\n\t\t}\n\t}\n");
-        for (int axis = 0; axis < 3; axis++) {
-            fprintf(f, "\tAnimationCurve: %d, \"AnimCurve::\", \"\" {\n\t\tDefault: 0\n\t\tKeyVer: 4009\n", 10000 + i * 3 + axis);
-            fprintf(f, "\t\tKeyTime: *%d {\n\t\t\ta: ", m->nframes);
-            for (int n = 0; n < m->nframes; n++) fprintf(f, "%s%lld", n ? "," : "", (long long)(n / m->rec_fps * ktime));
-            fprintf(f, "\n\t\t}\n\t\tKeyValueFloat: *%d {\n\t\t\ta: ", m->nframes);
-            for (int n = 0; n < m->nframes; n++) {
-                float e[3];
-                euler(m->frames + (size_t)stride * n + 3 + 4 * i, e);
-                fprintf(f, "%s%f", n ? "," : "", e[axis]);
-            }
-            fprintf(f, "\n\t\t}\n\t}\n");
-        }
+        fbx_curve_node(f, m, i, 0);
+        if (m->joints[i].parent < 0) fbx_curve_node(f, m, i, 1);
     }
     fprintf(f, "}\nConnections:  {\n");
     for (int i = 0; i < m->njoints; i++) {
         int parent = m->joints[i].parent;
         fprintf(f, "\tC: \"OO\",%d,%d\n", 1000 + i, parent < 0 ? 0 : 1000 + parent);
-        fprintf(f, "\tC: \"OO\",%d,2\n\tC: \"OP\",%d,%d, \"Lcl Rotation\"\n", 3000 + i, 3000 + i, 1000 + i);
-        for (int axis = 0; axis < 3; axis++)
-            fprintf(f, "\tC: \"OP\",%d,%d, \"d|%c\"\n", 10000 + i * 3 + axis, 3000 + i, "XYZ"[axis]);
+        for (int t = 0; t <= (parent < 0); t++) {
+            int node = (t ? 4000 : 3000) + i;
+            fprintf(f, "\tC: \"OO\",%d,2\n\tC: \"OP\",%d,%d, \"Lcl %s\"\n", node, node, 1000 + i, t ? "Translation" : "Rotation");
+            for (int axis = 0; axis < 3; axis++)
+                fprintf(f, "\tC: \"OP\",%d,%d, \"d|%c\"\n", node * 10 + axis, node, "XYZ"[axis]);
+        }
     }
     fprintf(f, "\tC: \"OO\",2,1\n}\n");
 }

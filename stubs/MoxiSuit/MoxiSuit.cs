@@ -1,8 +1,9 @@
 // Stand-in for the MOXI suit (a device): each garment (upper, lower) answers 003's serial protocol on a
 // pseudo-terminal (its slave is the "serial port" the host opens) and on a TCP port (the Wi-Fi path).
 // It answers device information, registration code, sensor check, calibration notices, the initial pose,
-// 95-byte motion and 185-byte raw-motion packets whose rotations change over time, acknowledgements, and
-// error packets when asked (FailSensors). Packet layouts: see MoxiManager.
+// 95-byte motion, 185-byte raw-motion, 102-byte raw-data and 192-byte sensor-data packets and engineer-data
+// text lines whose values change over time, acknowledgements, error packets when asked (FailSensors), and a
+// firmware update through its boot loader. Packet layouts: see MoxiManager and the packet writers below.
 // Start: dotnet run --project stubs/MoxiSuit -- [wifi-port]; it prints the settings that point the SDK at it.
 using System;
 using System.Collections.Generic;
@@ -69,13 +70,17 @@ namespace MoxiStandIn
         readonly object writeLock = new object();
         volatile bool running = true;
         Thread stream;
-        volatile int streamKind;   // 0 none, 2 motion, 5 calibration, 6 raw motion
+        volatile int streamKind;   // 0 none, 1 raw data, 2 motion, 4 sensor data, 5 calibration, 6 raw motion, 0xD0 engineer data
         readonly DateTime start = DateTime.UtcNow;
 
         /// <summary>Sensor bits that fail: an error packet is sent when a stream starts.</summary>
         public byte FailSensors;
         /// <summary>The InitializationResult sent when the initial pose is taken (0 Good, 1 Poor, 2 Bad).</summary>
         public byte PoseResult;
+        /// <summary>The garment runs its boot loader (its firmware is broken, or an update has begun).</summary>
+        public volatile bool Bootloader;
+        volatile int firmwarePackets;
+        DateTime lastFirmwarePacket;
         public string SerialPort { get; }
         public string WifiEndpoint { get; }
         public int PacketsSent;
@@ -106,6 +111,7 @@ namespace MoxiStandIn
                 WifiEndpoint = "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
                 new Thread(Accept) { IsBackground = true }.Start();
             }
+            new Thread(BootLoader) { IsBackground = true }.Start();
         }
 
         /// <summary>The cable is pulled: the serial port and the socket go away.</summary>
@@ -137,6 +143,7 @@ namespace MoxiStandIn
         // ---------- the protocol ----------
         void Serve(Stream s)
         {
+            socket = s;
             var frame = new List<byte>();
             var one = new byte[1];
             while (running)
@@ -180,14 +187,16 @@ namespace MoxiStandIn
             byte a = f[2], b = f.Length > 4 ? f[3] : (byte)0;
             switch (a)
             {
-                case 0xA1:   // device information: fw, hw, algorithm, garment
-                    Line(s, $"B10,H1,A1,0{type}");
+                case 0xA1:   // device information: fw, hw, algorithm, garment; the boot loader answers its version
+                    Line(s, Bootloader ? "BL_B05" : $"B10,H1,A1,0{type}");
                     break;
                 case 0xA2:   // registration code
                     Line(s, $"MX{type}REG00001");
                     break;
-                case 0xA0:   // sensor check: every sensor's nibble is 1
-                    Send(s, new byte[] { 0xFE, 0x08, 0xA0, 0x11, 0x11, 0x11, 0x11, 0xEF });
+                case 0xA0:   // sensor check: a nibble for each sensor bit, 1 when it works, 0 when it failed
+                    var check = new byte[] { 0xFE, 0x08, 0xA0, 0x11, 0x11, 0x11, 0x11, 0xEF };
+                    for (int i = 0; i < 6; i++) if ((FailSensors >> i & 1) != 0) check[3 + i / 2] &= (byte)~(0xF << 4 * (i % 2));
+                    Send(s, check);
                     break;
                 case 0x01:   // start a stream
                     Stop();
@@ -204,7 +213,13 @@ namespace MoxiStandIn
                 case 0xBD:
                     Ack(s);
                     break;
+                case 0xBA:   // a firmware update: the garment restarts in its boot loader
+                    Ack(s);
+                    Bootloader = true;
+                    break;
                 case 0xB0:   // a firmware packet
+                    lastFirmwarePacket = DateTime.UtcNow;
+                    firmwarePackets++;
                     Ack(s);
                     break;
             }
@@ -237,14 +252,18 @@ namespace MoxiStandIn
                     while (streamKind == k) Thread.Sleep(20);
                     return;
                 }
-                Thread.Sleep(600);
-                if (streamKind != k) return;
-                Notify(s, 0xD0, PoseResult);   // the initial pose is taken
+                if (k == 2 || k == 6)
+                {
+                    Thread.Sleep(600);
+                    if (streamKind != k) return;
+                    Notify(s, 0xD0, PoseResult);   // the initial pose is taken
+                }
                 byte counter = 0, reported = FailSensors;
                 while (streamKind == k)
                 {
                     if (FailSensors != reported && (reported = FailSensors) != 0) Ack(s, 3, reported);   // a sensor fails while streaming
-                    Send(s, k == 6 ? RawMotionPacket(counter++) : MotionPacket(counter++));
+                    if (k == 0xD0) Line(s, EngineerLine(counter++));
+                    else Send(s, k == 1 ? RawDataPacket(counter++) : k == 4 ? SensorDataPacket(counter++) : k == 6 ? RawMotionPacket(counter++) : MotionPacket(counter++));
                     Thread.Sleep(16);
                 }
             }
@@ -263,10 +282,22 @@ namespace MoxiStandIn
 
         double Seconds => (DateTime.UtcNow - start).TotalSeconds;
 
+        // a packet: FE, its length, a counter, the working sensors' bits, ..., EF
+        byte[] Packet(int length, byte counter)
+        {
+            var p = new byte[length];
+            p[0] = 0xFE; p[1] = (byte)length; p[2] = counter; p[3] = (byte)(0x2F & ~FailSensors); p[length - 1] = 0xEF;
+            return p;
+        }
+
+        // a sensor's accelerometer (x, y, z: gravity plus the swing of the limb), gyroscope and magnetometer counts
+        static short Raw(int sensor, int axis, double t) => (short)(axis < 3 ? new[] { 40 * Math.Sin(3 * t + sensor), 40 * Math.Cos(3 * t + sensor), 280 }[axis]
+            : axis < 6 ? 300 * Math.Cos(Math.PI * t + sensor + axis - 3) : 200 * Math.Cos(t + sensor + axis));
+
+        // 95 bytes: each sensor's rotation (w, x, y, z) from byte 6, the time in ms at 86
         byte[] MotionPacket(byte counter)
         {
-            var p = new byte[95];
-            p[0] = 0xFE; p[1] = 95; p[2] = counter; p[3] = (byte)(0x2F & ~FailSensors);
+            var p = Packet(95, counter);
             double t = Seconds;
             for (int i = 0; i < 5; i++)
             {
@@ -274,27 +305,73 @@ namespace MoxiStandIn
                 for (int j = 0; j < 4; j++) BitConverter.GetBytes(q[j]).CopyTo(p, 6 + i * 16 + j * 4);
             }
             BitConverter.GetBytes((ulong)(t * 1000)).CopyTo(p, 86);
-            p[94] = 0xEF;
             return p;
         }
 
+        // 185 bytes: 36 for each sensor from byte 4: its rotation, acceleration (floats) and gyroscope (shorts)
         byte[] RawMotionPacket(byte counter)
         {
-            var p = new byte[185];
-            p[0] = 0xFE; p[1] = 185; p[2] = counter; p[3] = (byte)(0x2F & ~FailSensors);
+            var p = Packet(185, counter);
             double t = Seconds;
             for (int i = 0; i < 5; i++)
             {
                 int o = 4 + i * 36;
                 var q = Rotation(i, t);
                 for (int j = 0; j < 4; j++) BitConverter.GetBytes(q[j]).CopyTo(p, o + j * 4);
-                // acceleration: gravity plus the swing of the limb
-                var acc = new float[] { (float)(40 * Math.Sin(3 * t + i)), (float)(40 * Math.Cos(3 * t + i)), 280f };
-                for (int j = 0; j < 3; j++) BitConverter.GetBytes(acc[j]).CopyTo(p, o + 16 + j * 4);
-                for (int j = 0; j < 3; j++) BitConverter.GetBytes((short)(300 * Math.Cos(Math.PI * t + i + j))).CopyTo(p, o + 28 + j * 2);
+                for (int j = 0; j < 3; j++) BitConverter.GetBytes((float)Raw(i, j, t)).CopyTo(p, o + 16 + j * 4);
+                for (int j = 0; j < 3; j++) BitConverter.GetBytes(Raw(i, j + 3, t)).CopyTo(p, o + 28 + j * 2);
             }
-            p[184] = 0xEF;
             return p;
+        }
+
+        // 102 bytes: each sensor's nine raw counts (accelerometer, gyroscope, magnetometer) as shorts from byte 4
+        byte[] RawDataPacket(byte counter)
+        {
+            var p = Packet(102, counter);
+            double t = Seconds;
+            for (int i = 0; i < 5; i++)
+                for (int j = 0; j < 9; j++) BitConverter.GetBytes(Raw(i, j, t)).CopyTo(p, 4 + i * 18 + j * 2);
+            return p;
+        }
+
+        // 192 bytes: the same nine values of each sensor as floats from byte 4
+        byte[] SensorDataPacket(byte counter)
+        {
+            var p = Packet(192, counter);
+            double t = Seconds;
+            for (int i = 0; i < 5; i++)
+                for (int j = 0; j < 9; j++) BitConverter.GetBytes((float)Raw(i, j, t)).CopyTo(p, 4 + i * 36 + j * 4);
+            return p;
+        }
+
+        // a text line: the counter, then each sensor's rotation (w, x, y, z)
+        string EngineerLine(byte counter)
+        {
+            var line = new StringBuilder(counter.ToString());
+            for (int i = 0; i < 5; i++) foreach (var v in Rotation(i, Seconds)) line.Append(',').Append(v.ToString("F4", System.Globalization.CultureInfo.InvariantCulture));
+            return line.ToString();
+        }
+
+        // the boot loader calls for the image (a byte each second) until the first packet comes, and starts the
+        // application once no packet has come for half a second
+        void BootLoader()
+        {
+            while (running)
+            {
+                Thread.Sleep(firmwarePackets == 0 ? 1000 : 100);
+                if (!Bootloader) continue;
+                try
+                {
+                    if (firmwarePackets == 0) Send(socket, new[] { (byte)'C' });
+                    else if ((DateTime.UtcNow - lastFirmwarePacket).TotalMilliseconds > 500)
+                    {
+                        Bootloader = false;
+                        firmwarePackets = 0;
+                        Line(socket, "Jump to application after 1 second");
+                    }
+                }
+                catch (Exception) { }
+            }
         }
 
         /// <summary>The master side of the pseudo-terminal as a stream.</summary>

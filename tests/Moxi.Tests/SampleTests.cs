@@ -183,15 +183,21 @@ namespace Moxi.Tests
             Assert.Same(forearm, Driver.leftForearm);
         }
 
-        [Fact]
-        public void AnErrorInTheWizardOffersRetryWhichStartsAgainAtConnection()
+        [Theory]
+        [InlineData(false, "Connection failed (code 2): check the sensors Left Arm ")]   // the sensor check fails
+        [InlineData(true, "Error 3: sensor Left Arm failed.")]   // the sensor fails at calibration
+        public void AnErrorInTheWizardOffersRetryWhichStartsAgainAtConnection(bool afterConnecting, string message)
         {
-            suit.Upper.FailSensors = 0x01;
+            if (!afterConnecting) suit.Upper.FailSensors = 0x01;
             Type("click nextButton");
-            Assert.True(RunUntil(() => Shown("SetupUI(Clone)/connectedPanel"), 8), screen.ToString());
-            Next();
-            Type("click nextButton");
-            Assert.True(RunUntil(() => Widget<Text>("SetupUI(Clone)/errorText").text == "Error 3: sensor Left Arm failed.", 5), screen.ToString());
+            if (afterConnecting)
+            {
+                Assert.True(RunUntil(() => Shown("SetupUI(Clone)/connectedPanel"), 8), screen.ToString());
+                suit.Upper.FailSensors = 0x01;
+                Next();
+                Type("click nextButton");
+            }
+            Assert.True(RunUntil(() => Widget<Text>("SetupUI(Clone)/errorText").text == message, 8), screen.ToString());
             Assert.False(Shown("ErrorUI(Clone)"));   // the wizard shows it, not the popup
             Type("click nextButton");
             Assert.True(Shown("SetupUI(Clone)/connectionSelectorPanel"));

@@ -198,7 +198,9 @@ namespace Com.Telvinix.Moxi.Plugin.Unity
                 try
                 {
                     Write(frame, 0, frame.Length);
-                    int got = 0;
+                    // the boot loader's calls for the image may still stand before the acknowledgement
+                    do Read(ack, 0, 1); while (ack[0] != 0x1E);
+                    int got = 1;
                     while (got < ack.Length) got += Read(ack, got, ack.Length - got);
                 }
                 catch (Exception e)
