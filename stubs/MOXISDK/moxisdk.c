@@ -53,12 +53,12 @@ typedef struct {
 
 typedef struct {
     uint32_t id;
-    int used, channel, status, connected, link, capture_format, file_mode, bootloader;
+    int used, channel, status, connected, link, file_mode, bootloader;
     ErrorCb error_cb;
     ConnectionCb connection_cb;
     int njoints;
     Joint joints[MAX_JOINTS];
-    float base_q[4], base_p[3], hip_offset[3], hip_origin[3];
+    float hip_offset[3], hip_origin[3];
     int calibrated[18];
     char versions[3][16]; /* firmware of the upper and lower hubs and the transponder: the parts 1, 2 and 3 of an update */
     double t0;
@@ -284,7 +284,6 @@ EXPORT uint32_t MxCStartMocap(int channel, int sensorType) {
             ids[i].used = 1;
             ids[i].channel = channel;
             ids[i].link = env_int("MOXISDK_LINK", 3);
-            ids[i].base_q[0] = 1;
             for (int v = 0; v < 3; v++) strcpy(ids[i].versions[v], "B010");
         }
     pthread_mutex_unlock(&lock);
@@ -299,10 +298,8 @@ EXPORT void MxCFinishMocap(uint32_t id) {
 }
 
 EXPORT void MxCAssignChannelID(uint32_t id, int channel) { Mocap *m = get(id); if (m) m->channel = channel; }
-EXPORT int MxCGetConnectionChannel(uint32_t id) { Mocap *m = get(id); return m ? m->channel : 0; }
 EXPORT void MxCBindMocapErrorCallback(uint32_t id, ErrorCb cb) { Mocap *m = get(id); if (m) m->error_cb = cb; }
 EXPORT int MxCGetDeviceStatus(uint32_t id) { Mocap *m = get(id); return m ? m->status : -1; }
-EXPORT int MxCGetCaptureDataFormat(uint32_t id) { Mocap *m = get(id); return m ? m->capture_format : 0; }
 
 /* ---------- skeleton ---------- */
 EXPORT void MxCBeginSkeleton(uint32_t id, int n) { Mocap *m = get(id); if (m) m->njoints = 0; }
@@ -322,9 +319,6 @@ EXPORT int MxCAddUnityBoneJoint(uint32_t id, const char *name, const char *paren
     memcpy(j->p, p, sizeof j->p);
     return m->njoints++;
 }
-EXPORT int MxCAddBoneJoint(uint32_t id, const char *name, const char *parent, const float *q, const float *p) {
-    return MxCAddUnityBoneJoint(id, name, parent, q, p);
-}
 EXPORT void MxCAttachControllerToJoint(uint32_t id, int device, int joint) {
     Mocap *m = get(id);
     if (m && joint >= 0 && joint < m->njoints) m->joints[joint].device = device;
@@ -334,10 +328,7 @@ EXPORT void MxCAddJointRadius(uint32_t id, int joint, float r) {
     if (m && joint >= 0 && joint < m->njoints) m->joints[joint].radius = r;
 }
 EXPORT void MxCEndSkeleton(uint32_t id) { Mocap *m = get(id); if (m) logf_("MOXISDK stand-in: skeleton of %d joints on channel %d", m->njoints, m->channel); }
-EXPORT void MxCSetUnityBaseInitialMotionData(uint32_t id, const float *q, const float *p) {
-    Mocap *m = get(id);
-    if (m) { memcpy(m->base_q, q, sizeof m->base_q); memcpy(m->base_p, p, sizeof m->base_p); }
-}
+EXPORT void MxCSetUnityBaseInitialMotionData(uint32_t id, const float *q, const float *p) { } /* nothing reads the base back */
 
 /* ---------- connection ---------- */
 static int newest_mxs(char *out, size_t size) {
@@ -466,12 +457,7 @@ EXPORT int32_t MxCStopCalibration(uint32_t id, StopCb cb) {
     post(J_STOP, 100, id, m->channel, (void *)cb, 101, 101, 0);
     return 1;
 }
-EXPORT int32_t MxCSetCaptureDataFormat(uint32_t id, int format, int32_t gait, int latency, int mode) {
-    Mocap *m = get(id);
-    if (!m) return 0;
-    m->capture_format = format;
-    return 1;
-}
+EXPORT int32_t MxCSetCaptureDataFormat(uint32_t id, int format, int32_t gait, int latency, int mode) { return get(id) != NULL; }
 EXPORT int32_t MxCSetupNaturalPose(uint32_t id, StartMocapCb cb) {
     Mocap *m = get(id);
     if (!m || !cb || !m->connected || m->file_mode) return 0;
@@ -584,21 +570,6 @@ EXPORT void MxCGetUnityBoneJointMotionData(uint32_t id, int joint, float *data) 
     }
     pthread_mutex_unlock(&lock);
 }
-EXPORT void MxCGetBoneJointMotionData(uint32_t id, int joint, float *data, int32_t world) { MxCGetUnityBoneJointMotionData(id, joint, data); }
-
-EXPORT void MxCGetUnityBaseMotionData(uint32_t id, float *q, float *p) {
-    Mocap *m = get(id);
-    if (!m) return;
-    memcpy(q, m->base_q, sizeof m->base_q);
-    memcpy(p, m->base_p, sizeof m->base_p);
-}
-EXPORT int32_t MxCGetUnityLocatorMotionData(uint32_t id, float *q, float *p, int32_t world) {
-    Mocap *m = get(id);
-    if (!m) return 0;
-    memcpy(q, m->base_q, sizeof m->base_q);
-    for (int k = 0; k < 3; k++) p[k] = m->base_p[k] + m->hip_offset[k];
-    return 1;
-}
 
 EXPORT void MxCResetCharacterPosition(uint32_t id, int32_t base, int32_t root) {
     pthread_mutex_lock(&lock);
@@ -606,8 +577,6 @@ EXPORT void MxCResetCharacterPosition(uint32_t id, int32_t base, int32_t root) {
     if (m) for (int k = 0; k < 3; k++) m->hip_origin[k] += m->hip_offset[k];
     pthread_mutex_unlock(&lock);
 }
-EXPORT int32_t MxCUseFootConstraint(uint32_t id, int32_t use) { return get(id) != NULL; }
-EXPORT int32_t MxCUseChair(uint32_t id, int32_t use, int32_t autoChair) { return get(id) != NULL; }
 
 /* ---------- recorded file playback ---------- */
 EXPORT int32_t MxCPlayFile(uint32_t id, int32_t play) {

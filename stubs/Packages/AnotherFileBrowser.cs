@@ -10,10 +10,8 @@ namespace AnotherFileBrowser.Windows
     public class BrowserProperties
     {
         public string title = "Open";
-        public string initialDir;
         public string filter;
         public int filterIndex;
-        public bool restoreDirectory = true;
     }
 
     public class FileBrowser

@@ -51,23 +51,19 @@ namespace uOSC
     {
         /// <summary>1: "immediately", as OSC 1.0 defines the time tag</summary>
         public ulong timestamp = 1;
-        readonly List<object> elements = new List<object>();
-
-        public Bundle() { }
-        public Bundle(ulong timestamp) { this.timestamp = timestamp; }
+        readonly List<Message> elements = new List<Message>();
 
         public void Add(Message message) => elements.Add(message);
-        public void Add(Bundle bundle) => elements.Add(bundle);
 
         internal void Write(Stream s)
         {
             Osc.String(s, "#bundle");
             Osc.Int(s, (int)(timestamp >> 32));
             Osc.Int(s, (int)(timestamp & 0xFFFFFFFF));
-            foreach (var e in elements)
+            foreach (var m in elements)
             {
                 var inner = new MemoryStream();
-                if (e is Message m) m.Write(inner); else ((Bundle)e).Write(inner);
+                m.Write(inner);
                 Osc.Int(s, (int)inner.Length);
                 inner.WriteTo(s);
             }
@@ -145,8 +141,6 @@ namespace uOSC
         UdpClient udp;
         string openAddress;
         int openPort;
-
-        public bool isRunning => udp != null;
 
         void OnEnable() => StartClient();
         void OnDisable() => StopClient();

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's player loop: component lifecycle (Awake, OnEnable, Start, Update,
-// LateUpdate, FixedUpdate, OnGUI, OnDisable, OnDestroy), coroutines, Invoke, Instantiate as a deep clone,
+// LateUpdate, FixedUpdate, OnGUI, OnDisable, OnDestroy), coroutines, Instantiate as a deep clone,
 // Destroy at frame end, and a scene-loading mode in which Awake waits until the scene code has set the
 // references between components (as a scene file would hold them). Not Unity; only what the project calls.
 using System;
@@ -17,7 +17,6 @@ namespace UnityStandIn
         internal static readonly List<GameObject> roots = new List<GameObject>();
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<(Object obj, float at)> toDestroy = new List<(Object, float)>();
-        static readonly List<Timer> timers = new List<Timer>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         static List<Component> loading;
         static DateTime lastFrame;
@@ -26,13 +25,12 @@ namespace UnityStandIn
         public static event Action<GameObject, bool> ActiveChanged;
         public static event Action FrameEnded;
 
-        class Timer { public MonoBehaviour owner; public string method; public float at, repeat; }
 
         /// <summary>Empties the scene and every engine-wide state (a new play session).</summary>
         public static void Reset()
         {
             foreach (var g in roots.ToList()) DestroyNow(g);
-            roots.Clear(); behaviours.Clear(); containers.Clear(); filled.Clear(); toDestroy.Clear(); timers.Clear(); Exceptions.Clear();
+            roots.Clear(); behaviours.Clear(); containers.Clear(); filled.Clear(); toDestroy.Clear(); Exceptions.Clear();
             loading = null; QuitRequested = false;
             TextScreen.Reset(); Time.Reset(); Input.Reset(); Resources.Reset(); PlayerPrefs.Reset(); Application.Reset();
             lastFrame = DateTime.UtcNow;
@@ -253,10 +251,8 @@ namespace UnityStandIn
             {
                 case null: return true;
                 case WaitForSeconds w: return Time.time >= c.resumeAt;
-                case WaitForSecondsRealtime w: return Time.realtimeSinceStartup >= c.resumeAt;
                 case Coroutine other: return other.done;
                 case AsyncOperation op: return op.isDone;
-                case CustomYieldInstruction y: return !y.keepWaiting;
                 default: return true;
             }
         }
@@ -274,17 +270,11 @@ namespace UnityStandIn
                 if (y is IEnumerator nested) { c.stack.Push(nested); continue; }
                 c.waitFor = y;
                 if (y is WaitForSeconds w) c.resumeAt = Time.time + w.seconds;
-                if (y is WaitForSecondsRealtime wr) c.resumeAt = Time.realtimeSinceStartup + wr.waitTime;
                 return;
             }
             c.done = true;
             c.owner.coroutines.Remove(c);
         }
-
-        internal static void Invoke(MonoBehaviour b, string method, float time, float repeat) =>
-            timers.Add(new Timer { owner = b, method = method, at = Time.time + time, repeat = repeat });
-        internal static void CancelInvoke(MonoBehaviour b, string method) => timers.RemoveAll(t => t.owner == b && (method == null || t.method == method));
-        internal static bool IsInvoking(MonoBehaviour b, string method) => timers.Any(t => t.owner == b && t.method == method);
 
         // ---------- the frame ----------
         /// <summary>One frame; deltaTime is the real time since the last frame.</summary>
@@ -304,13 +294,6 @@ namespace UnityStandIn
             foreach (var b in list) if (Live(b) && b.started) Call(b, "FixedUpdate");
             foreach (var b in list) if (Live(b) && b.started) Call(b, "Update");
             foreach (var c in list.SelectMany(b => b.coroutines.ToArray()).ToArray()) if (!c.done && Ready(c)) Step(c);
-            foreach (var t in timers.Where(t => Time.time >= t.at).ToArray())
-            {
-                if (t.repeat >= 0) t.at += Math.Max(t.repeat, 0.0001f); else timers.Remove(t);
-                if (!Live(t.owner)) continue;
-                try { FindMethod(t.owner.GetType(), t.method)?.Invoke(t.owner, null); }
-                catch (TargetInvocationException ex) { LogException(ex.InnerException); }
-            }
             foreach (var b in list) if (Live(b) && b.started) Call(b, "LateUpdate");
             foreach (var b in list) if (Live(b) && b.started) Call(b, "OnGUI");
             Input.EndFrame();
@@ -372,7 +355,6 @@ namespace UnityStandIn
                 if (b.enabledCalled) { b.enabledCalled = false; Call(b, "OnDisable"); }
                 if (b.awoken) Call(b, "OnDestroy");
                 behaviours.Remove(b);
-                timers.RemoveAll(t => t.owner == b);
             }
             c.destroyed = true;
         }

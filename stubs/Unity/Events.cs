@@ -15,7 +15,6 @@ namespace UnityEngine.Events
     {
         protected readonly List<Delegate> listeners = new List<Delegate>();
         public void RemoveAllListeners() => listeners.Clear();
-        public int GetListenerCount() => listeners.Count;
         protected void Each<T>(Action<T> call) where T : Delegate
         {
             foreach (var l in listeners.ToArray())
@@ -32,7 +31,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke() => Each<UnityAction>(l => l());
     }
     [Serializable]
@@ -46,21 +44,18 @@ namespace UnityEngine.Events
     public class UnityEvent<T0, T1> : UnityEventBase
     {
         public void AddListener(UnityAction<T0, T1> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => listeners.Remove(call);
         public void Invoke(T0 a, T1 b) => Each<UnityAction<T0, T1>>(l => l(a, b));
     }
     [Serializable]
     public class UnityEvent<T0, T1, T2> : UnityEventBase
     {
         public void AddListener(UnityAction<T0, T1, T2> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => listeners.Remove(call);
         public void Invoke(T0 a, T1 b, T2 c) => Each<UnityAction<T0, T1, T2>>(l => l(a, b, c));
     }
     [Serializable]
     public class UnityEvent<T0, T1, T2, T3> : UnityEventBase
     {
         public void AddListener(UnityAction<T0, T1, T2, T3> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0, T1, T2, T3> call) => listeners.Remove(call);
         public void Invoke(T0 a, T1 b, T2 c, T3 d) => Each<UnityAction<T0, T1, T2, T3>>(l => l(a, b, c, d));
     }
 }

@@ -6,16 +6,13 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         internal byte[] bytes;
         public byte[] data => bytes;
         public string text => bytes == null ? null : System.Text.Encoding.UTF8.GetString(bytes);
-        public void Dispose() { }
     }
     public class DownloadHandlerBuffer : DownloadHandler { }
-    public class UploadHandler : IDisposable { internal byte[] data; public void Dispose() { } }
-    public class UploadHandlerRaw : UploadHandler { public UploadHandlerRaw(byte[] data) { this.data = data; } }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
@@ -29,25 +26,19 @@ namespace UnityEngine.Networking
         static readonly HttpClient http = new HttpClient();
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         long received, total = -1;
-
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
-        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
-        { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandlerBuffer(), null);
+        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler)
+        { this.url = url; this.method = method; this.downloadHandler = downloadHandler; }
+        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandlerBuffer());
 
         public string url { get; set; }
         public string method { get; set; }
         public int timeout { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public UploadHandler uploadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public bool isDone { get; private set; }
-        public bool isNetworkError => result == Result.ConnectionError;
-        public bool isHttpError => result == Result.ProtocolError;
         public float downloadProgress => isDone ? 1f : total > 0 ? (float)received / total : 0f;
-        public ulong downloadedBytes => (ulong)received;
         public void SetRequestHeader(string name, string value) => headers[name] = value;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -58,10 +49,7 @@ namespace UnityEngine.Networking
                 try
                 {
                     var req = new HttpRequestMessage(new HttpMethod(method), url);
-                    if (uploadHandler?.data != null) req.Content = new ByteArrayContent(uploadHandler.data);
-                    foreach (var h in headers)
-                        if (!req.Headers.TryAddWithoutValidation(h.Key, h.Value) && req.Content != null)
-                            req.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
+                    foreach (var h in headers) req.Headers.TryAddWithoutValidation(h.Key, h.Value);
                     using var cts = timeout > 0 ? new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new System.Threading.CancellationTokenSource();
                     using var resp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token);
                     responseCode = (long)resp.StatusCode;
@@ -86,7 +74,6 @@ namespace UnityEngine.Networking
             return op;
         }
 
-        public void Abort() { }
         public void Dispose() { }
     }
 }

@@ -15,23 +15,16 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
     [AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int minLines, int maxLines) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute
     {
         public string fileName { get; set; }
         public string menuName { get; set; }
-        public int order { get; set; }
     }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type a) { m_Type0 = a; }
-        public RequireComponent(Type a, Type b) { m_Type0 = a; m_Type1 = b; }
         public RequireComponent(Type a, Type b, Type c) { m_Type0 = a; m_Type1 = b; m_Type2 = c; }
     }
 
@@ -46,32 +39,6 @@ namespace UnityEngine
         internal bool done;
     }
     public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : System.Collections.IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        public float waitTime;
-        readonly float until;
-        public WaitForSecondsRealtime(float time) { waitTime = time; until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> p; public WaitUntil(Func<bool> predicate) { p = predicate; }
-        public override bool keepWaiting => !p();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> p; public WaitWhile(Func<bool> predicate) { p = predicate; }
-        public override bool keepWaiting => p();
-    }
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; }
@@ -83,15 +50,9 @@ namespace UnityEngine
     // ---------- time, input, screen ----------
     public static class Time
     {
-        static readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-        public static float unscaledTime => time;
         internal static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
         internal static void Reset() { time = 0; deltaTime = 0; frameCount = 0; }
     }
@@ -112,16 +73,10 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), held = new HashSet<KeyCode>(), up = new HashSet<KeyCode>(), tapped = new HashSet<KeyCode>();
         static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
         public static Vector3 mousePosition { get; set; }
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
         public static bool GetKey(KeyCode k) => held.Contains(k);
-        public static bool GetKeyDown(KeyCode k) => down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => up.Contains(k);
         public static bool GetMouseButton(int b) => held.Contains(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => down.Contains(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => up.Contains(KeyCode.Mouse0 + b);
         public static float GetAxis(string name) => axes.TryGetValue(name, out var v) ? v : 0f;
-        public static float GetAxisRaw(string name) => GetAxis(name);
 
         /// <summary>A key pressed for one frame.</summary>
         public static void Tap(KeyCode k) { down.Add(k); held.Add(k); tapped.Add(k); }
@@ -141,10 +96,7 @@ namespace UnityEngine
     public static class Screen
     {
         public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
     }
-
-    public static class Cursor { public static bool visible { get; set; } = true; }
 
     // ---------- application, logging, prefs ----------
     public enum SystemLanguage
@@ -155,8 +107,6 @@ namespace UnityEngine
         Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, WindowsEditor = 7 }
-
     public static class Application
     {
         /// <summary>The folder under which persistentDataPath and temporaryCachePath lie: the MOXI_DATA setting
@@ -165,18 +115,9 @@ namespace UnityEngine
         public static string persistentDataPath => Dir(Path.Combine(Root, "persistent"));
         public static string temporaryCachePath => Dir(Path.Combine(Root, "cache"));
         public static string streamingAssetsPath => Project.StreamingAssets;
-        public static string dataPath => Project.Root;
         public static string version { get; set; } = "1.0.0";
-        public static string productName { get; set; } = "MOXI";
-        public static string companyName { get; set; } = "MOXI";
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isPlaying => true;
-        public static bool runInBackground { get; set; }
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         public static void Quit() => Engine.Quit();
-        public static void Quit(int exitCode) => Engine.Quit();
-        public static void OpenURL(string url) => Debug.Log("[open url] " + url);
         static string Root => DataRoot ?? Environment.GetEnvironmentVariable("MOXI_DATA") ??
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".moxi");
         static string Dir(string p) { Directory.CreateDirectory(p); return p; }
@@ -187,20 +128,11 @@ namespace UnityEngine
     {
         public static bool isDebugBuild => true;
         public static void Log(object message) => Console.WriteLine(message);
-        public static void Log(object message, Object context) => Console.WriteLine(message);
-        public static void LogFormat(string format, params object[] args) => Console.WriteLine(format, args);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception ex) => Engine.LogException(ex);
         public static void DrawLine(Vector3 a, Vector3 b) { }
         public static void DrawLine(Vector3 a, Vector3 b, Color c) { }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d) { }
-        public static void DrawRay(Vector3 a, Vector3 d) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c) { }
     }
 
     public static class PlayerPrefs
@@ -221,14 +153,7 @@ namespace UnityEngine
         public static void SetString(string key, string value) => Values[key] = value;
         public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var v) ? v : defaultValue;
-        public static void SetInt(string key, int value) => Values[key] = value.ToString();
-        public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out var v) && int.TryParse(v, out var i) ? i : defaultValue;
-        public static void SetFloat(string key, float value) => Values[key] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        public static float GetFloat(string key, float defaultValue = 0) =>
-            Values.TryGetValue(key, out var v) && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var f) ? f : defaultValue;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
         public static void Save() { if (values != null) System.IO.File.WriteAllText(File, JsonSerializer.Serialize(values)); }
         internal static void Reset() => values = null;
     }
@@ -237,17 +162,12 @@ namespace UnityEngine
     {
         static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true };
         public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, options);
-        public static object FromJson(string json, Type type) => JsonSerializer.Deserialize(json, type, options);
-        public static string ToJson(object obj) => JsonSerializer.Serialize(obj, obj.GetType(), options);
-        public static string ToJson(object obj, bool prettyPrint) =>
-            JsonSerializer.Serialize(obj, obj.GetType(), new JsonSerializerOptions { IncludeFields = true, WriteIndented = prettyPrint });
     }
 
     // ---------- assets ----------
     public class TextAsset : Object
     {
         public TextAsset() { }
-        public TextAsset(string text) { this.text = text; bytes = System.Text.Encoding.UTF8.GetBytes(text); }
         public string text { get; internal set; }
         public byte[] bytes { get; internal set; }
     }
@@ -255,23 +175,12 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
-        public bool LoadImage(byte[] data) => data != null && data.Length > 0;
-        public void Apply() { }
     }
-    public class RenderTexture : Texture
-    {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
-        public void Release() { }
-    }
+    public class RenderTexture : Texture { }
     public class Sprite : Object
     {
         public Texture2D texture { get; internal set; }
-        public Rect rect { get; internal set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, name = texture?.name };
     }
-    public class Material : Object { public Color color { get; set; } = Color.white; }
-    public class Shader : Object { }
-    public class Mesh : Object { }
 
     public static class Resources
     {
@@ -281,7 +190,6 @@ namespace UnityEngine
         internal static void Reset() => registered.Clear();
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             if (registered.TryGetValue(path, out var o) && type.IsInstanceOfType(o)) return o;
@@ -307,32 +215,19 @@ namespace UnityEngine
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera")) ?? Object.FindObjectOfType<Camera>();
         public float orthographicSize { get; set; } = 5f;
         public bool orthographic { get; set; }
-        public float fieldOfView { get; set; } = 60f;
         public RenderTexture targetTexture { get; set; }
         public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; }
-        public void Render() { }
     }
-    public class Light : Behaviour { public float intensity { get; set; } = 1f; public Color color { get; set; } = Color.white; }
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public Material material { get; set; } = new Material();
-        public Material[] materials { get; set; } = new Material[0];
     }
-    public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Transform[] bones { get; set; } = new Transform[0]; }
-    public class MeshFilter : Component { public Mesh mesh { get; set; } }
     public static class RenderSettings { public static float ambientIntensity { get; set; } = 1f; }
 
     public struct LayerMask
     {
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static int NameToLayer(string name) => 0;
-        public static int GetMask(params string[] names) => 0;
     }
 
     public enum HumanBodyBones
@@ -353,7 +248,6 @@ namespace UnityEngine
     public class Avatar : Object
     {
         public bool isHuman { get; set; }
-        public bool isValid => true;
         public HumanDescription humanDescription { get; set; }
         /// <summary>A humanoid avatar: each human bone (HumanBodyBones name) mapped to a Transform name.</summary>
         public static Avatar Humanoid(IDictionary<HumanBodyBones, string> map) => new Avatar
@@ -366,8 +260,6 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         public Avatar avatar { get; set; }
-        public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
         readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
         public Transform GetBoneTransform(HumanBodyBones bone)
         {
@@ -385,16 +277,11 @@ namespace UnityEngine
         public void SetLayerWeight(int layer, float weight) => layerWeights[layer] = weight;
         public float GetLayerWeight(int layer) => layerWeights.TryGetValue(layer, out var w) ? w : layer == 0 ? 1f : 0f;
         public void CrossFade(string state, float duration) => CurrentState = state;
-        public void Play(string state) => CurrentState = state;
         public string CurrentState { get; private set; }
-        public void SetBool(string name, bool value) { }
-        public void SetFloat(string name, float value) { }
-        public void SetTrigger(string name) { }
     }
 
     // ---------- physics and debug drawing ----------
-    public struct RaycastHit { public Vector3 point; public Vector3 normal; public float distance; }
-    public class Collider : Component { }
+    public struct RaycastHit { public Vector3 point; }
     public static class Physics
     {
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
@@ -402,24 +289,18 @@ namespace UnityEngine
             hit = default;
             return false;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance) => Raycast(origin, direction, out hit, maxDistance, -1);
     }
     public static class Gizmos
     {
         public static Color color { get; set; }
         public static void DrawWireSphere(Vector3 center, float radius) { }
-        public static void DrawSphere(Vector3 center, float radius) { }
-        public static void DrawLine(Vector3 a, Vector3 b) { }
     }
     public class GUIStyleState { public Color textColor; }
-    public class GUIStyle { public GUIStyleState normal = new GUIStyleState(); public int fontSize; }
+    public class GUIStyle { public GUIStyleState normal = new GUIStyleState(); }
     public static class GUI
     {
         /// <summary>True in the OnGUI call after a typed `click LABEL`.</summary>
         public static bool Button(Rect position, string text) => TextScreen.GuiClicked(text);
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
     }
 }
 
@@ -428,26 +309,10 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 }
 
-namespace UnityEngine.Serialization
-{
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class FormerlySerializedAsAttribute : Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    public struct Scene { public string name; }
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene { name = "scene" };
-        public static void LoadScene(string name) => Debug.Log("[load scene] " + name);
-    }
-}
-
-namespace UnityEngine.EventSystems
-{
-    public class EventSystem : Behaviour { public static EventSystem current { get; set; } }
-}
+// namespaces that the parts' using directives name, with one type each (a namespace holds a type to exist)
+namespace UnityEngine.Serialization { public class FormerlySerializedAsAttribute : Attribute { } }
+namespace UnityEngine.SceneManagement { public static class SceneManager { } }
+namespace UnityEngine.EventSystems { public class EventSystem : Behaviour { } }
 
 namespace AOT
 {

@@ -104,8 +104,6 @@ namespace UnityStandIn
             return true;
         }
 
-        public static void Enqueue(string command) => commands.Enqueue(command);
-
         /// <summary>The player's loop: frames at the target frame rate, commands from stdin, until quit or the end of input.</summary>
         public static void Run(TextReader input)
         {

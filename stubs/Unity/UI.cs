@@ -14,7 +14,6 @@ namespace UnityEngine.UI
         Color colorValue = Color.white;
         public virtual Color color { get => colorValue; set => colorValue = value; }
         public RectTransform rectTransform => transform as RectTransform;
-        public bool raycastTarget { get; set; } = true;
     }
     public class MaskableGraphic : Graphic { }
 
@@ -22,30 +21,25 @@ namespace UnityEngine.UI
     {
         string value = "";
         public string text { get => value; set { var old = this.value; this.value = value ?? ""; if (old != this.value) TextScreen.TextChanged(this, old, this.value); } }
-        public int fontSize { get; set; } = 14;
     }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         Sprite spriteValue;
         public Sprite sprite
         {
             get => spriteValue;
             set { var old = spriteValue; spriteValue = value; if (old != value) TextScreen.SpriteChanged(this, old?.name, value?.name); }
         }
-        public Type type { get; set; }
         public float fillAmount { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
     }
     public class RawImage : MaskableGraphic { public Texture texture { get; set; } }
     public class Outline : Behaviour { public Color effectColor { get; set; } }
-    public class Shadow : Behaviour { public Color effectColor { get; set; } }
 
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
+        public float colorMultiplier;
         public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.gray, colorMultiplier = 1 };
     }
 
@@ -53,8 +47,6 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-        public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public bool IsInteractable() => interactable && isActiveAndEnabled;
     }
 
@@ -73,8 +65,6 @@ namespace UnityEngine.UI
         {
             foreach (var t in toggles) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
         }
-        public bool AnyTogglesOn() => toggles.Any(t => t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => toggles.Where(t => t.isOn);
         public void RegisterToggle(Toggle t) { if (!toggles.Contains(t)) toggles.Add(t); }
         public void UnregisterToggle(Toggle t) => toggles.Remove(t);
     }
@@ -85,7 +75,6 @@ namespace UnityEngine.UI
         bool on;
         ToggleGroup groupValue;
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        public Graphic graphic { get; set; }
         public ToggleGroup group
         {
             get => groupValue;
@@ -123,7 +112,6 @@ namespace UnityEngine.UI
                 v = n; onValueChanged.Invoke(n);
             }
         }
-        public void SetValueWithoutNotify(float value) => v = Mathf.Clamp(value, minValue, maxValue);
     }
 
     public class InputField : Selectable
@@ -135,29 +123,17 @@ namespace UnityEngine.UI
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public bool readOnly { get; set; }
         public string text { get => t; set { value ??= ""; if (t == value) return; t = value; onValueChanged.Invoke(value); } }
-        public void SetTextWithoutNotify(string value) => t = value ?? "";
     }
 
     public class Dropdown : Selectable
     {
-        public class OptionData { public string text; public Sprite image; public OptionData() { } public OptionData(string text) { this.text = text; } }
+        public class OptionData { public string text; }
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
         int v;
         public List<OptionData> options { get; set; } = new List<OptionData>();
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public int value { get => v; set { if (v == value) return; v = value; onValueChanged.Invoke(value); } }
-        public void SetValueWithoutNotify(int value) => v = value;
-        public void ClearOptions() { options.Clear(); v = 0; }
-        public void AddOptions(List<string> o) => options.AddRange(o.Select(s => new OptionData(s)));
-        public void AddOptions(List<OptionData> o) => options.AddRange(o);
-        public void RefreshShownValue() { }
     }
-
-    public class ScrollRect : Behaviour { public RectTransform content { get; set; } public float verticalNormalizedPosition { get; set; } }
-    public class LayoutGroup : Behaviour { }
-    public class VerticalLayoutGroup : LayoutGroup { }
-    public class HorizontalLayoutGroup : LayoutGroup { }
-    public static class LayoutRebuilder { public static void ForceRebuildLayoutImmediate(RectTransform t) { } }
 }
 
 namespace UnityEngine
@@ -165,10 +141,7 @@ namespace UnityEngine
     public class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
-    public class Canvas : Behaviour { }
 }
 
 namespace TMPro
@@ -176,18 +149,12 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
-    public enum TextAlignmentOptions { Left, Center, Right }
-
     public class TMP_Text : MaskableGraphic
     {
         string value = "";
         public string text { get => value; set { var old = this.value; this.value = value ?? ""; if (old != this.value) TextScreen.TextChanged(this, old, this.value); } }
-        public float fontSize { get; set; } = 14;
-        public TextAlignmentOptions alignment { get; set; }
-        public void SetText(string t) => text = t;
     }
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
 
     public class TMP_InputField : Selectable
     {
@@ -199,18 +166,16 @@ namespace TMPro
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public bool readOnly { get; set; }
         public string text { get => t; set { value ??= ""; if (t == value) return; t = value; onValueChanged.Invoke(value); } }
-        public void SetTextWithoutNotify(string value) => t = value ?? "";
     }
 
     public class TMP_Dropdown : Selectable
     {
-        public class OptionData { public string text; public Sprite image; public OptionData() { } public OptionData(string text) { this.text = text; } }
+        public class OptionData { public string text; public OptionData() { } public OptionData(string text) { this.text = text; } }
         [Serializable] public class DropdownEvent : UnityEngine.Events.UnityEvent<int> { }
         int v;
         public List<OptionData> options { get; set; } = new List<OptionData>();
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public int value { get => v; set { if (v == value) return; v = value; onValueChanged.Invoke(value); } }
-        public void SetValueWithoutNotify(int value) => v = value;
         public void ClearOptions() { options.Clear(); v = 0; }
         public void AddOptions(List<string> o) => options.AddRange(o.Select(s => new OptionData(s)));
         public void AddOptions(List<OptionData> o) => options.AddRange(o);

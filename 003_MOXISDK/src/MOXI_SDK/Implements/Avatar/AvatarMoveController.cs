@@ -1,7 +1,7 @@
 namespace MoxiSdk.Avatar
 {
     /// <summary>
-    /// The avatar's root motion, worked out from its pivot foot
+    /// MoxiAvatar's move controller: MoxiAvatar holds one and calls none of its members, so it has none
     /// </summary>
     internal class AvatarMoveController
     {

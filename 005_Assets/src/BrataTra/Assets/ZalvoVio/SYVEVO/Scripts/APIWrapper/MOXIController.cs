@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
 using UnityEngine;
 
 namespace SYVEVO
@@ -8,13 +11,6 @@ namespace SYVEVO
         public int id;
         public uint bCalibrated;
     }
-}
-
-namespace SYVEVO
-{
-    using System.Collections.Generic;
-    using System.IO;
-    using System.Text;
 
     // One player: an avatar bound to one suit (USB channel 0, Wi-Fi channel 1..255, or an MXS file when the channel
     // is below 0), driven through the native MOXISDK. MOXIManager creates it from its template, updates its motion
