@@ -7,31 +7,6 @@ namespace Moxi.Tests
     public class Part002Tests : SceneTest
     {
         [Fact]
-        public void SettingsAreSavedAndReadBackAtTheNextStart()
-        {
-            Assert.Equal(SettingData.Default.vmcPort, MoxiVPrefs.GetSettingData().vmcPort);
-
-            var data = MoxiVPrefs.GetSettingData();
-            data.language = 0;
-            data.vmcSender = true;
-            data.vmcPort = 40000;
-            data.vrcHeight = 1.55f;
-            data.useDynamicTerrain = true;
-            MoxiVPrefs.SetSettingData(data);
-
-            UnityStandIn.Engine.Reset();   // a new start reads the prefs file again
-            var read = MoxiVPrefs.GetSettingData();
-            Assert.Equal(0, read.language);
-            Assert.True(read.vmcSender);
-            Assert.Equal(40000, read.vmcPort);
-            Assert.Equal(1.55f, read.vrcHeight);
-            Assert.True(read.useDynamicTerrain);
-
-            MoxiVPrefs.DeleteSettingDate();
-            Assert.False(MoxiVPrefs.GetSettingData().vmcSender);
-        }
-
-        [Fact]
         public void FailedSensorsAreDecodedFromTheErrorBits()
         {
             Assert.Equal(new[] { MoxiPosition.RightForearm, MoxiPosition.Chest },

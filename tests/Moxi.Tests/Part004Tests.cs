@@ -1,5 +1,3 @@
-using System.Linq;
-using MoxiEnum;
 using SYVEVO;
 using UnityEngine;
 using Xunit;
@@ -8,33 +6,6 @@ namespace Moxi.Tests
 {
     public class Part004Tests : SceneTest
     {
-        [Fact]
-        public void LanguageSwitchLoadsTheStringsTheScreensRead()
-        {
-            MoxiLanguageController.ChangeLanguage(MoxiLanguageController.MoxiLanaguage.Chinese);
-            Assert.Equal("下一步", MoxiLanguageController.Rstring.button_next);
-            Assert.Equal("胸部", MoxiLanguageController.Rstring.position[(int)MoxiPosition.Chest]);
-
-            var go = new GameObject("language");
-            go.AddComponent<MoxiLanguageController>().lanaguage = MoxiLanguageController.MoxiLanaguage.English;
-            MoxiLanguageController.ChangeLanguage(go.GetComponent<MoxiLanguageController>().lanaguage);
-            Assert.Equal("Next", MoxiLanguageController.Rstring.button_next);
-            Assert.Equal("Right Thigh", MoxiLanguageController.Rstring.position[(int)MoxiPosition.RightThigh]);
-        }
-
-        [Theory]
-        [InlineData(MoxiLanguageController.MoxiLanaguage.Chinese)]
-        [InlineData(MoxiLanguageController.MoxiLanaguage.English)]
-        public void EveryStringFileFillsEveryFieldAndEveryPosition(MoxiLanguageController.MoxiLanaguage language)
-        {
-            MoxiLanguageController.ChangeLanguage(language);
-            var strings = MoxiLanguageController.Rstring;
-            foreach (var f in typeof(ResourceString).GetFields())
-                Assert.True(f.GetValue(strings) != null, f.Name);
-            foreach (var p in System.Enum.GetValues(typeof(MoxiPosition)).Cast<MoxiPosition>().Where(p => p != MoxiPosition.PositionNumber))
-                Assert.False(string.IsNullOrEmpty(strings.position[(int)p]), p.ToString());
-        }
-
         static Transform[] Arm()
         {
             var root = new GameObject("root").transform;

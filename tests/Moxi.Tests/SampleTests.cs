@@ -39,17 +39,8 @@ namespace Moxi.Tests
             TextScreen.Out = Console.Out;
         }
 
-        static T Widget<T>(string path) where T : Component =>
-            Engine.AllGameObjects(true).First(g => Engine.Matches(g, path)).GetComponent<T>();
-        static bool Shown(string path) => Engine.AllGameObjects(false).Any(g => g.activeInHierarchy && Engine.Matches(g, path));
         MoxiAvatarController Driver => mcc.moxiAvatars[0];
         MoxiVRAvatarController VR => (MoxiVRAvatarController)mcc.moxiAvatars[1];
-
-        static void Next()
-        {
-            Assert.True(RunUntil(() => Widget<Button>("SetupUI(Clone)/nextButton").interactable, 8));
-            Type("click nextButton");
-        }
 
         /// <summary>The wizard that opens on start, through connection, calibration and capture.</summary>
         void Setup()
@@ -101,6 +92,16 @@ namespace Moxi.Tests
             Assert.True(RunUntil(() => !mcc.IsRawMotionCapturing));
             Type("click disconnectButton");
             Assert.True(RunUntil(() => !MoxiManager.Instance.IsDeviceConnected));
+        }
+
+        [Fact]
+        public void TheLanguageButtonsSwitchTheStrings()
+        {
+            Type("click chineseButton");
+            Assert.Equal("下一步", MoxiLanguageController.Rstring.button_next);
+            Assert.Equal("胸部", MoxiLanguageController.Rstring.position[(int)MoxiPosition.Chest]);
+            Type("click englishButton");
+            Assert.Equal("Right Thigh", MoxiLanguageController.Rstring.position[(int)MoxiPosition.RightThigh]);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityStandIn;
 using Xunit;
@@ -56,6 +57,17 @@ namespace Moxi.Tests
         {
             Assert.True(TextScreen.Execute(command), command);
             Engine.Frame();
+        }
+
+        protected static T Widget<T>(string path) where T : Component =>
+            Engine.AllGameObjects(true).First(g => Engine.Matches(g, path)).GetComponent<T>();
+        protected static bool Shown(string path) => Engine.AllGameObjects(false).Any(g => g.activeInHierarchy && Engine.Matches(g, path));
+
+        /// <summary>The setup wizard's Next, once it can be pressed.</summary>
+        protected static void Next()
+        {
+            Assert.True(RunUntil(() => Widget<UnityEngine.UI.Button>("SetupUI(Clone)/nextButton").interactable, 8));
+            Type("click nextButton");
         }
     }
 }

@@ -30,15 +30,13 @@ namespace Moxi.Tests
         public override void Dispose()
         {
             unsetenv("MOXISDK_FAIL_SENSOR");
+            unsetenv("MOXISDK_CONNECT");
             TextScreen.Out = Console.Out;
             base.Dispose();
         }
 
         MOXIController Ctrl(int i) => ui.mxManager.GetMxControllers()[i];
         SYVEVOControllerMenuBehaviour Panel(int i) => ui.playerMenuCtrl.GetPlayerUI(i);
-        static T Widget<T>(string path) where T : Component =>
-            Engine.AllGameObjects(true).First(g => Engine.Matches(g, path)).GetComponent<T>();
-        static bool Shown(string path) => Engine.AllGameObjects(false).Any(g => g.activeInHierarchy && Engine.Matches(g, path));
         string State(int player) => Widget<TMP_Text>($"P{player}/playerStateText").text;
 
         void Players(int n)
@@ -48,8 +46,8 @@ namespace Moxi.Tests
             Assert.Equal(n, ui.playerMenuCtrl.GetPlayersUINumber());
         }
 
-        /// <summary>Binds an avatar, starts and connects each player; returns when all are ready.</summary>
-        void Ready(int n, bool usb = false)
+        /// <summary>Binds an avatar, starts and connects each player.</summary>
+        void Connect(int n, bool usb = false)
         {
             Players(n);
             for (var p = 1; p <= n; p++)
@@ -57,9 +55,15 @@ namespace Moxi.Tests
                 if (usb) Type($"select P{p}/connectTypeDropDown 0");
                 Type($"click P{p}/editAvararBtn");
                 Type($"click P{p}/startNextBtn");
-                Type(p == 1 ? "click startButton" : "click startButton");
+                Type("click startButton");
                 Type($"click P{p}/connectBtn");
             }
+        }
+
+        /// <summary>Connects each player; returns when all are ready.</summary>
+        void Ready(int n, bool usb = false)
+        {
+            Connect(n, usb);
             Assert.True(RunUntil(() => Enumerable.Range(0, n).All(i => Ctrl(i).GetCurrentDeviceStatus() == 4) && Shown("players/nextBtn")), screen.ToString());
         }
 
@@ -149,6 +153,18 @@ namespace Moxi.Tests
             Assert.True(RunUntil(() => !ui.mxRecordComponent.IsRecording()));
             Type("click P1/disconnectBtn");
             Assert.True(RunUntil(() => State(1) == "Waiting" && Shown("P1/connectBtn")));
+            Assert.False(Ctrl(0).IsConnected());
+        }
+
+        [Theory]
+        [InlineData("notfound", "The MOXI Mocap Suit cannot be found.")]
+        [InlineData("bootloader", "The MOXI Device is on Boot-Load mode, please refresh the firmware at first.")]
+        public void AFailedConnectionSaysWhy(string failure, string message)
+        {
+            setenv("MOXISDK_CONNECT", failure, 1);
+            Connect(1);
+            Assert.True(RunUntil(() => Shown("MessageBox(Clone)")), screen.ToString());
+            Assert.StartsWith(message, Widget<TMP_Text>("MessageBox(Clone)/messageText").text);
             Assert.False(Ctrl(0).IsConnected());
         }
 

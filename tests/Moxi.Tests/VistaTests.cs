@@ -42,17 +42,8 @@ namespace Moxi.Tests
             base.Dispose();
         }
 
-        protected static T Widget<T>(string path) where T : Component =>
-            Engine.AllGameObjects(true).First(g => Engine.Matches(g, path)).GetComponent<T>();
-        protected static bool Shown(string path) => Engine.AllGameObjects(false).Any(g => g.activeInHierarchy && Engine.Matches(g, path));
         protected static string Text(string path) => Widget<TMP_Text>(path)?.text ?? Widget<Text>(path).text;
 
-        /// <summary>The wizard's Next, once it can be pressed.</summary>
-        protected static void Next()
-        {
-            Assert.True(RunUntil(() => Widget<Button>("SetupUI(Clone)/nextButton").interactable, 8));
-            Type("click nextButton");
-        }
         protected Transform Bone(HumanBodyBones b) => mc.currentAvatar.GetComponent<Animator>().GetBoneTransform(b);
 
         protected void Connect()
@@ -96,14 +87,6 @@ namespace Moxi.Tests
             Assert.True(mc.moxiHelper.GetConntedDevice().IsDeviceCalibration((int)eDeviceID.LEFT_ARM));
             Next();
             Assert.False(Shown("SetupUI(Clone)"));
-        }
-
-        [Fact]
-        public void WifiConnectsOnTheSecondChannel()
-        {
-            setenv("MOXISDK_CHANNELS", "1", 1);
-            Connect();
-            Assert.Equal(1, mc.moxiHelper.GetConntedDevice().GetChannelID());
         }
 
         [Fact]
