@@ -110,8 +110,9 @@ namespace Moxi.Tests
                 lock (got) got.Clear();
                 start();
                 Assert.True(Until(() => { lock (got) return got.Count(g => g.type == MoxiDeviceType.Upper) > 10 && got.Any(g => g.type == MoxiDeviceType.Lower); }));
-                stop();
-                Thread.Sleep(300);
+                lock (events) events.Clear();
+                stop();   // acknowledged once each garment's stream before the stop has been read
+                Assert.True(Saw("device Upper NoErrorAndCommandCompleted") && Saw("device Lower NoErrorAndCommandCompleted"), string.Join("; ", events));
                 lock (got)
                 {
                     Assert.All(got, g => Assert.True(isOne(g.data), Convert.ToHexString(g.data)));
@@ -135,7 +136,7 @@ namespace Moxi.Tests
             Assert.True(Until(() => setting != null));
             foreach (var command in new Action[] { c.FactoryReset, c.Reinitialize })
             {
-                events.Clear();
+                lock (events) events.Clear();
                 command();
                 Assert.True(Saw("device Upper NoErrorAndCommandCompleted") && Saw("device Lower NoErrorAndCommandCompleted"), string.Join("; ", events));
             }
@@ -163,7 +164,7 @@ namespace Moxi.Tests
                 suit.Upper.Bootloader = true;
                 c.Connect();
                 Assert.True(Saw("controller Error_DeviceBroken"), string.Join("; ", events));
-                events.Clear();
+                lock (events) events.Clear();
                 Assert.True(c.StartRepairDevice(image, done, failed, progressed));
                 Assert.True(Saw("updated Upper", 20000), string.Join("; ", events));
                 Assert.DoesNotContain("updated Lower", events);
