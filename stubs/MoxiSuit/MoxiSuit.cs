@@ -291,8 +291,14 @@ namespace MoxiStandIn
         }
 
         // a sensor's accelerometer (x, y, z: gravity plus the swing of the limb), gyroscope and magnetometer counts
-        static short Raw(int sensor, int axis, double t) => (short)(axis < 3 ? new[] { 40 * Math.Sin(3 * t + sensor), 40 * Math.Cos(3 * t + sensor), 280 }[axis]
-            : axis < 6 ? 300 * Math.Cos(Math.PI * t + sensor + axis - 3) : 200 * Math.Cos(t + sensor + axis));
+        static short Raw(int sensor, int axis, double t) => (short)(axis switch
+        {
+            0 => 40 * Math.Sin(3 * t + sensor),
+            1 => 40 * Math.Cos(3 * t + sensor),
+            2 => 280,
+            < 6 => 300 * Math.Cos(Math.PI * t + sensor + axis - 3),
+            _ => 200 * Math.Cos(t + sensor + axis),
+        });
 
         // 95 bytes: each sensor's rotation (w, x, y, z) from byte 6, the time in ms at 86
         byte[] MotionPacket(byte counter)

@@ -50,6 +50,8 @@ namespace Moxi.Tests
             return controller;
         }
 
+        bool BothGarmentsAcknowledged() => Saw("device Upper NoErrorAndCommandCompleted") && Saw("device Lower NoErrorAndCommandCompleted");
+
         static string Names(MoxiPosition[] p) => p == null ? "-" : string.Join(",", p);
         void Add(string e) { lock (events) events.Add(e); }
         bool Saw(string e, int ms = 6000)
@@ -112,7 +114,7 @@ namespace Moxi.Tests
                 Assert.True(Until(() => { lock (got) return got.Count(g => g.type == MoxiDeviceType.Upper) > 10 && got.Any(g => g.type == MoxiDeviceType.Lower); }));
                 lock (events) events.Clear();
                 stop();   // acknowledged once each garment's stream before the stop has been read
-                Assert.True(Saw("device Upper NoErrorAndCommandCompleted") && Saw("device Lower NoErrorAndCommandCompleted"), string.Join("; ", events));
+                Assert.True(BothGarmentsAcknowledged(), string.Join("; ", events));
                 lock (got)
                 {
                     Assert.All(got, g => Assert.True(isOne(g.data), Convert.ToHexString(g.data)));
@@ -138,7 +140,7 @@ namespace Moxi.Tests
             {
                 lock (events) events.Clear();
                 command();
-                Assert.True(Saw("device Upper NoErrorAndCommandCompleted") && Saw("device Lower NoErrorAndCommandCompleted"), string.Join("; ", events));
+                Assert.True(BothGarmentsAcknowledged(), string.Join("; ", events));
             }
         }
 
