@@ -60,8 +60,8 @@ namespace MoxiPlayer
             vr.handRigging = handRig;
             vr.leftHandItem = Child(leftController.gameObject, "LeftHandItem");
             vr.rightHandItem = Child(rightController.gameObject, "RightHandItem");
-            vr.groundChecker0 = driver.leftFoot;
-            vr.groundChecker1 = driver.rightFoot;
+            vr.groundChecker0 = vr.leftFoot;
+            vr.groundChecker1 = vr.rightFoot;
 
             // the control center and the components it requires
             var center = new GameObject("MoxiControlCenter");

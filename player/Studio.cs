@@ -55,8 +55,8 @@ namespace MoxiPlayer
             ui.playerMenuCtrl = menu;
             OnClick(Get<Button>(menu, "nextBtn"), menu.onNextPlayerSettings);
             var warning = Get<GameObject>(menu, "startWarningPanel");
-            Button(warning, "startButton", menu.OnClickStartBtn);
-            Button(warning, "cancelButton", menu.OnClickCancelStart);
+            Inspector.Button(warning, "startButton", menu.OnClickStartBtn);
+            Inspector.Button(warning, "cancelButton", menu.OnClickCancelStart);
             Get<Toggle>(menu, "dontAskAgainToggle").transform.parent.SetParent(warning.transform, false);
 
             // recording
@@ -92,7 +92,7 @@ namespace MoxiPlayer
                 });
             }
             Filled(info);
-            Button(info.rootGO, "closeDeviceInfo", info.OnClickClosePanel);
+            Inspector.Button(info.rootGO, "closeDeviceInfo", info.OnClickClosePanel);
             ui.mxDeviceInfo = info;
 
             var firmware = Filled(Child(ui, "firmware").AddComponent<MOXIFWUpdatePanel>());

@@ -35,6 +35,7 @@ namespace UnityEngine.UI
     }
     public class RawImage : MaskableGraphic { public Texture texture { get; set; } }
     public class Outline : Behaviour { public Color effectColor { get; set; } }
+    public class GraphicRaycaster : Behaviour { }
 
     public struct ColorBlock
     {
@@ -141,6 +142,10 @@ namespace UnityEngine
     public class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
+    }
+    public class Canvas : Behaviour
+    {
+        public int sortingOrder { get; set; }
     }
 }
 

@@ -260,13 +260,29 @@ namespace Moxi.Tests
             Type("click CharaterCard(Clone)");   // the placeholder
             Type("click addButton");
             Type("click cancel");
+            var notVrm = Path.Combine(dataRoot, "Not.vrm");
+            File.WriteAllText(notVrm, "not a model");
+            Type("click addButton");
+            Type($"type filePath {notVrm}");   // no card for a file that is no VRM, and it is not kept
+            Assert.Equal(1, Engine.AllGameObjects(false).Count(g => g.name == "CharaterCard(Clone)"));
+            Assert.DoesNotContain(notVrm, File.ReadAllText(Path.Combine(Application.persistentDataPath, "CharaterList.ini")));
+            Assert.True(Shown("AlertDialog"));
+            Type("click AlertDialog/positiveButton");
             Type("click addButton");
             Type($"type filePath {file}");
             Assert.Equal(2, Engine.AllGameObjects(false).Count(g => g.name == "CharaterCard(Clone)"));
             Assert.Contains(file, File.ReadAllLines(Path.Combine(Application.persistentDataPath, "CharaterList.ini")));
             Assert.True(avatar != null && mc.currentAvatar == avatar);
 
+            File.Move(file, file + ".gone");   // the file no longer loads when its card is chosen
             Type("click CharaterCard(Clone)");   // the newest card comes first
+            Assert.False(Shown("ProgressDialog"));
+            Type("click startButton");
+            Assert.Equal("Choose a character first.", Widget<Text>("AlertDialog/message").text);
+            Type("click AlertDialog/positiveButton");
+            File.Move(file + ".gone", file);
+            Engine.AllGameObjects(false).Last(g => g.name == "CharaterCard(Clone)").GetComponent<Toggle>().isOn = true;   // the placeholder
+            Type("click CharaterCard(Clone)");
             Assert.True(RunUntil(() => Text("charatersCanvas/title") == "Ten"));
             Assert.Equal("Someone", Text("charatersCanvas/author"));
             Assert.Equal("Everyone", Text("charatersCanvas/avatarPermission"));
@@ -317,17 +333,27 @@ namespace Moxi.Tests
             Assert.Contains("installer placeholder", File.ReadAllText(Directory.GetFiles(Application.temporaryCachePath, "*.exe")[0]));
         }
 
-        [Fact]
-        public void TheSameVersionShowsNoUpdate()
+        [Theory]
+        [InlineData("1.0.0", "1.0.0\n")]   // the same version, the file ending with a newline
+        [InlineData("1.10.0", "1.9.0")]   // an older version with fewer digits
+        public void TheSameOrAnOlderVersionShowsNoUpdate(string app, string server)
         {
             var folder = Path.Combine(dataRoot, "server");
             Directory.CreateDirectory(Path.Combine(folder, "moxi-vista"));
-            File.WriteAllText(Path.Combine(folder, "moxi-vista", "version.txt"), Application.version);
+            File.WriteAllText(Path.Combine(folder, "moxi-vista", "version.txt"), server);
+            foreach (var note in Directory.GetFiles(Path.Combine(MoxiStandIn.FirmwareServer.DefaultFolder, "moxi-vista"), "ReleaseNote_*"))
+                File.Copy(note, Path.Combine(folder, "moxi-vista", Path.GetFileName(note)));
             using var same = new MoxiStandIn.FirmwareServer(FreePort(), folder);
             Environment.SetEnvironmentVariable("MOXI_UPDATE_URL", same.Url + "moxi-vista");
-            Engine.Reset();
-            Start();
-            Assert.False(RunUntil(() => Shown("AutoUpdate/autoUpdateCanvas"), 2));
+            var version = Application.version;
+            Application.version = app;
+            try
+            {
+                Engine.Reset();
+                Start();
+                Assert.False(RunUntil(() => Shown("AutoUpdate/autoUpdateCanvas"), 2));
+            }
+            finally { Application.version = version; }
         }
 
         [Fact]

@@ -548,6 +548,7 @@ public class MOXI2SetupController : MonoBehaviour
         catch (Exception)
         {
             Debug.LogError("USB Mode Only Support on Windows");
+            OnDeviceConnected(MoxiEnum.MoxiConnectionCode.Error_NoDevice, null);
         }
     }
 
@@ -566,6 +567,7 @@ public class MOXI2SetupController : MonoBehaviour
 
     private void StartConnectDeviceAuto()
     {
+        _isDeviceAuto = true;
         moxiHelper.Connect();
         ui.ShowConnectingView(false);
     }

@@ -111,7 +111,7 @@ public class MainController : MonoBehaviour
 
             diTransponder.position = "0";
             diTransponder.pid = infos[0];
-            diTransponder.version = $"{infos[1]},{infos[2]}";
+            diTransponder.version = $"{infos[1]},{(infos.Length > 2 ? infos[2] : "")}";   // a model with no Bluetooth part
 
             return diTransponder;
         }
@@ -597,6 +597,7 @@ public class MainController : MonoBehaviour
         {
             case -1:
             case -2:
+            case 0:
             case 1:
             case 4:
                 status = moxiHelper._FWUUpdatingStatus[0];

@@ -39,7 +39,7 @@ public class DebugController : MonoBehaviour
                 {
                     pd.Dismiss();
                 }
-                pd = new ProgressDialog.Builder().SetMessage("Checking...").Show();
+                pd = new ProgressDialog.Builder().SetMessage("Checking...").SetTimeout(5).EnableAutoClose().Show();   // no answer comes when no controller is connected
             }
         }
     }

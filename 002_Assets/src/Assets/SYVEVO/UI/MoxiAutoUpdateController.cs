@@ -96,8 +96,8 @@ public class MoxiAutoUpdateController : MoxiUI
                     break;
                 case UnityWebRequest.Result.Success:
                     Debug.Log(":\nReceived: " + webRequest.downloadHandler.text);
-                    string newVersion = webRequest.downloadHandler.text;
-                    onCheckFinish(Application.version.CompareTo(newVersion) >= 0);
+                    string newVersion = webRequest.downloadHandler.text.Trim();
+                    onCheckFinish(new Version(Application.version).CompareTo(new Version(newVersion)) >= 0);
                     break;
             }
         }

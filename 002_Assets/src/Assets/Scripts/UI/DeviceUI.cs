@@ -363,7 +363,8 @@ public class DeviceUI : MoxiUI
                 updateImage.GetComponent<Image>().sprite = Resources.Load<Sprite>("Image/sensor-hub");
 
                 updateButton.transform.GetComponentInChildren<TMP_Text>().text = R.rstring.update;
-                if (mainController.PrepareDFU(device, mainController.MoxiDeviceInfo[0].pid))
+                // both garments linked: the lower one stands second
+                if (mainController.PrepareDFU(device, mainController.MoxiDeviceInfo[device == (int)TargetDeviceType.Lower && mainController.moxiHelper.GetCurrentLink() == SYVEVO.eBodyLinkedType.MOXI_LINKED_ALL ? 1 : 0].pid))
                 {
                     updateButton.transform.GetComponent<Button>().interactable = true;
                     updateButton.transform.GetComponent<Outline>().effectColor = green;

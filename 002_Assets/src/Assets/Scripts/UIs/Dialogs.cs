@@ -22,7 +22,7 @@ public class AlertDialog
 
         public AlertDialog Show()
         {
-            var dialog = new AlertDialog { root = new GameObject("AlertDialog") };
+            var dialog = new AlertDialog { root = DialogParts.Root("AlertDialog") };
             DialogParts.Label(dialog.root, "title", title);
             DialogParts.Label(dialog.root, "message", message);
             DialogParts.Button(dialog.root, "positiveButton", positiveText, () =>
@@ -56,7 +56,7 @@ public class ProgressDialog
 
         public ProgressDialog Show()
         {
-            var dialog = new ProgressDialog { root = new GameObject("ProgressDialog") };
+            var dialog = new ProgressDialog { root = DialogParts.Root("ProgressDialog") };
             DialogParts.Label(dialog.root, "message", message);
             Action cancel = () =>
             {
@@ -87,6 +87,15 @@ public class ProgressDialog
 
 static class DialogParts
 {
+    // a dialog is a canvas of its own, drawn over the screens and taking their clicks
+    public static GameObject Root(string name)
+    {
+        var root = new GameObject(name);
+        root.AddComponent<Canvas>().sortingOrder = 100;
+        root.AddComponent<GraphicRaycaster>();
+        return root;
+    }
+
     public static void Label(GameObject parent, string name, string text)
     {
         var go = new GameObject(name);

@@ -198,13 +198,23 @@ public class SettingUI : MoxiUI
     }
     public void OnVmcPortEndEdit(string text)
     {
-        setting.vmcPort = int.Parse(text);
+        if (!int.TryParse(text, out int port))   // not a number: the saved port stays
+        {
+            vmcPortInput.text = setting.vmcPort.ToString();
+            return;
+        }
+        setting.vmcPort = port;
         mainController.SaveSettingData(setting);
         mainController.InitVmc();
     }
     public void OnVrcHeightEndEdit(string text)
     {
-        setting.vrcHeight = int.Parse(text) / 100f;
+        if (!float.TryParse(text, out float height))   // not a number: the saved height stays
+        {
+            vrcHeightInput.text = (setting.vrcHeight*100).ToString();
+            return;
+        }
+        setting.vrcHeight = height / 100f;
         mainController.SaveSettingData(setting);
         mainController.InitVrc();
     }
@@ -216,7 +226,12 @@ public class SettingUI : MoxiUI
     }
     public void OnVrcPortEndEdit(string text)
     {
-        setting.vrcPort = int.Parse(text);
+        if (!int.TryParse(text, out int port))   // not a number: the saved port stays
+        {
+            vrcPortInput.text = setting.vrcPort.ToString();
+            return;
+        }
+        setting.vrcPort = port;
         mainController.SaveSettingData(setting);
         mainController.InitVrc();
     }
@@ -231,7 +246,12 @@ public class SettingUI : MoxiUI
     }
     public void OnStretchSensePortEndEdit(string text)
     {
-        setting.stretchSensePort = int.Parse(text);
+        if (!int.TryParse(text, out int port))   // not a number: the saved port stays
+        {
+            stretchSensePortInput.text = setting.stretchSensePort.ToString();
+            return;
+        }
+        setting.stretchSensePort = port;
         mainController.SaveSettingData(setting);
         mainController.InitStretchSense();
     }

@@ -237,10 +237,11 @@ public class CharatersUI : MoxiUI
         mainController.AddCharater((path) =>
         {
             CloseProgressDialog();
-            if (!string.IsNullOrEmpty(path))
+            var card = string.IsNullOrEmpty(path) ? null : NewCharaterCard(path);
+            if (card != null)
             {
                 mainController.WriteCharaterFile(path);
-                charaters.Add(NewCharaterCard(path));
+                charaters.Add(card);
             }
             else if (path != "")
             {
@@ -425,7 +426,19 @@ public class CharatersUI : MoxiUI
                 {
                     cts.Cancel();
                 });
-                var prefab = await LoadModel(path, token);
+                GameObject prefab;
+                try
+                {
+                    prefab = await LoadModel(path, token);
+                }
+                catch (Exception e)   // cancelled, or the file no longer loads
+                {
+                    Debug.LogWarning($"{path}: {e.Message}");
+                    CloseProgressDialog();
+                    ClearCharaterInfo();
+                    currentCharater = null;   // the card stays on, with no character to start
+                    return;
+                }
                 currentCharater = prefab;
                 CloseProgressDialog();
                 InitVRMCharater();  //情報が読み込まれた後の処理
@@ -441,6 +454,7 @@ public class CharatersUI : MoxiUI
         }; 
         if (!ret)
         {
+            Destroy(card.gameObject);
             return null;
         }
         return card;
@@ -537,7 +551,8 @@ public class CharatersUI : MoxiUI
             author.text = characterModel.character.user.name;
             contactInformation.text = vrm0Meta.contact_information;
             reference.text = vrm0Meta.reference;
-            personPerformPermission.text = GetAllowedUser10Text(vrm0Meta.allowed_user_name);
+            Enum.TryParse(vrm0Meta.allowed_user_name, out AllowedUser allowedUser);
+            personPerformPermission.text = GetAllowedUserText(allowedUser);
             violentPermission.text = GetUssageText(vrm0Meta.violent_ussage_name);
             sexualityPermission.text = GetUssageText(vrm0Meta.sexual_ussage_name);
             commercialUsePermission.text = GetUssageText(vrm0Meta.commercial_ussage_name);
