@@ -79,6 +79,8 @@ namespace MoxiStandIn
         public byte PoseResult;
         /// <summary>The garment runs its boot loader (its firmware is broken, or an update has begun).</summary>
         public volatile bool Bootloader;
+        /// <summary>The firmware version the garment reports.</summary>
+        public string Firmware = "B10";
         volatile int firmwarePackets;
         DateTime lastFirmwarePacket;
         public string SerialPort { get; }
@@ -188,7 +190,7 @@ namespace MoxiStandIn
             switch (a)
             {
                 case 0xA1:   // device information: fw, hw, algorithm, garment; the boot loader answers its version
-                    Line(s, Bootloader ? "BL_B05" : $"B10,H1,A1,0{type}");
+                    Line(s, Bootloader ? "BL_B05" : $"{Firmware},H1,A1,0{type}");
                     break;
                 case 0xA2:   // registration code
                     Line(s, $"MX{type}REG00001");

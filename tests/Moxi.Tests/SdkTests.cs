@@ -79,6 +79,13 @@ namespace Moxi.Tests
         }
 
         [Fact]
+        public void AGarmentWhoseVersionIsNoNumberStillConnects()
+        {
+            suit.Upper.Firmware = suit.Lower.Firmware = "B1A";
+            Connected();
+        }
+
+        [Fact]
         public void ALinkLostWhileCapturingIsReportedAsADisconnection()
         {
             sdk.ConnectUsbDevice();

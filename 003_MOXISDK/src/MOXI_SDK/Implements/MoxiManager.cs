@@ -150,7 +150,7 @@ public class MoxiManager
     public void StartMotionCapture()
     {
         if (controller == null) return;
-        initialization.Clear();
+        lock (dataLock) initialization.Clear();
         DeviceRunningStatus = DeviceRunningStatus.Motion;
         controller.StartMotionCapture();
     }
@@ -165,7 +165,7 @@ public class MoxiManager
     public void StartRawMotion()
     {
         if (controller == null) return;
-        initialization.Clear();
+        lock (dataLock) initialization.Clear();
         DeviceRunningStatus = DeviceRunningStatus.RawMotion;
         controller.StartRawMotion();
     }

@@ -42,7 +42,7 @@ namespace MoxiSdk.Avatar
 
             foreach (MoxiEnum.MoxiPosition position in Enum.GetValues(typeof(MoxiEnum.MoxiPosition)))
             {
-                initialMotionData.Add(position, new MxMotionData());
+                initialMotionData[position] = new MxMotionData();
             }
 
             foreach (MoxiBone bone in initialSkeleton.Bones)

@@ -58,6 +58,7 @@ internal class UsbMoxiController : BaseMoxiController
         {
             return true;
         }
+        lock (deviceList)   // the garments' threads change the list too
         foreach (UsbMoxiDevice device in deviceList)
         {
             if (device.IsOpen() && device.ComPort == comPort)
@@ -88,6 +89,7 @@ internal class UsbMoxiController : BaseMoxiController
     {
         try
         {
+            lock (deviceList)
             return deviceList.Where(d =>
             {
                 bool isHave = false;
@@ -143,6 +145,7 @@ internal class UsbMoxiController : BaseMoxiController
     public bool IsDeviceRunning()
     {
         bool isRunning = false;
+        lock (deviceList)
         foreach (var device in deviceList)
         {
             isRunning |= device.isRunning;
@@ -154,6 +157,7 @@ internal class UsbMoxiController : BaseMoxiController
     /// </summary>
     public void Close()
     {
+        lock (deviceList)
         foreach (var device in deviceList)
         {
             try
@@ -164,7 +168,7 @@ internal class UsbMoxiController : BaseMoxiController
             {
             }
         }
-        deviceList.Clear();
+        lock (deviceList) deviceList.Clear();
     }
     /// <summary>
     /// 명령어를 전송합니다.
@@ -386,7 +390,7 @@ internal class UsbMoxiController : BaseMoxiController
                   usbMoxiDevice.onUsbAttach = OnUsbAttach;
                   usbMoxiDevice.onDeviceBroken = OnDeviceBroken;
                   usbMoxiDevice.onDeviceError = OnDeviceError;
-                  deviceList.Add(usbMoxiDevice);
+                  lock (deviceList) deviceList.Add(usbMoxiDevice);
                 }
                 else
                 {
@@ -428,7 +432,7 @@ internal class UsbMoxiController : BaseMoxiController
             MoxiManager.SendLog("UnknownDevice : " + device.ComPort, true);
 
             ignoreComPortList.Add(device.ComPort);
-            deviceList.Remove(device);
+            lock (deviceList) deviceList.Remove(device);
             device.Close();
         }
         MoxiManager.SendLog("OnDeviceAttach : " + device.clothingType, true);
@@ -454,7 +458,7 @@ internal class UsbMoxiController : BaseMoxiController
             {
                 // 지원되지 않는 버전
                 device.Close();
-                deviceList.Remove(device);
+                lock (deviceList) deviceList.Remove(device);
                 onConnected?.Invoke(MoxiConnectionCode.Error_DeviceVersionNotSupport, null);
                 return;
             }

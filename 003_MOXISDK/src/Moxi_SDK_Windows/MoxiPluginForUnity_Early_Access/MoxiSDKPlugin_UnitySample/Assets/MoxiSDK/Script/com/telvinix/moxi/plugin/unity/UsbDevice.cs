@@ -117,7 +117,7 @@ namespace Com.Telvinix.Moxi.Plugin.Unity
             {
                 try { return serial.Read(buffer, offset, count); }
                 catch (InvalidOperationException e) when (!closed) { throw new IOException(e.Message, e); }
-                catch (TimeoutException) when (!File.Exists(PortName)) { throw Unplugged(); }
+                catch (TimeoutException) when (Path.IsPathRooted(PortName) && !File.Exists(PortName)) { throw Unplugged(); }
             }
             if (stream == null || closed) throw new InvalidOperationException("closed");
             try
@@ -136,7 +136,7 @@ namespace Com.Telvinix.Moxi.Plugin.Unity
             }
         }
 
-        // a USB serial device's node goes away when it is unplugged
+        // a USB serial device's node goes away when it is unplugged (a port named as on Windows has no node)
         IOException Unplugged()
         {
             return new IOException(PortName + " is gone");
@@ -155,7 +155,7 @@ namespace Com.Telvinix.Moxi.Plugin.Unity
             {
                 try { return serial.ReadLine(); }
                 catch (InvalidOperationException e) when (!closed) { throw new IOException(e.Message, e); }
-                catch (TimeoutException) when (!File.Exists(PortName)) { throw Unplugged(); }
+                catch (TimeoutException) when (Path.IsPathRooted(PortName) && !File.Exists(PortName)) { throw Unplugged(); }
             }
             while (true)
             {

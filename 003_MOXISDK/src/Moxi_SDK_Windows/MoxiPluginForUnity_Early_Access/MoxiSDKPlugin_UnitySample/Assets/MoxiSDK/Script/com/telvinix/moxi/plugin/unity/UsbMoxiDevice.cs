@@ -122,12 +122,14 @@ internal class UsbMoxiDevice
         catch (Exception e)
         {
             MoxiManager.SendLog(e.ToString());
+            usbDevice.Dispose();
             return false;
         }
 
         if (!usbDevice.IsOpen)
         {
             MoxiManager.SendLog("MOXI open fail", false);
+            usbDevice.Dispose();
             return false;
         }
         if (isUpdateDeviceReconnect)
@@ -563,6 +565,7 @@ internal class UsbMoxiDevice
                     }
                     catch
                     {
+                        isThreadRunning = false;
                         onStartupProcedureComplete?.Invoke();
                         return;
                     }
@@ -591,6 +594,7 @@ internal class UsbMoxiDevice
                             break;
                     }
 
+                    isThreadRunning = false;
                     onUsbAttach(this, false, MoxiEnum.MoxiConnectionCode.Success);
                     return;
                 }
@@ -619,8 +623,9 @@ internal class UsbMoxiDevice
                                 isRunning = false;
                                 break;
                             default:
+                                isThreadRunning = false;
                                 onUsbAttach(this, true, MoxiEnum.MoxiConnectionCode.Success);
-                                break;
+                                return;
                         }
                     }
                 }
@@ -666,6 +671,13 @@ internal class UsbMoxiDevice
                 string readData = usbDevice.ReadLine();
                 MoxiManager.SendLog("SerialThreadDataReceiveEngineerData " + readData);
                 onReceivedEnginnerData?.Invoke(clothingType, System.Text.Encoding.UTF8.GetBytes(readData));
+            }
+            catch (IOException io)
+            {
+                MoxiManager.SendLog(string.Format("{0} EngineerData ", clothingType) + io.ToString());
+                enable = false;
+                onDeviceError?.Invoke(clothingType, MoxiEnum.MoxiErrorCode.SensorDisconnect, 0x2F);
+                Close();
             }
             catch (Exception e)
             {
@@ -1342,6 +1354,7 @@ internal class UsbMoxiDevice
                                 }
                                 else
                                 {
+                                    isThreadRunning = false;
                                     onDeviceError?.Invoke(clothingType, result, firstReadData[3]);
                                     isRunning = false;                             
                                     return;
@@ -1368,6 +1381,10 @@ internal class UsbMoxiDevice
                 }
             }
 
+            if (isRunning)
+            {
+                Close();   // no acknowledgement: the port is still held
+            }
             Thread.Sleep(5000);
             MoxiManager.SendLog("FWUpdateThread");
 
@@ -1458,7 +1475,7 @@ internal class UsbMoxiDevice
         else
         {
             MoxiManager.SendLog("Time out fail");
-            onDeviceError?.Invoke(clothingType, MoxiEnum.MoxiErrorCode.NoErrorAndCommandCompleted, data[3]);
+            onDeviceError?.Invoke(clothingType, MoxiEnum.MoxiErrorCode.CommandFail, 0);
         }
     }
 
@@ -1577,6 +1594,7 @@ internal class UsbMoxiDevice
             catch (Exception e)
             {
                 MoxiManager.SendLog(e.ToString());
+                continue;   // nothing new was read
             }
 
             if (sensor_data_buffer[0] == PacketStart && sensor_data_buffer[BUFFER_SIZE -1] == PacketTail && (bufferCount == 0))
@@ -1622,6 +1640,7 @@ internal class UsbMoxiDevice
             catch (Exception e)
             {
                 MoxiManager.SendLog(e.ToString());
+                continue;   // nothing new was read
             }
 
             if (sensor_data_buffer[0] == PacketStart && sensor_data_buffer[BUFFER_SIZE - 1] == PacketTail && (bufferCount == 0))
