@@ -62,11 +62,13 @@ namespace Moxi.Tests
         [Fact]
         public void TheWizardOnStartLeadsToAnAvatarDrivenByTheSuit()
         {
+            var driver = Driver;
+            mcc.moxiAvatars.Insert(0, null);   // an empty slot in the inspector's list
             Setup();
             Assert.True(mcc.IsMotionCapturing);
-            var forearm = Driver.leftForearm.localRotation;
-            Assert.True(RunUntil(() => Quaternion.Angle(Driver.leftForearm.localRotation, forearm) > 1f));
-            var avatar = Inspector.Get<MoxiAvatar>(Driver, "moxiAvatar");
+            var forearm = driver.leftForearm.localRotation;
+            Assert.True(RunUntil(() => Quaternion.Angle(driver.leftForearm.localRotation, forearm) > 1f));
+            var avatar = Inspector.Get<MoxiAvatar>(driver, "moxiAvatar");
             Assert.Equal(2, avatar.inActivePivotFoot);   // standing on both feet
             Assert.Equal(new[] { MoxiPosition.LeftFoot, MoxiPosition.RightFoot }, avatar.pivotFoot.Take(2).Select(p => p.posId).OrderBy(p => p));
         }
@@ -92,6 +94,20 @@ namespace Moxi.Tests
             Assert.True(RunUntil(() => !mcc.IsRawMotionCapturing));
             Type("click disconnectButton");
             Assert.True(RunUntil(() => !MoxiManager.Instance.IsDeviceConnected));
+        }
+
+        [Fact]
+        public void WithNoUsbSuitTheWizardConnectsOverWifiAndWaitsForIt()
+        {
+            Environment.SetEnvironmentVariable("MOXI_SERIAL_PORTS", null);
+            Type("click nextButton");
+            Assert.True(RunUntil(() =>
+            {
+                Assert.False(Widget<Button>("SetupUI(Clone)/nextButton").interactable && !Shown("SetupUI(Clone)/connectedPanel"));
+                return Shown("SetupUI(Clone)/connectedPanel");
+            }, 8), screen.ToString());
+            Assert.True(RunUntil(() => Widget<Button>("SetupUI(Clone)/nextButton").interactable));
+            Assert.True(MoxiManager.Instance.IsDeviceConnected);
         }
 
         [Fact]
@@ -174,6 +190,13 @@ namespace Moxi.Tests
             Assert.Same(hips, byName.hip);
             Assert.Equal("Head", byName.head.name);
             Assert.Null(byName.chest);
+
+            var feetless = new GameObject("Feetless").AddComponent<MoxiAvatarController>();   // a humanoid whose feet are not mapped
+            feetless.targetAvatar = Avatars.Humanoid("No Feet").gameObject;
+            feetless.AutoMappingAvatar();
+            feetless.leftFoot = feetless.rightFoot = feetless.leftToe = feetless.rightToe = null;
+            feetless.Init();
+            Assert.NotNull(Inspector.Get<MoxiAvatar>(feetless, "moxiAvatar"));
 
             var preset = Driver.preset;
             Assert.Equal("MOXI Avatar_LeftLowerArm", preset.GetSkeleton()[MoxiPosition.LeftForearm]);

@@ -104,7 +104,7 @@ namespace SYVEVO
                 {
                     moxiAvatars.ForEach((avatar) =>
                     {
-                        avatar.UpdateCacheData();
+                        if (avatar != null) avatar.UpdateCacheData();   // an empty slot is allowed
                     });
                 }
                 return;
@@ -114,7 +114,7 @@ namespace SYVEVO
             {
                 moxiAvatars.ForEach((avatar) =>
                 {
-                    avatar.Refresh();
+                    if (avatar != null) avatar.Refresh();
                 });
             }
         }

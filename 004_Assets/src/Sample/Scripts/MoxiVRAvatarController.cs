@@ -421,7 +421,7 @@ namespace SYVEVO
                 // 콜백 호출
                 if (updateCallback != null)
                 {
-                    updateCallback(leftHandItem.transform, rightHandItem.transform);
+                    updateCallback(leftHandItem != null ? leftHandItem.transform : null, rightHandItem != null ? rightHandItem.transform : null);
                 }
             }
         }

@@ -491,6 +491,7 @@ public class MoxiSetupController : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogError("USB Mode Only Support on Windows");
+            OnDeviceConnected(MoxiEnum.MoxiConnectionCode.Error_NoDevice, null);
         }
     }
 
@@ -517,8 +518,7 @@ public class MoxiSetupController : MonoBehaviour
         }
         catch
         {
-            MoxiManager.Instance.ConnectWifiDevice();
-            ui.ShowConnectingView(false);
+            StartConnectDeviceWifi();
         }
     }
 
@@ -547,6 +547,7 @@ public class MoxiSetupController : MonoBehaviour
 
             if (_isDeviceAuto && code == MoxiEnum.MoxiConnectionCode.Error_NoDevice)
             {
+                isConnecting = true;   // until Wi-Fi answers
                 MainThreadHandler.AddRunOnUiAction(StartConnectDeviceWifi);
                 _isDeviceAuto = false;
                 return;

@@ -362,6 +362,12 @@ namespace SYVEVO
                     preLandingTransforms.Add(boneKey, mpTransform);
                 }
 
+                if (!pivotsTransform.ContainsKey(MoxiEnum.MoxiPosition.LeftFoot) || !pivotsTransform.ContainsKey(MoxiEnum.MoxiPosition.RightFoot))
+                {
+                    bUseIK = false;   // no feet: no landing foot and no foot IK
+                    return;
+                }
+
                 Vector3 tmp = targetAvatar.transform.InverseTransformPoint(pivotsTransform[MoxiEnum.MoxiPosition.LeftFoot].position); // world to local
                 pivotSkinWidths[MoxiEnum.MoxiPosition.LeftFoot] = tmp.y;
                 tmp = targetAvatar.transform.InverseTransformPoint(pivotsTransform[MoxiEnum.MoxiPosition.RightFoot].position); // world to local

@@ -35,6 +35,10 @@ namespace SYVEVO
                 offsetDirectionVectorAffectByFoot = -offsetDirectionVectorAffectByFoot;
             }
             Debug.DrawLine(footRoot.position, footRoot.position + offsetDirectionVectorAffectByFoot);
+            if (target != null)
+            {
+                targetWorldPosition = target.position;   // the hint follows a moving target
+            }
             Vector3 oldTargetWorldPosition = targetWorldPosition;
             Vector3 footToTargetVector = targetWorldPosition - footRoot.position;
             Vector3 middlePoint = (targetWorldPosition + footRoot.position) * 0.5f;

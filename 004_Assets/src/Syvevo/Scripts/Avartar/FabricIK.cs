@@ -63,8 +63,10 @@ namespace SYVEVO
             {
                 if (_root == null)
                 {
-                    chainLength = tempChainLength;
+                    chainLength = tempChainLength - 1;   // the top bone has no parent
                     Debug.LogWarning("chainLength overflow");
+                    Init();
+                    return;
                 }
 
                 //Current a n level from ik bone
@@ -188,7 +190,7 @@ namespace SYVEVO
                         backRatio);
                 }
 
-                for (int iteration = 0; iteration < 1; iteration++)
+                for (int iteration = 0; iteration < iterations; iteration++)
                 {
 
                     for (int i = _positionArray.Length - 1; i > 0; i--)
@@ -321,7 +323,7 @@ namespace SYVEVO
         private Quaternion getRootSpaceRotation(Transform current)
         {
             if (_root == null)
-                return current.rotation;
+                return Quaternion.Inverse(current.rotation);
             else
             {
                 return Quaternion.Inverse(current.rotation) * _root.rotation;

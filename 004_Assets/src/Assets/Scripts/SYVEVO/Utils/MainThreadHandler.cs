@@ -13,14 +13,16 @@ public class MainThreadHandler : MonoBehaviour
 
     public static void AddRunOnUiAction(System.Action action)
     {
-        runOnUiQ.Enqueue(action);
+        lock (runOnUiQ) runOnUiQ.Enqueue(action);   // the devices' threads queue too
     }
 
     private void RunOnUI()
     {
         while (runOnUiQ.Count > 0)
         {
-            runOnUiQ.Dequeue()();
+            System.Action action;
+            lock (runOnUiQ) action = runOnUiQ.Dequeue();
+            action();
         }
     }
 }
