@@ -23,6 +23,13 @@ namespace UnityEngine
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
+        // the shortest difference between two angles in degrees, -180..180
+        public static float DeltaAngle(float current, float target)
+        {
+            var d = (target - current) % 360f;
+            if (d < 0) d += 360f;
+            return d > 180f ? d - 360f : d;
+        }
     }
 
     public struct Vector2

@@ -335,6 +335,9 @@ namespace Moxi.Tests
         {
             Ready(1);
             Assert.True(RunUntil(() => MOXIFWUpdateManager.GetLatestVersion("IR23071") != "" && MOXIFWUpdateManager.GetDfuFilePath("IR23071") != null));
+            Type("click P1/deviceInfoBtn");   // the Bluetooth update, which needs the player's device, opened and closed first
+            Type("click moxiTransponderBTUpdateBtn");
+            Type("click firmware/closeBtn");
             Type("click mxFWUpdateButton");
             Assert.True(Shown("firmware/root"));
             var type = Widget<TMP_Dropdown>("updateDropdownType");
@@ -362,9 +365,23 @@ namespace Moxi.Tests
             Type("click MessageBox(Clone)/btn1");
             Assert.True(RunUntil(() => !Ctrl(0).IsConnected() && Ctrl(0).GetCurrentDeviceStatus() == 0));
 
-            // the recover answer of the SDK shows its own box
+            // the recover answer of the SDK shows its own box, whose Recover asks again
             MOXICFunction.MxCRecoverDevice(Ctrl(0).GetMoxiID(), recover);
             Assert.True(RunUntil(() => screen.ToString().Contains("Try to recover the device or disconnect it?")));
+            Type("click MessageBox(Clone)/btn1");
+            Assert.True(RunUntil(() => screen.ToString().Split("Try to recover the device").Length == 3), screen.ToString());
+        }
+
+        [Fact]
+        public void TheSpectatorCameraTiltedUpTurnsFromWhereItIs()
+        {
+            var camera = new GameObject("spectator").transform;
+            camera.rotation = Quaternion.Euler(-10, 0, 0);
+            camera.gameObject.AddComponent<MOXISpectatorCameraController>();
+            Type("hold Mouse1 on");
+            Type("mouse 10 0");
+            Engine.RunFor(0.1f);
+            Assert.InRange(Mathf.DeltaAngle(0, camera.eulerAngles.x), -11f, -9f);
         }
 
         [Fact]

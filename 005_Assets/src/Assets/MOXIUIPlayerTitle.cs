@@ -57,11 +57,11 @@ public class MOXIUIPlayerTitle : MonoBehaviour
             if (mainCameraTransform != null)
             {
                 playerInfoText.transform.forward = mainCameraTransform.forward;
-            }
 
-            Vector3 vLocalPos = mainCameraTransform.TransformPoint(pos);
-            float fScale = Mathf.Max(0.001f, Mathf.Abs(vLocalPos.z / 3f));
-            playerInfoText.transform.localScale = new Vector3(fScale, fScale, fScale);
+                Vector3 vLocalPos = mainCameraTransform.InverseTransformPoint(pos);   // its depth from the camera
+                float fScale = Mathf.Max(0.001f, Mathf.Abs(vLocalPos.z / 3f));
+                playerInfoText.transform.localScale = new Vector3(fScale, fScale, fScale);
+            }
         }
     }
 }

@@ -373,6 +373,7 @@ namespace SYVEVO
 
 					System.DateTime t2 = System.DateTime.Now;
                     waitTime += (float)(t2 - t).TotalSeconds;
+					t = t2;   // the next delta starts after this work, which is counted once
 
 					waitTime -= spf;
 				}

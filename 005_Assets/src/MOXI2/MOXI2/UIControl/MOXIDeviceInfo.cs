@@ -162,7 +162,7 @@ public class MOXIDeviceInfo : MonoBehaviour
         refreshMOTIInfo();
     }
 
-    string getHubPID()
+    string getHubPID(bool lower = false)
     {
         if (currentMOXIController == null)
         {
@@ -180,7 +180,7 @@ public class MOXIDeviceInfo : MonoBehaviour
                 sSubItemStr = verStr[i].Split(",");
                 if (sSubItemStr != null)
                 {
-                    if (sSubItemStr.Length > 2) //TEST3,TWH22205,B009
+                    if (sSubItemStr.Length > 2 && (!lower || sSubItemStr[0] != "1")) //TEST3,TWH22205,B009; the lower suit is not suit 1
                     {
                         return sSubItemStr[1];
                     }
@@ -247,14 +247,13 @@ public class MOXIDeviceInfo : MonoBehaviour
                         }
 
                         string latestVersion = MOXIFWUpdateManager.GetLatestVersion(sSubItemStr[1]);
-                        downloadedUpperSuitVersion.text = latestVersion;
-                        downloadedLowerSuitVersion.text = latestVersion;
                         
                         int dlFWVer = -1;
                         int currentFWVerInt = -1;
                         parseFWVer(latestVersion, out dlFWVer);
                         if (suitIndex == 1)
                         {
+                            downloadedUpperSuitVersion.text = latestVersion;
                             moxiUpperSuitFWVersion.text = sSubItemStr[2];
                             moxiUpperSuitName.text = modelName;
                             string currentFWVer = sSubItemStr[2];
@@ -273,6 +272,7 @@ public class MOXIDeviceInfo : MonoBehaviour
                         }
                         else
                         {
+                            downloadedLowerSuitVersion.text = latestVersion;
                             moxiLowerSuitFWVersion.text = sSubItemStr[2];
                             moxiLowerSuitName.text = modelName;
                             string currentFWVer = sSubItemStr[2];
@@ -514,7 +514,7 @@ public class MOXIDeviceInfo : MonoBehaviour
     }
     public void OnClickUpdateLowerSuitFW()
     {
-        string pID = getHubPID();
+        string pID = getHubPID(true);
         Debug.Log("OnClickUpdateLowerSuitFW " + pID);
 
         MOXIUIManager.instance.OpenFWUpdatePanel(currentMOXIController, MOXIFWUpdatePanel.eFWUpdateType.MOCAP_SUIT_LOWER,

@@ -90,13 +90,13 @@ public class MOXIFWUpdateManager : MonoBehaviour
         switch (pid)
         {
             case "IC-18121":
-                filepath = SHA256(DeviceLatestVersion[V100], V100);
+                filepath = SHA256(DeviceLatestVersion.GetValueOrDefault(V100, ""), V100);   // not fetched yet: no file
                 break;
             case "IR23071":
-                filepath = SHA256(DeviceLatestVersion[S100], S100);
+                filepath = SHA256(DeviceLatestVersion.GetValueOrDefault(S100, ""), S100);
                 break;
             case "IR23072":
-                filepath = SHA256(DeviceLatestVersion[TRANSPONDER_USB], TRANSPONDER_USB);
+                filepath = SHA256(DeviceLatestVersion.GetValueOrDefault(TRANSPONDER_USB, ""), TRANSPONDER_USB);
                 break;
             default :
                 return null;
@@ -153,7 +153,7 @@ public class MOXIFWUpdateManager : MonoBehaviour
             string[] array = deviceModelInfo.Split("-");
             string deviceModel = array[0];
             string deviceRevision = array[1];
-            var www = UnityWebRequest.Get($"{DALNETRO_BASE_URL}/firmware/{deviceModel}/{deviceRevision}/latest");
+            using var www = UnityWebRequest.Get($"{DALNETRO_BASE_URL}/firmware/{deviceModel}/{deviceRevision}/latest");
             foreach (var header in DalnetroHeaders)
             {
                 www.SetRequestHeader(header.Key, header.Value);
@@ -178,7 +178,7 @@ public class MOXIFWUpdateManager : MonoBehaviour
             string[] array = deviceModelInfo.Split("-");
             string deviceModel = array[0];
             string deviceRevision = array[1];
-            UnityWebRequest www = UnityWebRequest.Get($"{DALNETRO_BASE_URL}/firmware/{deviceModel}/{deviceRevision}/latest/download");
+            using UnityWebRequest www = UnityWebRequest.Get($"{DALNETRO_BASE_URL}/firmware/{deviceModel}/{deviceRevision}/latest/download");
             foreach (var header in DalnetroHeaders)
             {
                 www.SetRequestHeader(header.Key, header.Value);

@@ -50,6 +50,7 @@ public class MOXIMessageBoxManager : MonoBehaviour
         if (bForce)
         {
             mxProcessingCount = 0;
+            mxWaitingsTime.Clear();   // their timers end with them
             return;
         }
 

@@ -225,6 +225,11 @@ public partial class MOXIRecordComponent : MonoBehaviour
                     allRecordingControllers.Add(controller);
                 }
             }
+            if (allRecordingControllers.Count == 0)   // none started: nothing records
+            {
+                manager.ResetAcquringSPF(false);
+                return;
+            }
         }
 
         UpdateUIState();
@@ -315,6 +320,7 @@ public partial class MOXIRecordComponent : MonoBehaviour
             bool bSuccess = controller.StartRecord(exportFileName, fileType, mocapFPS, true);
             if (bSuccess == false)
             {
+                manager.ResetAcquringSPF();
                 return;
             }
 
@@ -355,7 +361,7 @@ public partial class MOXIRecordComponent : MonoBehaviour
         }
         else
         {
-            lock (MOXIManager.GetLockThreadObject())
+            // the acquiring thread's lock is taken for each step, never across frames
             {
                 if (MOXIMessageBoxManager.instanse != null)
                 {
@@ -365,16 +371,16 @@ public partial class MOXIRecordComponent : MonoBehaviour
 
                 yield return new WaitForSeconds(0.1f);
 
-                manager.SetExporting(true);
+                lock (MOXIManager.GetLockThreadObject()) manager.SetExporting(true);
 
                 foreach (MOXIController mc in allRecordingControllers)
                 {
-                    mc.FinishRecord(false);
+                    lock (MOXIManager.GetLockThreadObject()) mc.FinishRecord(false);
                     yield return 0;
                 }
 
-                manager.SetExporting(false);
-                manager.ResetAcquringSPF(false);
+                lock (MOXIManager.GetLockThreadObject()) manager.SetExporting(false);
+                manager.ResetAcquringSPF(true);
 
                 if (MOXIMessageBoxManager.instanse != null)
                 {

@@ -20,7 +20,7 @@ public class MOXISpectatorCameraController : MonoBehaviour
 
     void Awake()
     {
-        cameraPitch = this.transform.eulerAngles.x;
+        cameraPitch = Mathf.DeltaAngle(0f, this.transform.eulerAngles.x);   // -180..180: tilted up is negative
         cameraYaw = this.transform.eulerAngles.y;
     }
 
@@ -67,12 +67,8 @@ public class MOXISpectatorCameraController : MonoBehaviour
             moveUD_t = 1.0f;
         }
 
-
-    }
-
-    private void FixedUpdate()
-    {
         #region Rotation
+        // the mouse moves once a frame: read it once a frame
         if (Input.GetMouseButton(1))
         {
             cameraYaw += rotationSpeed * Input.GetAxis("Mouse X") * Time.deltaTime;
@@ -84,6 +80,10 @@ public class MOXISpectatorCameraController : MonoBehaviour
                 cameraPitch = -maxPitch;
         }
         #endregion
+    }
+
+    private void FixedUpdate()
+    {
 
         #region Movement
         float adjustedSpeed = moveSpeed * (isDoubleSpeed ? 2f : 1f) * Time.deltaTime;

@@ -265,7 +265,7 @@ public class MOXIFWUpdatePanel : MonoBehaviour
 
         // ---- In this route, user can select all type.
 
-        if (currentUpdateType == eFWUpdateType.NONE)
+        if (currentUpdateType == eFWUpdateType.NONE || currentUpdateType == eFWUpdateType.TRANSPONDER_BT)   // Bluetooth needs a player's device
         {
             // ---- if state is none, default set update type.
             if (productId == "" || productId.Equals("IR23072"))
@@ -412,6 +412,7 @@ public class MOXIFWUpdatePanel : MonoBehaviour
     public void onClickClose()
     {
         updateDropdownType.onValueChanged.RemoveAllListeners();
+        updateDropdownProduct.onValueChanged.RemoveAllListeners();
 
         Close();
     }
@@ -825,7 +826,7 @@ public class MOXIFWUpdatePanel : MonoBehaviour
                     FinsihProgress(false);
                 }
                 else if (iStatusUpper == (int)eFWUpdateStatus.FW_UPDATE 
-                    && iStatusBody == (int)eFWUpdateStatus.FW_UPDATE)
+                    || iStatusBody == (int)eFWUpdateStatus.FW_UPDATE)   // one half may finish first
                 {
                     updateProgressBar.fillAmount = fProgress;
                 }

@@ -45,6 +45,7 @@ public class MOXIMessageBox : MonoBehaviour
 
     private IEnumerator onButtonClick(int iBtn)
     {
+        btn1.interactable = btn2.interactable = false;   // one answer a box
         if( _btnCallback != null)
         yield return _btnCallback(iBtn, _iChannel, _sTagInfo);
 

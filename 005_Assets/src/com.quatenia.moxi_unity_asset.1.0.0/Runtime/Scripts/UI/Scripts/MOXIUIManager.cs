@@ -728,7 +728,7 @@ public class MOXIUIManager : MonoBehaviour
         {
             string str = SYVEVOUtil.GetErrorString(3, iErrorDataSize, errorData) + "\nTry to recover the device or disconnect it?";
 
-            MOXIMessageBoxManager.instanse.ShowInstantiate(ctrl.GetChannelID(), "Error", "E3_1", str, "Recover", "Disconnect", OnMessageBoxBtnClick);
+            MOXIMessageBoxManager.instanse.ShowInstantiate(ctrl.GetChannelID(), "Error", "E3_Recover", str, "Recover", "Disconnect", OnMessageBoxBtnClick);
         }
     }
 
@@ -826,7 +826,12 @@ public class MOXIUIManager : MonoBehaviour
 
             if (args[0].Equals("E3"))
             {
-                if(args[1].Equals("1"))
+                if (args[1].Equals("Recover") && iValue == 0)   // the recover box's Recover button
+                {
+                    MOXIMessageBoxManager.instanse.ShowWaitingIndicator();   // until the recover answer
+                    MOXICFunction.MxCRecoverDevice(ctrl.GetMoxiID(), MOXIManager.recoverDeviceCallback);
+                }
+                else if(args[1].Equals("1"))
                 {
                     MOXIMessageBoxManager.instanse.ShowWaitingIndicator(2.0f);
 

@@ -56,7 +56,7 @@ namespace SYVEVO
         public int GetPlayerUINumber()
         {
             if (playerPanelParent == null) return 0;
-            return playerPanelParent.childCount;
+            return mxPlayerPanelBehaviors.Count;   // panels cleared in this frame are still children until the frame ends
         }
 
         public int GetPlayersUINumber()
