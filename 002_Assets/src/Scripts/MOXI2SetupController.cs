@@ -599,6 +599,7 @@ public class MOXI2SetupController : MonoBehaviour
             {
                 if (code == MoxiEnum.MoxiConnectionCode.Error_NoDevice)
                 {
+                    isConnecting = true;   // until Wi-Fi answers
                     MainThreadHandler.AddRunOnUiAction(() =>
                     {
                         StartConnectDeviceWifi();
