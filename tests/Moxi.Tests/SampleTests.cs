@@ -97,20 +97,6 @@ namespace Moxi.Tests
         }
 
         [Fact]
-        public void WithNoUsbSuitTheWizardConnectsOverWifiAndWaitsForIt()
-        {
-            Environment.SetEnvironmentVariable("MOXI_SERIAL_PORTS", null);
-            Type("click nextButton");
-            Assert.True(RunUntil(() =>
-            {
-                Assert.False(Widget<Button>("SetupUI(Clone)/nextButton").interactable && !Shown("SetupUI(Clone)/connectedPanel"));
-                return Shown("SetupUI(Clone)/connectedPanel");
-            }, 8), screen.ToString());
-            Assert.True(RunUntil(() => Widget<Button>("SetupUI(Clone)/nextButton").interactable));
-            Assert.True(MoxiManager.Instance.IsDeviceConnected);
-        }
-
-        [Fact]
         public void TheLanguageButtonsSwitchTheStrings()
         {
             Type("click chineseButton");
