@@ -17,8 +17,10 @@ namespace Moxi.Tests
             return new[] { root, upper, lower, hand };
         }
 
-        [Fact]
-        public void FabricIkBringsTheChainToItsTarget()
+        [Theory]
+        [InlineData(2, 2)]
+        [InlineData(5, 3)]   // longer than the bones above the end: cut to them
+        public void FabricIkBringsTheChainToItsTarget(int chainLength, int usedLength)
         {
             var arm = Arm();
             var target = new GameObject("target").transform;
@@ -27,7 +29,9 @@ namespace Moxi.Tests
             ik.endBone = arm[3];
             ik.target = target;
             ik.bUseHint = false;
+            ik.chainLength = chainLength;
             ik.Init();
+            Assert.Equal(usedLength, ik.chainLength);
             for (var i = 0; i < 20; i++) ik.ResolveIK();
 
             Assert.True(Vector3.Distance(arm[3].position, target.position) < 0.01f, arm[3].position.ToString());
@@ -35,24 +39,6 @@ namespace Moxi.Tests
             Assert.Equal(0.3f, Vector3.Distance(arm[1].position, arm[2].position), 3);
             Assert.Equal(0.3f, Vector3.Distance(arm[2].position, arm[3].position), 3);
             Assert.True(Quaternion.Angle(target.rotation, arm[3].rotation) < 0.1f);
-        }
-
-        [Fact]
-        public void AChainLongerThanTheBonesAboveTheEndIsCutToThem()
-        {
-            var arm = Arm();
-            var target = new GameObject("target").transform;
-            target.position = new Vector3(0.3f, -0.25f, 0.1f);
-            var ik = arm[3].gameObject.AddComponent<FabricIK>();
-            ik.endBone = arm[3];
-            ik.target = target;
-            ik.bUseHint = false;
-            ik.chainLength = 5;
-            ik.Init();
-            Assert.Equal(3, ik.chainLength);
-            for (var i = 0; i < 20; i++) ik.ResolveIK();
-            Assert.True(Vector3.Distance(arm[3].position, target.position) < 0.01f, arm[3].position.ToString());
-            Assert.Equal(0.3f, Vector3.Distance(arm[2].position, arm[3].position), 3);
         }
 
         [Fact]

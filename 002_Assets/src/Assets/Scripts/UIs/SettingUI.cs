@@ -196,13 +196,16 @@ public class SettingUI : MoxiUI
         mainController.SaveSettingData(setting);
         mainController.InitVmc();
     }
+    // not a number: the saved port stays, and the field shows it again
+    private static bool TryParsePort(string text, TMP_InputField input, int saved, out int port)
+    {
+        if (int.TryParse(text, out port)) return true;
+        input.text = saved.ToString();
+        return false;
+    }
     public void OnVmcPortEndEdit(string text)
     {
-        if (!int.TryParse(text, out int port))   // not a number: the saved port stays
-        {
-            vmcPortInput.text = setting.vmcPort.ToString();
-            return;
-        }
+        if (!TryParsePort(text, vmcPortInput, setting.vmcPort, out int port)) return;
         setting.vmcPort = port;
         mainController.SaveSettingData(setting);
         mainController.InitVmc();
@@ -226,11 +229,7 @@ public class SettingUI : MoxiUI
     }
     public void OnVrcPortEndEdit(string text)
     {
-        if (!int.TryParse(text, out int port))   // not a number: the saved port stays
-        {
-            vrcPortInput.text = setting.vrcPort.ToString();
-            return;
-        }
+        if (!TryParsePort(text, vrcPortInput, setting.vrcPort, out int port)) return;
         setting.vrcPort = port;
         mainController.SaveSettingData(setting);
         mainController.InitVrc();
@@ -246,11 +245,7 @@ public class SettingUI : MoxiUI
     }
     public void OnStretchSensePortEndEdit(string text)
     {
-        if (!int.TryParse(text, out int port))   // not a number: the saved port stays
-        {
-            stretchSensePortInput.text = setting.stretchSensePort.ToString();
-            return;
-        }
+        if (!TryParsePort(text, stretchSensePortInput, setting.stretchSensePort, out int port)) return;
         setting.stretchSensePort = port;
         mainController.SaveSettingData(setting);
         mainController.InitStretchSense();
