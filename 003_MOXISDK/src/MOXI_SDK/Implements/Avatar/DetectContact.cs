@@ -70,9 +70,9 @@ namespace MoxiSdk.Avatar
             var boneCount = skeleton.Bones.Count;
             
             int motionNumberOfBits = 20;
-            pivotFootSourceData = new CPivotFoot[20];
-            prePivotFoots = new CPivotFoot[20];
-            curPivotFoots = new CPivotFoot[20];
+            pivotFootSourceData = new CPivotFoot[motionNumberOfBits];
+            prePivotFoots = new CPivotFoot[motionNumberOfBits];
+            curPivotFoots = new CPivotFoot[motionNumberOfBits];
 
             for (int i = 0; i < motionNumberOfBits; i++)
             {

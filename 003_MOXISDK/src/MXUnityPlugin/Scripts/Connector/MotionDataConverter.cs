@@ -13,14 +13,14 @@ class MotionDataConverter
 
     public static Dictionary<MoxiPosition, MxMotionData> MappingToUnity(Dictionary<MoxiPosition, MxMotionData> motionData)
     {
-        Dictionary<MoxiPosition, MxMotionData> motionData2 = new Dictionary<MoxiPosition, MxMotionData>();
+        Dictionary<MoxiPosition, MxMotionData> unityMotionData = new Dictionary<MoxiPosition, MxMotionData>();
 
         MoxiPosition[] positions = motionData.Keys.ToArray();
         for (int i = 0; i < motionData.Count; i++)
         {
             MxMotionData data = motionData[positions[i]];
-            motionData2[positions[i]] = new MxMotionData(data.w, -data.y, data.z, -data.x);
+            unityMotionData[positions[i]] = new MxMotionData(data.w, -data.y, data.z, -data.x);
         }
-        return motionData2;
+        return unityMotionData;
     }
 }

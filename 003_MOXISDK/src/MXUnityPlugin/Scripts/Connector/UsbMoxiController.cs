@@ -77,7 +77,7 @@ internal class UsbMoxiController : BaseMoxiController
     internal UsbMoxiDevice[] GetAllConnectedDevice()
     {
         DeviceStatus[] status = {
-          default(DeviceStatus)
+          DeviceStatus.Connected
         };
         return GetDeviceByStatus(status);
     }
@@ -503,12 +503,12 @@ internal class UsbMoxiController : BaseMoxiController
     {
         string failedDevice = "";
         bool isFailed = false;
-        foreach (UsbMoxiDevice texOnDevice in GetDeviceByStatus(DeviceStatus.Connecting, DeviceStatus.Connected))
+        foreach (UsbMoxiDevice device in GetDeviceByStatus(DeviceStatus.Connecting, DeviceStatus.Connected))
         {
-            if (String.Compare(texOnDevice.fwVersion, NotSupportVersion) <= 0)
+            if (String.Compare(device.fwVersion, NotSupportVersion) <= 0)
             {
                 isFailed = true;
-                failedDevice += texOnDevice.fwVersion + " ";
+                failedDevice += device.fwVersion + " ";
             }
         }
         return isFailed;

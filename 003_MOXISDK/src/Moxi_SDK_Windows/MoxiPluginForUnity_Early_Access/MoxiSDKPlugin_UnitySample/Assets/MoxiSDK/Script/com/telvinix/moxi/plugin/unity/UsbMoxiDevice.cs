@@ -75,9 +75,9 @@ internal class UsbMoxiDevice
 
     private string updateFIlePath = "";
 
-    internal delegate void OnUsbAttach(UsbMoxiDevice st, bool isUnknownDevice, MoxiEnum.MoxiConnectionCode code = MoxiEnum.MoxiConnectionCode.Success, MoxiEnum.MoxiPosition[] positions = null);
+    internal delegate void OnUsbAttach(UsbMoxiDevice device, bool isUnknownDevice, MoxiEnum.MoxiConnectionCode code = MoxiEnum.MoxiConnectionCode.Success, MoxiEnum.MoxiPosition[] positions = null);
     internal OnUsbAttach onUsbAttach = null;
-    internal delegate void OnDeviceBroken(UsbMoxiDevice st);
+    internal delegate void OnDeviceBroken(UsbMoxiDevice device);
     internal OnDeviceBroken onDeviceBroken = null;
 
     private MoxiEnum.DeviceSettingCommand currentDeviceSettingCommand = MoxiEnum.DeviceSettingCommand.None;
@@ -561,7 +561,7 @@ internal class UsbMoxiDevice
 
                     try
                     {
-                        int tmp = int.Parse(fwVersion.Remove(0, 1));
+                        int.Parse(fwVersion.Remove(0, 1));
                     }
                     catch
                     {
@@ -1299,13 +1299,13 @@ internal class UsbMoxiDevice
                         //Error notify
                         if (readData == ErrorPacketStart)
                         {
-                            firstReadData = new byte[5];
+                            firstReadData = new byte[BUFFER_SIZE_ERROR_MESSAGE];
                             firstReadData[0] = readData;
                             bufferCount++;
                         }
                         else if (readData == PacketStart)
                         {
-                            firstReadData = new byte[8];
+                            firstReadData = new byte[BUFFER_SIZE_NOTIFY_MESSAGE];
                             firstReadData[0] = readData;
                             bufferCount++;
                         }
