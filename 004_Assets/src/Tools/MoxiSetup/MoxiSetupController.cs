@@ -246,7 +246,7 @@ public class MoxiSetupController : MonoBehaviour
                 ConnectionFinish();
                 break;
             case 4:
-                if (MoxiManager.Instance.DeviceLinkStatus == 0)
+                if (MoxiManager.Instance.DeviceLinkStatus == MoxiEnum.DeviceLinkStatus.NoLink)
                 {
                     ShowErrorMessage(rstring.error_no_device);
                     return;
@@ -623,7 +623,7 @@ public class MoxiSetupController : MonoBehaviour
         {
             if (SetupStep == 3)
             {
-                ui.SetNextButtonEnable(MoxiManager.Instance.DeviceLinkStatus != 0);
+                ui.SetNextButtonEnable(MoxiManager.Instance.DeviceLinkStatus != MoxiEnum.DeviceLinkStatus.NoLink);
                 ui.SetNextButtonText(rstring.button_finish);
             }
             else

@@ -140,7 +140,7 @@ public class AvatarSkeletonPreset : ScriptableObject
         {
             var pos = positions[i];
             BoneControlMap map = boneControlMap.Find(b => b.controllerPosition == pos);
-            if (!string.IsNullOrEmpty(skeleton[pos]) && pos != 0 && map == null)
+            if (!string.IsNullOrEmpty(skeleton[pos]) && pos != MoxiEnum.MoxiPosition.None && map == null)
             {
                 BoneControlMap m = new BoneControlMap() { controllerPosition = pos, status = eBoneControlStatus.ENABLE };
                 if (i >= boneControlMap.Count)
