@@ -192,16 +192,16 @@ namespace SYVEVO
                 string errorMsg;
                 if (errorPos != null)
                 {
-                    string sTmpString = "";
+                    string positionNames = "";
 
                     foreach (var pos in errorPos)
                     {
-                        sTmpString += MoxiLanguageController.Rstring.position[(int)pos] + ",";
+                        positionNames += MoxiLanguageController.Rstring.position[(int)pos] + ",";
                     }
 
-                    if (sTmpString.Length > 0)
-                        sTmpString = sTmpString.Substring(0, sTmpString.Length - 1);
-                    errorMsg = string.Format(MoxiLanguageController.Rstring.error_msg_1, (int)code, sTmpString);
+                    if (positionNames.Length > 0)
+                        positionNames = positionNames.Substring(0, positionNames.Length - 1);
+                    errorMsg = string.Format(MoxiLanguageController.Rstring.error_msg_1, (int)code, positionNames);
                 }
                 else
                 {

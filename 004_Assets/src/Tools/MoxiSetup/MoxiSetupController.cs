@@ -778,7 +778,7 @@ public class MoxiSetupController : MonoBehaviour
 
     #endregion
 
-    #region MiXcap
+    #region Mocap
 
     public void MocapInitializationPrepare()
     {

@@ -180,14 +180,14 @@ namespace SYVEVO
         /// </summary>
         protected void UpdateMoxiSkeleton()
         {
-            MoxiBone[] mboneconvert = new MoxiBone[moxiBones.Count];
+            MoxiBone[] convertedBones = new MoxiBone[moxiBones.Count];
             //  position and rotation base on local
-            for (int i = 0; i < mboneconvert.Length; i++)
+            for (int i = 0; i < convertedBones.Length; i++)
             {
-                Transform currentOMB = Skeleton[moxiBones[i].Id];
-                var targetPos = targetAvatar.transform.InverseTransformPoint(currentOMB.transform.position);
+                Transform boneTransform = Skeleton[moxiBones[i].Id];
+                var targetPos = targetAvatar.transform.InverseTransformPoint(boneTransform.transform.position);
     
-                mboneconvert[i] = new MoxiBone
+                convertedBones[i] = new MoxiBone
                 {
                     BoneName = moxiBones[i].BoneName,
                     Id = moxiBones[i].Id,
@@ -196,14 +196,14 @@ namespace SYVEVO
                     PositionY = targetPos.y,
                     PositionZ = targetPos.z,
 
-                    RotationW = currentOMB.transform.rotation.w,
-                    RotationX = currentOMB.transform.rotation.x,
-                    RotationY = currentOMB.transform.rotation.y,
-                    RotationZ = currentOMB.transform.rotation.z
+                    RotationW = boneTransform.transform.rotation.w,
+                    RotationX = boneTransform.transform.rotation.x,
+                    RotationY = boneTransform.transform.rotation.y,
+                    RotationZ = boneTransform.transform.rotation.z
                 };
             }
 
-            moxiAvatar.UpdateSkeleton(mboneconvert, Time.deltaTime);
+            moxiAvatar.UpdateSkeleton(convertedBones, Time.deltaTime);
         }
         
         public void Rotate(Dictionary<MoxiEnum.MoxiPosition, MxMotionData> currentMxMotionDatas)
@@ -935,7 +935,7 @@ namespace SYVEVO
             targetAvatar.TryGetComponent(out animator);
             Avatar avatar = animator?.avatar;
     
-            // Chinese: 如果 Animator 有 avatar 则用 Avator 来对应 skeleton
+            // 如果 Animator 有 avatar 则用 Avator 来对应 skeleton
             if (avatar != null && avatar.isHuman)
             {
                 var bones = avatar.humanDescription.human;
@@ -951,7 +951,7 @@ namespace SYVEVO
                     }
                 }
             }
-            else // Chinese: 若没 avatar 则在子物件中找对应名称的物件
+            else // 若没 avatar 则在子物件中找对应名称的物件
             {
                 var childTransforms = targetAvatar.GetComponentsInChildren<Transform>().ToList();
                 string[] humanBones = Enum.GetNames(typeof(HumanBodyBones));
@@ -971,7 +971,7 @@ namespace SYVEVO
         }
 
         /// <summary>
-        /// (Chinese) 是否该骨干是另一个骨干的 child
+        /// 是否该骨干是另一个骨干的 child
         /// </summary>
         /// <param name="self">我的骨干 Transform</param>
         /// <param name="bones">另一个骨干目标</param>
@@ -988,7 +988,7 @@ namespace SYVEVO
                     HumanBone transform =
                         Array.Find(bones, bone => bone.boneName == self.parent.name);
                 
-                    // Chinese: 去找该骨干的 MoxiPosition 是多少
+                    // 去找该骨干的 MoxiPosition 是多少
                     if (Enum.TryParse(transform.humanName, out HumanBodyBones bn) &&
                         HUMAN_BONE_NAME_TO_MOXI_BONE.ContainsKey(bn))
                     {

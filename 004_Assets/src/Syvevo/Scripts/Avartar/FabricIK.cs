@@ -156,20 +156,20 @@ namespace SYVEVO
 
           
 
-            Vector3 tragetPosition = getRootSpacePosition(targetWorldPosition);
+            Vector3 targetPosition = getRootSpacePosition(targetWorldPosition);
 
-            Vector3 targetDirection = tragetPosition - getRootSpacePosition(_boneArray[0]);
+            Vector3 targetDirection = targetPosition - getRootSpacePosition(_boneArray[0]);
 
             //Where _boneArray[0] is the IK bone
 
             float targetLength = targetDirection.sqrMagnitude;
-            float compeleteLengthError = 0.1f;
-            float completeLenghtFromFloat = _completeLength * _completeLength;
-            float threashhold = stopThreashold * stopThreashold;
+            float completeLengthError = 0.1f;
+            float sqrCompleteLength = _completeLength * _completeLength;
+            float sqrStopThreshold = stopThreashold * stopThreashold;
             //The target is out of range.;
-            if (targetLength >= completeLenghtFromFloat + compeleteLengthError)
+            if (targetLength >= sqrCompleteLength + completeLengthError)
             {
-                Vector3 directionVectorFromIkBoneToTarget = tragetPosition - _positionArray[0];
+                Vector3 directionVectorFromIkBoneToTarget = targetPosition - _positionArray[0];
                 directionVectorFromIkBoneToTarget.Normalize();
                 for (int i = 1; i < _positionArray.Length; i++)
                 {
@@ -196,7 +196,7 @@ namespace SYVEVO
                     for (int i = _positionArray.Length - 1; i > 0; i--)
                     {
                         if (i == _positionArray.Length - 1)
-                            _positionArray[i] = tragetPosition;
+                            _positionArray[i] = targetPosition;
                         else
                         {
                             targetDirection = _positionArray[i] - _positionArray[i + 1];
@@ -216,9 +216,9 @@ namespace SYVEVO
                     }
 
                     //Check if Error is negligible
-                    targetDirection = _positionArray[_positionArray.Length - 1] - tragetPosition;
+                    targetDirection = _positionArray[_positionArray.Length - 1] - targetPosition;
 
-                    if (targetDirection.sqrMagnitude < threashhold)
+                    if (targetDirection.sqrMagnitude < sqrStopThreshold)
                     {
                         break;
                     }
@@ -291,12 +291,12 @@ namespace SYVEVO
         }
 
 
-        Vector3 getRootSpacePosition(Vector3 currentPoisition)
+        Vector3 getRootSpacePosition(Vector3 currentPosition)
         {
             if (_root == null)
-                return currentPoisition;
+                return currentPosition;
             else
-                return Quaternion.Inverse(_root.rotation) * (currentPoisition - _root.position);
+                return Quaternion.Inverse(_root.rotation) * (currentPosition - _root.position);
         }
 
         //get _boneArray rootspace position
