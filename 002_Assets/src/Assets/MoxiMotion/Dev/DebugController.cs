@@ -17,7 +17,7 @@ public class DebugController : MonoBehaviour
         {
             var ret = MOXIVistaUtil.GetSensorPositionV2(3, dataSize, data);
             var message = string.Format("isOK = {0}\n", isOK) + BitConverter.ToString(data.Take(dataSize).ToArray()).Replace("-", " ") + "\n" + string.Join(",", ret);
-            new AlertDialog.Builer()
+            new AlertDialog.Builder()
                 .SetTitle("CHECK SENSOR")
                 .SetMessage(message)
                 .SetPositiveButton(R.rstring.ok, null)

@@ -319,7 +319,7 @@ public class DeviceUI : MoxiUI
                 else
                 {
                     // エラー
-                    new AlertDialog.Builer()
+                    new AlertDialog.Builder()
                         .SetTitle(R.rstring.error)
                         .SetMessage(R.rstring.error_device_update_fw_fail)
                         .SetPositiveButton(R.rstring.ok, delegate
@@ -377,7 +377,7 @@ public class DeviceUI : MoxiUI
                 else
                 {
                     // エラー
-                    new AlertDialog.Builer()
+                    new AlertDialog.Builder()
                         .SetTitle(R.rstring.error)
                         .SetMessage(R.rstring.error_device_update_fw_fail)
                         .SetPositiveButton(R.rstring.ok, delegate
@@ -547,7 +547,7 @@ public class DeviceUI : MoxiUI
             _ => R.rstring.error_dfu_fail,
         };
 
-        new AlertDialog.Builer()
+        new AlertDialog.Builder()
             .SetTitle(R.rstring.device_update_fail)
             .SetMessage(errorMessage)
             .SetPositiveButton(R.rstring.ok, null)

@@ -9,16 +9,16 @@ public class AlertDialog
 {
     private GameObject root;
 
-    public class Builer
+    public class Builder
     {
         private string title = "";
         private string message = "";
         private string positiveText = "OK";
         private Action onPositive;
 
-        public Builer SetTitle(string title) { this.title = title; return this; }
-        public Builer SetMessage(string message) { this.message = message; return this; }
-        public Builer SetPositiveButton(string text, Action onClick) { positiveText = text; onPositive = onClick; return this; }
+        public Builder SetTitle(string title) { this.title = title; return this; }
+        public Builder SetMessage(string message) { this.message = message; return this; }
+        public Builder SetPositiveButton(string text, Action onClick) { positiveText = text; onPositive = onClick; return this; }
 
         public AlertDialog Show()
         {

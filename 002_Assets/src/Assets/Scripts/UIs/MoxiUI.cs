@@ -34,6 +34,6 @@ public abstract class MoxiUI : MonoBehaviour
 
     public void ShowAlertDialog(string title, string message, Action onOk = null)
     {
-        new AlertDialog.Builer().SetTitle(title).SetMessage(message).SetPositiveButton(R.rstring.ok, onOk).Show();
+        new AlertDialog.Builder().SetTitle(title).SetMessage(message).SetPositiveButton(R.rstring.ok, onOk).Show();
     }
 }

@@ -248,7 +248,7 @@ public class MOXI2SetupUI : MonoBehaviour
 
     public void ShowRepairDialog(int deviceId)
     {
-        new AlertDialog.Builer()
+        new AlertDialog.Builder()
             .SetTitle(R.rstring.warnning)
             .SetMessage(R.rstring.error_repair_device)
             .SetPositiveButton(R.rstring.ok,()=>

@@ -286,7 +286,7 @@ public class CharatersUI : MoxiUI
         }
         else
         {
-            new AlertDialog.Builer()
+            new AlertDialog.Builder()
                 .SetTitle(R.rstring.error)
                 .SetMessage(R.rstring.error_no_select_charater)
                 .SetPositiveButton(R.rstring.ok, null)
@@ -306,7 +306,7 @@ public class CharatersUI : MoxiUI
         }
         else
         {
-            new AlertDialog.Builer()
+            new AlertDialog.Builder()
                 .SetTitle(R.rstring.error)
                 .SetMessage(R.rstring.error_no_select_charater)
                 .SetPositiveButton(R.rstring.ok, null)
