@@ -11,8 +11,8 @@ public class MOXIHelper : MonoBehaviour
 
     private eDeviceID[] MOTiDeviceId = { eDeviceID.LEFT_ARM , eDeviceID.LEFT_WRIST, eDeviceID.RIGHT_ARM, eDeviceID.RIGHT_WRIST , eDeviceID.CHEST};
     public bool IsConnected => GetConntedDevice() != null;
-    public bool IsCalibrating => GetConntedDevice()?.GetCurrentDeviceStatus() == 10;
-    public bool IsMotionCapture => GetConntedDevice()?.GetCurrentDeviceStatus() == 21;
+    public bool IsCalibrating => GetConntedDevice()?.GetCurrentDeviceStatus() == (int)eMocapStatus.MOXI_START_CALIBRATE;
+    public bool IsMotionCapture => GetConntedDevice()?.GetCurrentDeviceStatus() == (int)eMocapStatus.MOXI_CAPTURING;
     public bool IsWaiting => GetConntedDevice()?.IsWaitingStopCommand() ?? false;
     public MOXIController GetConntedDevice()
     {

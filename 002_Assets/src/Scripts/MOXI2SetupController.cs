@@ -778,7 +778,7 @@ public class MOXI2SetupController : MonoBehaviour
             bool allStatus = true;
             if (enableUpper)
             {
-                for (int i = 1; i <= 5; i++)
+                for (int i = (int)MoxiEnum.MoxiPosition.Chest; i <= (int)MoxiEnum.MoxiPosition.RightArm; i++)
                 {
                     if (status.ContainsKey((MoxiEnum.MoxiPosition)i))
                     {
@@ -793,7 +793,7 @@ public class MOXI2SetupController : MonoBehaviour
             }
             if (enableLower)
             {
-                for (int i = 6; i <= 10; i++)
+                for (int i = (int)MoxiEnum.MoxiPosition.Hip; i <= (int)MoxiEnum.MoxiPosition.RightThigh; i++)
                 {
                     if (status.ContainsKey((MoxiEnum.MoxiPosition)i))
                     {
@@ -981,11 +981,11 @@ public class MOXI2SetupController : MonoBehaviour
         Debug.Log(string.Format("Channel : {0} ,onMoxiConnectionResponse {1}", ctrl.GetChannelID(), connectionCode));
         if (connectionCode == eConnectionCode.BL_MODE)
         {
-            ui.ShowRepairDialog(-1);
+            ui.ShowRepairDialog((int)TargetDeviceType.Left);
         }
         else if (connectionCode == eConnectionCode.TRANSPONDER_BL_MODE)
         {
-            ui.ShowRepairDialog(-2);
+            ui.ShowRepairDialog((int)TargetDeviceType.Right);
         }
         else
         {

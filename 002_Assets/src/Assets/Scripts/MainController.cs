@@ -537,7 +537,7 @@ public class MainController : MonoBehaviour
         }
 
 
-        if (deviceType != 2)
+        if (deviceType != (int)TargetDeviceType.BT)
         {
             Disconnect();
         }
@@ -545,29 +545,29 @@ public class MainController : MonoBehaviour
         switch (deviceType)
         {
 
-            case 0:
+            case (int)TargetDeviceType.T1:
                 IsDfuExecuting = true;
                 moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.PART_TRANSPONDER, firmwareType);
                 StartCoroutine(QueryDFUStatus());
                 break;
-            case 1:
-            case -2:
+            case (int)TargetDeviceType.T2:
+            case (int)TargetDeviceType.Right:
                 IsDfuExecuting = true;
                 moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.PART_TRANSPONDER, firmwareType);
                 StartCoroutine(QueryDFUStatus());
                 break;
-            case 4:
-            case -1:
+            case (int)TargetDeviceType.Upper:
+            case (int)TargetDeviceType.Left:
                 IsDfuExecuting = true;
                 moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.PART_BOTH_UPPER_LOWER, firmwareType);
                 StartCoroutine(QueryDFUStatus());
                 break;
-            case 2:
+            case (int)TargetDeviceType.BT:
                 //setting mode
                 moxiHelper.SwitchTransponderSettingMode(1);
                 break;
 
-            case 5:
+            case (int)TargetDeviceType.Lower:
                 IsDfuExecuting = true;
                 moxiHelper.BeginUpdateMOXI(dfuFile.FullName, dfuFile.Name, eFirmwareUpdatePart.PART_LOWER, firmwareType);
                 StartCoroutine(QueryDFUStatus());
@@ -595,16 +595,16 @@ public class MainController : MonoBehaviour
 
         switch (deviceType)
         {
-            case -1:
-            case -2:
-            case 0:
-            case 1:
-            case 4:
+            case (int)TargetDeviceType.Left:
+            case (int)TargetDeviceType.Right:
+            case (int)TargetDeviceType.T1:
+            case (int)TargetDeviceType.T2:
+            case (int)TargetDeviceType.Upper:
                 status = moxiHelper._FWUUpdatingStatus[0];
                 progress = moxiHelper._FWUUpdatingProgress[0];
                 break;
 
-            case 5:
+            case (int)TargetDeviceType.Lower:
                 status = moxiHelper._FWUUpdatingStatus[1];
                 progress = moxiHelper._FWUUpdatingProgress[1];
                 break;
