@@ -429,9 +429,9 @@ public class MOXI2SetupController : MonoBehaviour
         }
         ui = null;
     }
-    public void SetRepairEvent(UnityEngine.Events.UnityAction<int> aciton)
+    public void SetRepairEvent(UnityEngine.Events.UnityAction<int> action)
     {
-        repairEvent = aciton;
+        repairEvent = action;
     }
     public void Close()
     {
@@ -615,26 +615,26 @@ public class MOXI2SetupController : MonoBehaviour
                     NextStep();
                     break;
                 case MoxiEnum.MoxiConnectionCode.Error_DeviceSensorCheckFail:
-                    string b = "";
+                    string timeoutPosition = "";
                     if (positions != null)
                     {
                         foreach (var p in positions)
                         {
-                            b += (R.rstring.position[(int)p] + " ");
+                            timeoutPosition += (R.rstring.position[(int)p] + " ");
                         }
                     }
-                    message = string.Format(R.rstring.error_connect_fail_code_2, (int)code, b);
+                    message = string.Format(R.rstring.error_connect_fail_code_2, (int)code, timeoutPosition);
                     break;
                 case MoxiEnum.MoxiConnectionCode.Error_DeviceCrash:
-                    string a = "";
+                    string liveModeErrorPosition = "";
                     if (positions != null)
                     {
                         foreach (var p in positions)
                         {
-                            a += (R.rstring.position[(int)p] + " ");
+                            liveModeErrorPosition += (R.rstring.position[(int)p] + " ");
                         }
                     }
-                    message = string.Format(R.rstring.error_connect_fail_code_2, (int)code, a);
+                    message = string.Format(R.rstring.error_connect_fail_code_2, (int)code, liveModeErrorPosition);
                     break;
                 default:
                     message = string.Format(R.rstring.error_connect_fail, (int)code);
