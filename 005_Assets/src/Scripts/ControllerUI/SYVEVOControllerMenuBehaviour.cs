@@ -593,7 +593,7 @@ namespace SYVEVO
             EnableDynTerrainControl(false);
 
             //hide the avatar and channel setting
-            if (iStatus != 10)
+            if (iStatus != (int)eMocapStatus.MOXI_START_CALIBRATE)
             {
                 if (this.calibrationHintImage != null)
                 {
@@ -626,7 +626,7 @@ namespace SYVEVO
                 return;
             }
 
-            if (iStatus == -1)
+            if (iStatus == (int)eMocapStatus.MOXI_NONE)
             {
                 EnableBackToMainBtn(true);
                 _connectPanelParent.gameObject.SetActive(true);
@@ -635,12 +635,12 @@ namespace SYVEVO
                 UpdateStatus("Waiting");
 
             }
-            else if (iStatus == 3 || iStatus == 1)
+            else if (iStatus == (int)eMocapStatus.MOXI_CHECKSENSOR || iStatus == (int)eMocapStatus.MOXI_CONNECTING)
             {
                 _disconnectPanelParent.gameObject.SetActive(true);
                 UpdateStatus("Checking Devices");
             }
-            else if (iStatus == 2 || iStatus == 101) //ready to start
+            else if (iStatus == (int)eMocapStatus.MOXI_CONNECTED || iStatus == (int)eMocapStatus.MOXI_STOP_CALIBRATE) //ready to start
             {
                 eBodyLinkedType liknkedType = _mxController.GetCurrentLinkedBody();
                 if (liknkedType == eBodyLinkedType.MOXI_LINKED_NONE || liknkedType == eBodyLinkedType.MOXI_LINKED_FILE)
@@ -664,12 +664,12 @@ namespace SYVEVO
                 EnableDynTerrainControl(true);
                 UpdateStatus("");
             }
-            else if(iStatus == 30)
+            else if(iStatus == (int)eMocapStatus.MOXI_START_STOP)
             {
                 UpdateStatus("Waiting");
             }
 
-            else if (iStatus == 4) //Connected
+            else if (iStatus == (int)eMocapStatus.MOXI_SENSOR_READY) //Connected
             {
                 eBodyLinkedType liknkedType = _mxController.GetCurrentLinkedBody();
                 if (liknkedType == eBodyLinkedType.MOXI_LINKED_NONE|| liknkedType == eBodyLinkedType.MOXI_LINKED_FILE)
@@ -694,7 +694,7 @@ namespace SYVEVO
 
                 UpdateStatus("");
             }
-            else if (iStatus == 10) //Calibrating
+            else if (iStatus == (int)eMocapStatus.MOXI_START_CALIBRATE) //Calibrating
             {
                 bodyLinked.gameObject.SetActive(false);
                 calibrationBody.gameObject.SetActive(true);
@@ -708,7 +708,7 @@ namespace SYVEVO
 
                 UpdateStatus("Calibrating");
             }
-            else if (iStatus == 11) //Calibrated
+            else if (iStatus == (int)eMocapStatus.MOXI_FINISH_CALIBRATE) //Calibrated
             {
                 bodyLinked.gameObject.SetActive(false);
                 calibrationBody.gameObject.SetActive(true);
@@ -717,20 +717,20 @@ namespace SYVEVO
 
                 UpdateStatus("Finish Calibration");
             }
-            else if (iStatus == 0) //status 0 disconnect
+            else if (iStatus == (int)eMocapStatus.MOXI_IDLE) //status 0 disconnect
             {
                 bodyLinked.InitBodyStatus();
                 _connectPanelParent.gameObject.SetActive(true);
                 EnableBackToMainBtn(true);
                 UpdateStatus("Waiting");
             }
-            else if (iStatus == 20)
+            else if (iStatus == (int)eMocapStatus.MOXI_START_CAPTURE)
             {
                 _disconnectPanelParent.gameObject.SetActive(true);
                 this._stopCaptureParent.gameObject.SetActive(true);
                 UpdateStatus("Reset pose");
             }
-            else if (iStatus == 21)
+            else if (iStatus == (int)eMocapStatus.MOXI_CAPTURING)
             {
                 _disconnectPanelParent.gameObject.SetActive(true);
                 this._stopCaptureParent.gameObject.SetActive(true);

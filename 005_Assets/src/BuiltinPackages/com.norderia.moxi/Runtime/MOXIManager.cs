@@ -510,14 +510,14 @@ namespace SYVEVO
                 int status = MOXICFunction.MxCGetDeviceStatus(id);
                 if (moxiControllers[i].GetChannelID() < 0)
                 {
-		            if ( status >= 2 ) {
+		            if ( status >= (int)eMocapStatus.MOXI_CONNECTED ) {
 		            	continue;
 		            }
 		            bIdle = false;
                     break;
                 }
 
-                if (status < 4) {
+                if (status < (int)eMocapStatus.MOXI_SENSOR_READY) {
                     bIdle = false;
                     break;
                 }

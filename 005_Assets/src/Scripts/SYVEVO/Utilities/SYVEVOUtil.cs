@@ -82,61 +82,61 @@ public  static  string GetProductName(string id)
         uint deviceID = ctrl.GetMoxiID();
         if (bodyType == eBodyLinkedType.MOXI_LINKED_UPPER)
         {
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 3))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.LEFT_ARM))
                 errorPart += "[Left Arm] ";
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 2))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.LEFT_FOREARM))
                 errorPart += "[Left Forearm] ";
 
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 5))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.RIGHT_ARM))
                 errorPart += "[Right Arm] ";
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 4))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.RIGHT_FOREARM))
                 errorPart += "[Right Forearm] ";
 
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 1))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.CHEST))
                 errorPart += "[Chest] ";
         }
         else if (bodyType == eBodyLinkedType.MOXI_LINKED_LOWER)
         {
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 8))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.LEFT_THIGH))
                 errorPart += "[Left Thigh] ";
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 7))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.LEFT_CALF))
                 errorPart += "[Left Calf] ";
 
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 10))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.RIGHT_THIGH))
                 errorPart += "[Right Thigh] ";
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 9))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.RIGHT_CALF))
                 errorPart += "[Right Calf] ";
 
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 6))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.HIP))
                 errorPart += "[Hip] ";
         }
         else if (bodyType == eBodyLinkedType.MOXI_LINKED_ALL)
         {
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 3))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.LEFT_ARM))
                 errorPart += "[Left Arm] ";
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 2))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.LEFT_FOREARM))
                 errorPart += "[Left Forearm] ";
 
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 5))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.RIGHT_ARM))
                 errorPart += "[Right Arm] ";
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 4))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.RIGHT_FOREARM))
                 errorPart += "[Right Forearm] ";
 
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 1))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.CHEST))
                 errorPart += "[Chest] ";
 
 
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 8))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.LEFT_THIGH))
                 errorPart += "[Left Thigh] ";
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 7))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.LEFT_CALF))
                 errorPart += "[Left Calf] ";
 
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 10))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.RIGHT_THIGH))
                 errorPart += "[Right Thigh] ";
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 9))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.RIGHT_CALF))
                 errorPart += "[Right Calf] ";
 
-            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, 6))
+            if (!MOXICFunction.MxCIsDeviceConnected(deviceID, (int)eDeviceID.HIP))
                 errorPart += "[Hip] ";
         }
         else

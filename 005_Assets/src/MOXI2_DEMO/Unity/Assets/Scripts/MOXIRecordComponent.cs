@@ -292,17 +292,17 @@ public partial class MOXIRecordComponent : MonoBehaviour
 
             int fileType = 0;
             int iFileType = exportFileTypeDropdown.value;
-            if (iFileType == 2)
+            if (iFileType == (int)FileType.MXS)
             {
                 fileType = 0;
             }
 
-            if (iFileType == 1)
+            if (iFileType == (int)FileType.BVH)
             {
                 fileType = 1;
             }
 
-            if (iFileType == 0)
+            if (iFileType == (int)FileType.FBX)
             {
                 fileType = 2;
             }

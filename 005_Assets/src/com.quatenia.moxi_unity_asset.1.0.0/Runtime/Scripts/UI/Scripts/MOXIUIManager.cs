@@ -410,18 +410,18 @@ public class MOXIUIManager : MonoBehaviour
 
                 if (fwUpdateType == eFirmwareUpdatePart.PART_BOTH_UPPER_LOWER)
                 {
-                    if ((_FWUUpdatingStatus[0] == 3 || _FWUUpdatingStatus[1] == 3) && (_FWUUpdatingProgress[0] >= 1 && _FWUUpdatingProgress[1] >= 1))
+                    if ((_FWUUpdatingStatus[0] == (int)eFirmwareUpdateStatus.FINISH || _FWUUpdatingStatus[1] == (int)eFirmwareUpdateStatus.FINISH) && (_FWUUpdatingProgress[0] >= 1 && _FWUUpdatingProgress[1] >= 1))
                     {
                         bFinished = true;
                     } else if (_FWUUpdatingStatus[0] < 0 && _FWUUpdatingStatus[1] < 0) { bFinished = true; }
                 }
                 else if (fwUpdateType == eFirmwareUpdatePart.PART_UPPER || fwUpdateType == eFirmwareUpdatePart.PART_TRANSPONDER)
                 {
-                    if (_FWUUpdatingStatus[0] == 3 && _FWUUpdatingProgress[0] >= 1) { bFinished = true; }
+                    if (_FWUUpdatingStatus[0] == (int)eFirmwareUpdateStatus.FINISH && _FWUUpdatingProgress[0] >= 1) { bFinished = true; }
                     else if (_FWUUpdatingStatus[0] < 0) { bFinished = true; }
                 } else if (fwUpdateType == eFirmwareUpdatePart.PART_LOWER)
                 {
-                    if (_FWUUpdatingStatus[1] == 3 && _FWUUpdatingProgress[1] >= 1) { bFinished = true; }
+                    if (_FWUUpdatingStatus[1] == (int)eFirmwareUpdateStatus.FINISH && _FWUUpdatingProgress[1] >= 1) { bFinished = true; }
                     else if (_FWUUpdatingStatus[1] < 0) { bFinished = true; }
                 }
 
