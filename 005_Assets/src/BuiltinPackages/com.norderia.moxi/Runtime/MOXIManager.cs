@@ -32,7 +32,7 @@ namespace SYVEVO
 			fDeltaTime += Time.deltaTime;
 
 			if (iDeltaCount > 10){
-				fAverageTime = fDeltaTime / (float)iDeltaCount;
+				fAverageTime = fDeltaTime / iDeltaCount;
 				iFPS = Mathf.RoundToInt(1.0f / fAverageTime);
 
 				iDeltaCount = 0;

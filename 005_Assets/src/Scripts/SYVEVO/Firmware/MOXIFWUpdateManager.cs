@@ -134,9 +134,9 @@ public class MOXIFWUpdateManager : MonoBehaviour
     static string SHA256(string data, string key)
     {
         var encoding = new UTF8Encoding();
-        using HMACSHA256 text = new HMACSHA256(encoding.GetBytes(key));
-        byte[] which = text.ComputeHash(encoding.GetBytes(data));
-        return BitConverter.ToString(which).Replace("-", "").ToLower();
+        using HMACSHA256 hmac = new HMACSHA256(encoding.GetBytes(key));
+        byte[] hash = hmac.ComputeHash(encoding.GetBytes(data));
+        return BitConverter.ToString(hash).Replace("-", "").ToLower();
     }
 
     #region LocalCI
@@ -150,9 +150,9 @@ public class MOXIFWUpdateManager : MonoBehaviour
         
         public static IEnumerator Dalnetro_GetLatestVersion(string deviceModelInfo, UnityAction<string> onSuccess, UnityAction onFail)
         {
-            string[] array = deviceModelInfo.Split("-");
-            string deviceModel = array[0];
-            string deviceRevision = array[1];
+            string[] modelAndRevision = deviceModelInfo.Split("-");
+            string deviceModel = modelAndRevision[0];
+            string deviceRevision = modelAndRevision[1];
             using var www = UnityWebRequest.Get($"{DALNETRO_BASE_URL}/firmware/{deviceModel}/{deviceRevision}/latest");
             foreach (var header in DalnetroHeaders)
             {
@@ -175,9 +175,9 @@ public class MOXIFWUpdateManager : MonoBehaviour
 
         public static IEnumerator Dalnetro_DownloadLatestVersion(string deviceModelInfo, UnityAction<byte[]> onSuccess, UnityAction onFail)
         {
-            string[] array = deviceModelInfo.Split("-");
-            string deviceModel = array[0];
-            string deviceRevision = array[1];
+            string[] modelAndRevision = deviceModelInfo.Split("-");
+            string deviceModel = modelAndRevision[0];
+            string deviceRevision = modelAndRevision[1];
             using UnityWebRequest www = UnityWebRequest.Get($"{DALNETRO_BASE_URL}/firmware/{deviceModel}/{deviceRevision}/latest/download");
             foreach (var header in DalnetroHeaders)
             {

@@ -55,13 +55,13 @@ public  static  string GetProductName(string id)
         if (sHubVersion == null || sHubVersion.Length == 0) return "";
         int iCount = 0;
         string[] words =null;
-        string[] spliSectors = sHubVersion.Split(";");
-        if (spliSectors != null)
+        string[] sectors = sHubVersion.Split(";");
+        if (sectors != null)
         {
-            iCount = spliSectors.Length;
+            iCount = sectors.Length;
             for (int i = 0; i < iCount; ++i)
             {
-                words = spliSectors[i].Split(",");
+                words = sectors[i].Split(",");
                 if(words!=null && words.Length > 2)
                 {
                     return words[1];
