@@ -26,22 +26,22 @@ public class MOXIUICalBody : MonoBehaviour
         }
         else if (bodyType == eBodyLinkedType.MOXI_LINKED_UPPER)
         {
-            for (int i = 1; i <= 5; i++)
+            for (int i = (int)eDeviceID.CHEST; i <= (int)eDeviceID.RIGHT_ARM; i++)
             {
                 sensorImages[i-1].enabled = true;
             }
-            for (int i = 6; i <= 10; i++)
+            for (int i = (int)eDeviceID.HIP; i <= (int)eDeviceID.RIGHT_THIGH; i++)
             {
                 sensorImages[i - 1].enabled = false;
             }
         }
         else if (bodyType == eBodyLinkedType.MOXI_LINKED_LOWER)
         {
-            for (int i = 1; i <= 5; i++)
+            for (int i = (int)eDeviceID.CHEST; i <= (int)eDeviceID.RIGHT_ARM; i++)
             {
                 sensorImages[i - 1].enabled = false;
             }
-            for (int i = 6; i <= 10; i++)
+            for (int i = (int)eDeviceID.HIP; i <= (int)eDeviceID.RIGHT_THIGH; i++)
             {
                 sensorImages[i - 1].enabled = true;
             }
