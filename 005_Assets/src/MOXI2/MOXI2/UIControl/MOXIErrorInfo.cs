@@ -44,9 +44,9 @@ public class MOXIErrorInfo : MonoBehaviour
             } */
             string errorDetail = "";
             int leftArm = errorData[1] & 1;
-            int sLeftForearm = errorData[1] & 16;
-            int rRightArm = errorData[2] & 1;
-            int rRightForearm = errorData[2] & 16;
+            int leftForearm = errorData[1] & 16;
+            int rightArm = errorData[2] & 1;
+            int rightForearm = errorData[2] & 16;
             int chest = errorData[3] & 16;
 
             int leftThigh = errorData[5] & 1;
@@ -59,15 +59,15 @@ public class MOXIErrorInfo : MonoBehaviour
             {
                 errorDetail += "[Left Arm] ";
             }
-            if (sLeftForearm == 0)
+            if (leftForearm == 0)
             {
                 errorDetail += "[Left Forearm] ";
             }
-            if (rRightArm == 0)
+            if (rightArm == 0)
             {
                 errorDetail += "[Right Arm] ";
             }
-            if (rRightForearm == 0)
+            if (rightForearm == 0)
             {
                 errorDetail += "[Right Forearm] ";
             }
