@@ -975,7 +975,7 @@ public class MOXI2SetupController : MonoBehaviour
 
     #endregion
 
-    #region MOXI API EventHanlding
+    #region MOXI API EventHandling
     public void onMoxiConnectionResponse(MOXIController ctrl, eConnectionCode connectionCode)
     {
         Debug.Log(string.Format("Channel : {0} ,onMoxiConnectionResponse {1}", ctrl.GetChannelID(), connectionCode));
