@@ -282,7 +282,7 @@ internal class UsbMoxiController : BaseMoxiController
 
     #endregion
 
-    #region FUCNTION
+    #region FUNCTION
     /// <summary>
     /// 연결된 디바이스의 캘리브레이션을 완료합니다.
     /// </summary>
