@@ -31,7 +31,7 @@ namespace SYVEVO
         private Vector3 deltaLeft = Vector3.zero;
 
         private Quaternion deltaHeadRot = Quaternion.identity;
-        float fHeadOffsetFoward = 0.1f;
+        float fHeadOffsetForward = 0.1f;
         float fHeadOffsetUp = 0.15f;
 
         public GameObject leftHandItem;
@@ -158,7 +158,7 @@ namespace SYVEVO
             {
                 Vector3 deltaHead = cameraDummy.position - head.position;
 
-                fHeadOffsetFoward = Mathf.Abs(deltaHead.z);
+                fHeadOffsetForward = Mathf.Abs(deltaHead.z);
                 fHeadOffsetUp = Mathf.Abs(deltaHead.y);
             }
 
@@ -232,7 +232,7 @@ namespace SYVEVO
 
             ikSolver.SetHintWorldPosition(ikSolver.target.position + deltaTarget);
 
-            Quaternion qArmBakcup = tForArm.rotation;
+            Quaternion qArmBackup = tForArm.rotation;
             Vector3 vecArmToHandBackup = tHand.position - tForArm.position;
 
             ikSolver.ResolveIK();
@@ -244,7 +244,7 @@ namespace SYVEVO
 
             Quaternion deltaAngle = Quaternion.FromToRotation(vecArmToHandBackup, vecArmToHand);
 
-            tForArm.rotation = deltaAngle* qArmBakcup;
+            tForArm.rotation = deltaAngle* qArmBackup;
 
             tHand.rotation = qTarget;
         }
@@ -288,7 +288,7 @@ namespace SYVEVO
             {
                 Vector3 deltaHead = head.position - chest.position;
                 Vector3 headUp = vrHead.up * fHeadOffsetUp;
-                Vector3 headForward = vrHead.forward * fHeadOffsetFoward;
+                Vector3 headForward = vrHead.forward * fHeadOffsetForward;
 
                 deltaHead = vrHead.position - headUp - headForward - deltaHead - chest.position;
 
