@@ -642,12 +642,12 @@ namespace SYVEVO
             }
             else if (iStatus == (int)eMocapStatus.MOXI_CONNECTED || iStatus == (int)eMocapStatus.MOXI_STOP_CALIBRATE) //ready to start
             {
-                eBodyLinkedType liknkedType = _mxController.GetCurrentLinkedBody();
-                if (liknkedType == eBodyLinkedType.MOXI_LINKED_NONE || liknkedType == eBodyLinkedType.MOXI_LINKED_FILE)
+                eBodyLinkedType linkedType = _mxController.GetCurrentLinkedBody();
+                if (linkedType == eBodyLinkedType.MOXI_LINKED_NONE || linkedType == eBodyLinkedType.MOXI_LINKED_FILE)
                 {
                     _calibrationOptionParent.gameObject.SetActive(false);
 
-                    if (liknkedType == eBodyLinkedType.MOXI_LINKED_NONE)
+                    if (linkedType == eBodyLinkedType.MOXI_LINKED_NONE)
                         this._playerMenu.ShowNextPlayerSettings(false);
                     else
                         this._playerMenu.ShowNextPlayerSettings(true);
@@ -671,11 +671,11 @@ namespace SYVEVO
 
             else if (iStatus == (int)eMocapStatus.MOXI_SENSOR_READY) //Connected
             {
-                eBodyLinkedType liknkedType = _mxController.GetCurrentLinkedBody();
-                if (liknkedType == eBodyLinkedType.MOXI_LINKED_NONE|| liknkedType == eBodyLinkedType.MOXI_LINKED_FILE)
+                eBodyLinkedType linkedType = _mxController.GetCurrentLinkedBody();
+                if (linkedType == eBodyLinkedType.MOXI_LINKED_NONE|| linkedType == eBodyLinkedType.MOXI_LINKED_FILE)
                 {
                     _calibrationOptionParent.gameObject.SetActive(false);
-                    if(liknkedType == eBodyLinkedType.MOXI_LINKED_NONE)
+                    if(linkedType == eBodyLinkedType.MOXI_LINKED_NONE)
                         this._playerMenu.ShowNextPlayerSettings(false);
                     else
                         this._playerMenu.ShowNextPlayerSettings(true);

@@ -566,7 +566,7 @@ public class MOXIFWUpdatePanel : MonoBehaviour
 
     }
 
-    private void FinsihProgress(bool bOK)
+    private void FinishProgress(bool bOK)
     {
         bUpdating = false;
         bUpdateOK = bOK;
@@ -784,7 +784,7 @@ public class MOXIFWUpdatePanel : MonoBehaviour
                     if (iStatus == (int)eFWUpdateStatus.FW_FINISH)
                     {
                         updateProgressBar.fillAmount = 1f;
-                        FinsihProgress(true);
+                        FinishProgress(true);
                     }
                     else if (iStatus == (int)eFWUpdateStatus.FW_UPDATE)
                     {
@@ -793,7 +793,7 @@ public class MOXIFWUpdatePanel : MonoBehaviour
                     else if (iStatus < 0)
                     {
                         updateProgressBar.fillAmount = 0f;
-                        FinsihProgress(false);
+                        FinishProgress(false);
                     }
                 
             }
@@ -818,12 +818,12 @@ public class MOXIFWUpdatePanel : MonoBehaviour
                 if (iStatusUpper == iFinishValue && iStatusBody == iFinishValue)
                 {
                     updateProgressBar.fillAmount = 1f;
-                    FinsihProgress(true);
+                    FinishProgress(true);
                 }
                 else if ( iStatusUpper < 0 || iStatusBody < 0)
                 {
                     updateProgressBar.fillAmount = 0f;
-                    FinsihProgress(false);
+                    FinishProgress(false);
                 }
                 else if (iStatusUpper == (int)eFWUpdateStatus.FW_UPDATE 
                     || iStatusBody == (int)eFWUpdateStatus.FW_UPDATE)   // one half may finish first

@@ -230,14 +230,14 @@ public class MOXIUIManager : MonoBehaviour
                 mxPlayersUIRoot.SetActive(true);
 
                 int num = playerMenuCtrl.GetPlayersUINumber();
-                SYVEVOControllerMenuBehaviour mnuBehaviuor = null;
+                SYVEVOControllerMenuBehaviour menuBehaviour = null;
                 for (int i = num; i < count; i++)
                 {
-                    mnuBehaviuor = playerMenuCtrl.AddPlayerUI(isAddNew);
-                    if (mnuBehaviuor != null)
+                    menuBehaviour = playerMenuCtrl.AddPlayerUI(isAddNew);
+                    if (menuBehaviour != null)
                     {
-                        mnuBehaviuor.SetEndEditChannelCallback(UpdatePlayerInfo);
-                        mnuBehaviuor.SetConfirmSetupCallback(UpdatePlayerInfo);
+                        menuBehaviour.SetEndEditChannelCallback(UpdatePlayerInfo);
+                        menuBehaviour.SetConfirmSetupCallback(UpdatePlayerInfo);
                     }
                 }
             }
